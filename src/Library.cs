@@ -69,7 +69,7 @@ sealed class LibraryList : ListBox
             }
             // Returning 1 marks the background as erased, so the default erase never blanks the
             // rows and causes flicker.
-            m.Result = 1; return;
+            m.Result = (IntPtr)1; return;
         }
         base.WndProc(ref m);
     }

@@ -70,7 +70,7 @@ public sealed class ObserverData {
         // kept.
         PricePoint? last = Prices.TryGetValue(itemId, out IReadOnlyList<PricePoint>? points) && points.Count > 0 ? points[^1] : null;
         if (LastScan is { } scan && scan.Prices.TryGetValue(itemId, out var row) && (last is null || scan.At > last.At))
-            return new PricePoint(scan.At, row.Min, row.Auctions, "scan");
+            return new PricePoint(scan.At, row.Min, row.Listed, "scan");
         return last;
     }
 
@@ -123,7 +123,7 @@ public sealed class ObserverData {
         // A scan with no readable price table yields null rather than an empty scan, so Latest
         // then falls back to the stored price points.
         if (v is not Dictionary<object, object?> s || SavedVariables.ScanPrices(s) is not { } rows) return null;
-        Dictionary<int, (long Min, int Auctions, string? Source)> prices = [];
+        Dictionary<int, (long Min, int Listed, string? Name)> prices = [];
         foreach (var (k, val) in rows) {
             List<object?> row = SavedVariables.List(val);
             // Rows need at least a minimum price and an auction count; a zero or negative minimum
@@ -178,5 +178,5 @@ public sealed class ObserverData {
     public sealed record PricePoint(DateTime At, long Min, int? Listed, string? Source);
 
     /// <summary>One auction scan: when it ran, how many auctions it saw, and the minimum price per item.</summary>
-    public sealed record Scan(DateTime At, int Auctions, IReadOnlyDictionary<int, (long Min, int Auctions, string? Source)> Prices);
+    public sealed record Scan(DateTime At, int Auctions, IReadOnlyDictionary<int, (long Min, int Listed, string? Name)> Prices);
 }

@@ -109,14 +109,14 @@ static class Updater
             // A failed status throws here, and the caller handles it. The target is not created or
             // truncated until after this check.
             res.EnsureSuccessStatusCode();
-            await using var file = File.Create(target);
+            using var file = File.Create(target);
             await res.Content.CopyToAsync(file, ct);
         }
         // A cheap check before hashing: a download under 1,000,000 bytes, or one not starting with
         // the "MZ" executable header, is most likely an error page or a cut-off transfer.
         var head = new byte[2];
         // A file under 2 bytes leaves head as zeros, which also fails the MZ check.
-        await using (var s = File.OpenRead(target)) await s.ReadAsync(head, ct);
+        using (var s = File.OpenRead(target)) await s.ReadAsync(head, ct);
         if (new FileInfo(target).Length < 1_000_000 || head[0] != (byte)'M' || head[1] != (byte)'Z')
         {
             log($"The update to {version} did not download properly; will try again later.");
@@ -148,7 +148,7 @@ static class Updater
 
     static async Task<string> HashAsync(string path, CancellationToken ct)
     {
-        await using var f = File.OpenRead(path);
+        using var f = File.OpenRead(path);
         // Hashes the file by streaming it, so a large executable is never held in memory whole.
         var bytes = await SHA256.HashDataAsync(f, ct);
         return Convert.ToHexString(bytes);

@@ -107,6 +107,8 @@ internal sealed class YouTubeQueueForm : Form
 
         _character.SelectedIndexChanged += (_, _) =>
         {
+            _settings.Character = _character.SelectedIndex > 0 ? _character.SelectedItem as string : null;
+            _settings.Save();
             _ticked.RemoveWhere(i => !Matches(i));
             Fill();
         };

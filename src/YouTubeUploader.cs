@@ -86,7 +86,7 @@ public sealed class YouTubeUploader
         if (address is null)
             throw new UploadException("YouTube did not accept the upload.");
 
-        await using var video = File.OpenRead(path);
+        using var video = File.OpenRead(path);
         long done = 0;
         var failures = 0;
 
