@@ -1,0 +1,94 @@
+using System.Windows.Forms;
+using AlveVex.Desktop;
+
+namespace AlveVex.Tests;
+
+// The window as Program starts it, in an isolated data folder, under Xvfb with the WebView2 stand-in.
+[Collection("ALVEVEX_DATA")]
+public sealed class WindowTests : IDisposable
+{
+    readonly string _data = Path.Combine(Path.GetTempPath(), "alvevex-window-" + Guid.NewGuid().ToString("N"));
+    readonly string _videos, _logs;
+
+    public WindowTests()
+    {
+        _videos = Path.Combine(_data, "videos");
+        _logs = Path.Combine(_data, "logs");
+        Directory.CreateDirectory(_videos);
+        Directory.CreateDirectory(_logs);
+        Environment.SetEnvironmentVariable("ALVEVEX_DATA", _data);
+        File.WriteAllText(Path.Combine(_data, "settings.json"),
+            $$"""{"ServerUrl":"http://127.0.0.1:9","VideosDir":{{Json(_videos)}},"WowLogsDir":{{Json(_logs)}},"DevNotesImported":true}""");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("ALVEVEX_DATA", null);
+        try { Directory.Delete(_data, true); } catch { }
+    }
+
+    static string Json(string s) => System.Text.Json.JsonSerializer.Serialize(s);
+
+    static void Pump(Func<bool> done)
+    {
+        var until = DateTime.Now.AddSeconds(15);
+        while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
+    }
+
+    static MainForm Open()
+    {
+        var form = new MainForm(minimized: false, firstRun: false);
+        form.Show();
+        Pump(() => form.Page is not null);
+        return form;
+    }
+
+    [Fact]
+    public void Library_lists_a_recorded_game_plays_it_and_deletes_it_with_its_sidecar()
+    {
+        var video = Path.Combine(_videos, "Arena 1.mp4");
+        File.WriteAllBytes(video, new byte[1024]);
+        File.WriteAllText(video + Recorder.SidecarSuffix,
+            """{"recordingStarted":"2026-01-10 20:15:00.000","recordingStopped":"2026-01-10 20:19:30.000","bracket":"Rated Solo Shuffle","rounds":[],"starred":true}""");
+        var form = Open();
+        try
+        {
+            var row = Assert.IsType<LibraryRow>(Assert.Single(form.Library.Items.Cast<object>()));
+            Assert.Equal(("Rated Solo Shuffle", true, "Arena 1.mp4"), (row.Title, row.Starred, row.File));
+
+            form.Go("mc-app://video/Arena%201.mp4");
+            Pump(() => form.Page!.Contains("https://videos.alvevex.invalid/Arena%201.mp4"));
+            Assert.Contains("<video id=\"vid\" src=\"https://videos.alvevex.invalid/Arena%201.mp4\"", form.Page);
+
+            form.Delete(VideoLibrary.Load(_videos).Single());
+            Assert.False(File.Exists(video) || File.Exists(video + Recorder.SidecarSuffix));
+            Assert.Empty(form.Library.Items);
+        }
+        finally { form.Exit(); }
+    }
+
+    [Fact]
+    public void Notes_and_marks_from_the_page_go_to_the_live_game()
+    {
+        // A log that was there before the app started is read as history: it feeds the live game only.
+        var t = DateTime.Now.AddSeconds(-30);
+        string At(int s) => t.AddSeconds(s).ToString("M/d/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
+        File.WriteAllText(Path.Combine(_logs, "WoWCombatLog-010126_200000.txt"),
+            $"{At(0)}  ZONE_CHANGE,1552,\"Ashamane's Fall\",0\n{At(20)}  ARENA_MATCH_START,1552,33,Rated Solo Shuffle,1\n");
+        var form = Open();
+        try
+        {
+            Pump(() => form.Live.State == "live");
+            const string page = "https://app.alvevex.invalid/page/1";
+            form.Receive("""{"type":"note","text":"kick the healer","target":"live","mark":null}""", page);
+            form.Receive("""{"type":"mark"}""", page);
+            form.Receive("""{"type":"note","text":"not ours","target":"live"}""", "https://elsewhere.example/");
+
+            var notes = form.Settings.Notes;
+            Assert.Equal(new[] { "note", "mark" }, notes.Select(n => n.Kind));
+            Assert.All(notes, n => Assert.Equal((NoteBook.Clock(t), NoteBook.Clock(t.AddSeconds(20)), 1), (n.Visit, n.RoundStart, n.Round)));
+            Assert.Equal("kick the healer", notes[0].Text);
+        }
+        finally { form.Exit(); }
+    }
+}
