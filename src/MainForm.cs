@@ -468,9 +468,9 @@ internal sealed class MainForm : Form
             await _web.EnsureCoreWebView2Async(environment);
         }
         catch (Exception e) { Log("The page view could not start: " + e.Message); return; }
-        var web = _web.CoreWebView2;
+        var web = _web.CoreWebView2!;
         MapVideos();
-        _host = new PageHost(web!);
+        _host = new PageHost(web);
         web.NavigationStarting += OnNavigating;
         web.NavigationCompleted += (_, _) => _ = OnNavigatedAsync();
         web.WebMessageReceived += (_, e) => Receive(e.WebMessageAsJson, e.Source);
