@@ -102,7 +102,7 @@ public sealed class Recorder : IDisposable
             }
 
             var (act2, reason) = _trigger.OnTick(now, Syncer.WowRunning());
-            if (act2 is GameTrigger.Act.Finish or GameTrigger.Act.Discard)
+            if (act2 is GameTrigger.Act.Stop or GameTrigger.Act.Discard)
                 await FinishAsync(reason!, discard: act2 == GameTrigger.Act.Discard);
         }
         catch (Exception e)
