@@ -36,4 +36,18 @@ internal static class Net48
     {
         public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
     }
+
+    extension(TimeSpan)
+    {
+        public static TimeSpan operator /(TimeSpan time, double divisor) => TimeSpan.FromTicks((long)(time.Ticks / divisor));
+    }
+
+    extension(System.Runtime.InteropServices.Marshal)
+    {
+        public static int QueryInterface(IntPtr unknown, in Guid iid, out IntPtr found)
+        {
+            var id = iid;
+            return System.Runtime.InteropServices.Marshal.QueryInterface(unknown, ref id, out found);
+        }
+    }
 }

@@ -369,13 +369,13 @@ public static class ObsCheck
     private delegate bool EnumWindowsProc(IntPtr hwnd, IntPtr param);
 
     [DllImport("user32.dll")]
-    private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr param);
+    private static extern bool EnumWindows(EnumWindowsProc callback, nint param);
 
     [DllImport("user32.dll")]
     private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out int processId);
 
     [DllImport("user32.dll")]
-    private static extern bool PostMessage(IntPtr hwnd, uint message, IntPtr wParam, IntPtr lParam);
+    private static extern bool PostMessage(IntPtr hwnd, uint message, nint wParam, nint lParam);
 
     [DllImport("user32.dll")]
     private static extern bool IsWindowVisible(IntPtr hwnd);

@@ -91,7 +91,7 @@ public sealed class ObsClient : IAsyncDisposable
     }
 
     /// <summary>Sends a request and returns its responseData (an empty object when there is none).</summary>
-    public async Task<JsonElement> RequestAsync(string type, JsonObject? data, CancellationToken ct = default)
+    public async Task<JsonElement> RequestAsync(string type, JsonObject? data = null, CancellationToken ct = default)
     {
         if (!Connected) throw new ObsException("the connection to OBS is closed");
         var id = Interlocked.Increment(ref _nextId).ToString(System.Globalization.CultureInfo.InvariantCulture);
