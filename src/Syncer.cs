@@ -21,7 +21,7 @@ public sealed class Syncer : IDisposable
     Timer? _timer;
     int _busy;
     int _sentVersion;
-    string? _toldRejected;
+    string? _toldRejected, _toldProblem;
 
     public Syncer(AppSettings settings, Action<string> log, LiveGame? live = null, NoteBook? notes = null)
     {
@@ -45,8 +45,9 @@ public sealed class Syncer : IDisposable
         if (Interlocked.Exchange(ref _busy, 1) == 1) return;
         _ = Task.Run(async () =>
         {
-            try { await PassAsync(CancellationToken.None); }
-            catch (Exception ex) { _log("Sync: " + ex.Message); }
+            // A problem is told once, not every pass while it lasts.
+            try { await PassAsync(CancellationToken.None); _toldProblem = null; }
+            catch (Exception ex) { if (ex.Message != _toldProblem) _log("Sync: " + ex.Message); _toldProblem = ex.Message; }
             finally { Interlocked.Exchange(ref _busy, 0); }
         });
     }
