@@ -36,7 +36,7 @@ internal sealed class MainForm : Form
     readonly RecordLight _light = new();
     readonly Button _settingsButton = Theme.Button("Settings", false);
     readonly Button _upload = Theme.Button("Upload to YouTube", false);
-    readonly WebView2 _web = new() { Dock = DockStyle.Fill };
+    readonly WebView2 _web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Theme.Frame };
     readonly NotifyIcon _tray = new() { Text = "AlveVex" };
     readonly System.Windows.Forms.Timer _tick = new() { Interval = 1000 };
 

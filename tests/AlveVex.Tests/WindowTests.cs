@@ -1,31 +1,17 @@
 using System.Windows.Forms;
 using AlveVex.Desktop;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace AlveVex.Tests;
 
 // The window as Program starts it, in an isolated data folder, under Xvfb with the WebView2 stand-in.
-[Collection("ALVEVEX_DATA")]
-public sealed class WindowTests : IDisposable
+public sealed class WindowTests
 {
-    readonly string _data = Path.Combine(Path.GetTempPath(), "alvevex-window-" + Guid.NewGuid().ToString("N"));
-    readonly string _videos, _logs;
+    readonly string _data = TestData.Fresh();
+    readonly string _videos = TestData.Folder(), _logs = TestData.Folder();
 
-    public WindowTests()
-    {
-        _videos = Path.Combine(_data, "videos");
-        _logs = Path.Combine(_data, "logs");
-        Directory.CreateDirectory(_videos);
-        Directory.CreateDirectory(_logs);
-        Environment.SetEnvironmentVariable("ALVEVEX_DATA", _data);
-        File.WriteAllText(Path.Combine(_data, "settings.json"),
-            $$"""{"ServerUrl":"http://127.0.0.1:9","VideosDir":{{Json(_videos)}},"WowLogsDir":{{Json(_logs)}},"DevNotesImported":true}""");
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("ALVEVEX_DATA", null);
-        try { Directory.Delete(_data, true); } catch { }
-    }
+    public WindowTests() => File.WriteAllText(Path.Combine(_data, "settings.json"),
+        $$"""{"ServerUrl":"http://127.0.0.1:9","VideosDir":{{Json(_videos)}},"WowLogsDir":{{Json(_logs)}},"DevNotesImported":true}""");
 
     static string Json(string s) => System.Text.Json.JsonSerializer.Serialize(s);
 
@@ -34,6 +20,8 @@ public sealed class WindowTests : IDisposable
         var until = DateTime.Now.AddSeconds(15);
         while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
     }
+
+    static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => Controls(x).Prepend(x));
 
     static MainForm Open()
     {
@@ -56,7 +44,8 @@ public sealed class WindowTests : IDisposable
             var row = Assert.IsType<LibraryRow>(Assert.Single(form.Library.Items.Cast<object>()));
             Assert.Equal(("Rated Solo Shuffle", true, "Arena 1.mp4"), (row.Title, row.Starred, row.File));
 
-            form.Go("mc-app://video/Arena%201.mp4");
+            // The link as the page's click hands it to the view.
+            Controls(form).OfType<WebView2>().Single().CoreWebView2!.Navigate("mc-app://video/Arena%201.mp4");
             Pump(() => form.Page!.Contains("https://videos.alvevex.invalid/Arena%201.mp4"));
             Assert.Contains("<video id=\"vid\" src=\"https://videos.alvevex.invalid/Arena%201.mp4\"", form.Page);
 
