@@ -53,8 +53,6 @@ internal sealed class MainForm : Form
     /// <summary>The last page the window showed, as HTML.</summary>
     internal string? Page { get; private set; }
     internal LiveGame Live => _live;
-    internal AppSettings Settings => _settings;
-    internal LibraryList Library => _library;
 
     public MainForm(bool minimized, bool firstRun)
     {

@@ -41,17 +41,19 @@ public sealed class WindowTests
         var form = Open();
         try
         {
-            var row = Assert.IsType<LibraryRow>(Assert.Single(form.Library.Items.Cast<object>()));
+            var row = Assert.IsType<LibraryRow>(Assert.Single(Controls(form).OfType<LibraryList>().Single().Items.Cast<object>()));
             Assert.Equal(("Rated Solo Shuffle", true, "Arena 1.mp4"), (row.Title, row.Starred, row.File));
 
-            // The link as the page's click hands it to the view.
+            // The link as the page's click hands it to the view. Mono's WinForms context posts to the thread that first
+            // made it, which may be another test's, so the view's own hop to the thread pool is left to the pool.
+            SynchronizationContext.SetSynchronizationContext(null);
             Controls(form).OfType<WebView2>().Single().CoreWebView2!.Navigate("mc-app://video/Arena%201.mp4");
             Pump(() => form.Page!.Contains("https://videos.alvevex.invalid/Arena%201.mp4"));
             Assert.Contains("<video id=\"vid\" src=\"https://videos.alvevex.invalid/Arena%201.mp4\"", form.Page);
 
             form.Delete(VideoLibrary.Load(_videos).Single());
             Assert.False(File.Exists(video) || File.Exists(video + Recorder.SidecarSuffix));
-            Assert.Empty(form.Library.Items);
+            Assert.Empty(Controls(form).OfType<LibraryList>().Single().Items);
         }
         finally { form.Exit(); }
     }
@@ -73,7 +75,7 @@ public sealed class WindowTests
             form.Receive("""{"type":"mark"}""", page);
             form.Receive("""{"type":"note","text":"not ours","target":"live"}""", "https://elsewhere.example/");
 
-            var notes = form.Settings.Notes;
+            var notes = AppSettings.Load().Notes;
             Assert.Equal(new[] { "note", "mark" }, notes.Select(n => n.Kind));
             Assert.All(notes, n => Assert.Equal((NoteBook.Clock(t), NoteBook.Clock(t.AddSeconds(20)), 1), (n.Visit, n.RoundStart, n.Round)));
             Assert.Equal("kick the healer", notes[0].Text);
