@@ -1,0 +1,118 @@
+using System.Diagnostics;
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+using AlveVex.Desktop;
+
+namespace AlveVex.Tests;
+
+public class SettingsTests
+{
+    [Fact]
+    public void SaveWritesTheFieldsIntoTheRunningSettingsAndTheFile()
+    {
+        using var data = new DataDir();
+        OnUiThread(() =>
+        {
+            var settings = AppSettings.Load();
+            using var form = new SettingsForm(settings, _ => { });
+            form.Show();
+            Find<CheckBox>(form, c => c.Text == "Record my arenas and battlegrounds").Checked = false;
+            Beside(form, "Space for videos (GB, 0 for no limit)").Text = "42";
+            // WinForms refuses what isn't a number and keeps the old value.
+            Beside(form, "Replay buffer held (seconds)").Text = "abc";
+            Beside(form, "Account key").Text = "key-1";
+            Find<Button>(form, b => b.Text == "Save").PerformClick();
+
+            Assert.Equal(DialogResult.OK, form.DialogResult);
+            Assert.False(settings.RecordGames); // the running parts hold this same instance
+            var saved = AppSettings.Load();
+            Assert.False(saved.RecordGames);
+            Assert.Equal(42, saved.VideoLimitGb);
+            Assert.Equal(300, saved.ForeverBufferSeconds);
+            Assert.Equal("key-1", saved.Key);
+        });
+    }
+
+    [Fact]
+    public void SetUpObsReachesItsOutcomeWithTheRealObs()
+    {
+        using var data = new DataDir();
+        string obsDir = Path.Combine(data.Path, "obs"), script = Repo("stubs/obs/start-obs.sh");
+        var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" 4471 alvevex")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        string pgid = start.StandardOutput.ReadToEnd().Trim();
+        start.WaitForExit();
+        Assert.True(start.ExitCode == 0, "OBS didn't start: " + File.ReadAllText(Path.Combine(obsDir, "obs.out")));
+        // The app finds OBS's files under ApplicationData, which Mono takes from XDG_CONFIG_HOME.
+        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(obsDir, "config"));
+        try
+        {
+            OnUiThread(() =>
+            {
+                var settings = AppSettings.Load();
+                settings.VideosDir = Path.Combine(data.Path, "videos");
+                using var form = new SettingsForm(settings, _ => { });
+                form.Show();
+                var button = Find<Button>(form, b => b.Text == "Set up OBS");
+                button.PerformClick();
+                // The button comes back when Set up OBS has finished.
+                for (var until = DateTime.Now.AddMinutes(3); DateTime.Now < until && !button.Enabled; Thread.Sleep(50))
+                    Application.DoEvents();
+                Application.DoEvents();
+                var lines = Find<TextBox>(form, t => t.Multiline);
+                Assert.Contains("OBS is ready to record.", lines.Text);
+                Assert.Contains("the test recording worked", lines.Text);
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            Process.Start("kill", "-- -" + pgid)!.WaitForExit();
+        }
+    }
+
+    /// <summary>Runs WinForms code on its own STA thread, as the app's window thread is.</summary>
+    static void OnUiThread(Action work)
+    {
+        ExceptionDispatchInfo? failed = null;
+        var thread = new Thread(() => { try { work(); } catch (Exception e) { failed = ExceptionDispatchInfo.Capture(e); } });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        failed?.Throw();
+    }
+
+    static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
+        FindOrNull(root, match) ?? throw new InvalidOperationException("No such control: " + typeof(T).Name);
+
+    static T? FindOrNull<T>(Control root, Func<T, bool> match) where T : Control =>
+        root is T hit && match(hit) ? hit : root.Controls.Cast<Control>().Select(c => FindOrNull(c, match)).FirstOrDefault(c => c != null);
+
+    /// <summary>The field in the same row as the label.</summary>
+    static Control Beside(Control root, string label)
+    {
+        var l = Find<Label>(root, c => c.Text == label);
+        var table = (TableLayoutPanel)l.Parent!;
+        return table.GetControlFromPosition(1, table.GetRow(l))!;
+    }
+
+    static string Repo(string path)
+    {
+        for (var dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+            if (File.Exists(Path.Combine(dir, path))) return Path.Combine(dir, path);
+        throw new FileNotFoundException(path);
+    }
+
+    /// <summary>An isolated data folder (ALVEVEX_DATA) for one test.</summary>
+    sealed class DataDir : IDisposable
+    {
+        public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alvevex-" + Guid.NewGuid().ToString("N"));
+        public DataDir() { Directory.CreateDirectory(Path); Environment.SetEnvironmentVariable("ALVEVEX_DATA", Path); }
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("ALVEVEX_DATA", null);
+            try { Directory.Delete(Path, true); } catch { }
+        }
+    }
+}
