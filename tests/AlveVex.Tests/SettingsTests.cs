@@ -10,7 +10,7 @@ public class SettingsTests
     [Fact]
     public void SaveWritesTheFieldsIntoTheRunningSettingsAndTheFile()
     {
-        using var data = new DataDir();
+        TestData.Fresh();
         OnUiThread(() =>
         {
             var settings = AppSettings.Load();
@@ -36,8 +36,8 @@ public class SettingsTests
     [Fact]
     public void SetUpObsReachesItsOutcomeWithTheRealObs()
     {
-        using var data = new DataDir();
-        string obsDir = Path.Combine(data.Path, "obs"), script = Repo("stubs/obs/start-obs.sh");
+        var data = TestData.Fresh();
+        string obsDir = Path.Combine(data, "obs"), script = Repo("stubs/obs/start-obs.sh");
         var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" 4471 alvevex")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         string pgid = start.StandardOutput.ReadToEnd().Trim();
@@ -51,7 +51,7 @@ public class SettingsTests
             OnUiThread(() =>
             {
                 var settings = AppSettings.Load();
-                settings.VideosDir = Path.Combine(data.Path, "videos");
+                settings.VideosDir = Path.Combine(data, "videos");
                 using var form = new SettingsForm(settings, _ => { });
                 form.Show();
                 var button = Find<Button>(form, b => b.Text == "Set up OBS");
@@ -102,17 +102,5 @@ public class SettingsTests
         for (var dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
             if (File.Exists(Path.Combine(dir, path))) return Path.Combine(dir, path);
         throw new FileNotFoundException(path);
-    }
-
-    /// <summary>An isolated data folder (ALVEVEX_DATA) for one test.</summary>
-    sealed class DataDir : IDisposable
-    {
-        public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alvevex-" + Guid.NewGuid().ToString("N"));
-        public DataDir() { Directory.CreateDirectory(Path); Environment.SetEnvironmentVariable("ALVEVEX_DATA", Path); }
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("ALVEVEX_DATA", null);
-            try { Directory.Delete(Path, true); } catch { }
-        }
     }
 }
