@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using NAudio.Wave;
 
 namespace AlveVex.Desktop;
 
@@ -47,6 +48,8 @@ internal static class Diagnostics
         DateTime last = default, started = default;
         void Finish(GameTrigger.Act act, string reason, DateTime at)
         {
+            // A stop after the end of a game falls when it was due, not at the line that found it due.
+            if (trigger.StopAt is { } due && due < at) at = due;
             if (act == GameTrigger.Act.Discard)
                 Say($"Discarded a recording from {Clock(started)}: {reason}.");
             else
@@ -232,12 +235,14 @@ internal static class Diagnostics
         return 0;
     }
 
-    /// <summary>MarketShare.ScanJson over the file's newest scan, for the auction house named: what would be shared.</summary>
+    /// <summary>MarketShare.ScanJson over the file's newest scan, for the auction house named (the realm, when not given, is the
+    /// scan's own): what would be shared.</summary>
     public static int ScanJsonOffline(string[] args)
     {
         if (ObserverDb(args[1], out var why) is not { } db) return Fail(why!);
         if (NewestScan(db) is not { } scan) return Fail("No auction house scan in " + args[1]);
-        var (json, count) = MarketShare.ScanJson(scan, args[2], args.Length > 4 ? args[4] : "", args[3], ScanTime(scan));
+        var realm = args.Length > 4 ? args[4] : scan.GetValueOrDefault("realm") as string ?? "";
+        var (json, count) = MarketShare.ScanJson(scan, args[2], realm, args[3], ScanTime(scan));
         Say(json);
         Console.Error.WriteLine($"{count} item(s).");
         return 0;
@@ -601,7 +606,7 @@ internal static class Diagnostics
             var prepared = await new Windows.Media.Transcoding.MediaTranscoder().PrepareFileTranscodeAsync(source, target, profile);
             if (!prepared.CanTranscode) return Fail($"Its sound can't be read ({prepared.FailureReason}).");
             await prepared.TranscodeAsync();
-            using var wav = new NAudio.Wave.WaveFileReader(temp);
+            using var wav = new WaveFileReader(temp);
             var samples = wav.ToSampleProvider();
             var buf = new float[wav.WaveFormat.SampleRate * wav.WaveFormat.Channels];
             double sum = 0, peak = 0;

@@ -61,8 +61,8 @@ internal static class Program
             // 0 only when it reports success.
             var r = ObsCheck.RestartAsync(() => ObsSetup.SetReplayBufferInProfile(false, 0, out _),
                 CancellationToken.None).GetAwaiter().GetResult();
-            Console.WriteLine(r.msg);
-            return r.ok ? 0 : 1;
+            Console.WriteLine(r.Message);
+            return r.Ok ? 0 : 1;
         }
         if (args.Length >= 1 && args[0] == "--obs-check")
             return Diagnostics.ObsCheckRun(args.Contains("forever"), args.Contains("restart"));
@@ -86,8 +86,8 @@ internal static class Program
                 ObsSetup.SetIni(l, "SimpleOutput", "RecQuality", q, v => v == q) |
                 (args.Length > 3 ? ObsSetup.SetIni(l, "SimpleOutput", "StreamEncoder", args[3], v => v == args[3]) : false),
                 out _, out _), CancellationToken.None).GetAwaiter().GetResult();
-            Console.WriteLine(r.msg);
-            return r.ok ? 0 : 1;
+            Console.WriteLine(r.Message);
+            return r.Ok ? 0 : 1;
         }
         if (args.Length >= 2 && args[0] == "--probe")
             return Diagnostics.Probe(args[1], args.Contains("full"));
