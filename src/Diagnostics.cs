@@ -648,12 +648,59 @@ internal static class Diagnostics
         host.ClientSize = size;
         host.Show();
         Application.DoEvents();
-        using var bitmap = new Bitmap(host.Width, host.Height);
-        host.DrawToBitmap(bitmap, new Rectangle(Point.Empty, host.Size));
+        using var bitmap = new Bitmap(host.ClientSize.Width, host.ClientSize.Height);
+        if (Type.GetType("Mono.Runtime") is null)
+        {
+            using var whole = new Bitmap(host.Width, host.Height);
+            host.DrawToBitmap(whole, new Rectangle(Point.Empty, host.Size));
+            using var g = Graphics.FromImage(bitmap);
+            var client = host.RectangleToScreen(host.ClientRectangle);
+            g.DrawImage(whole, new Rectangle(Point.Empty, bitmap.Size), new Rectangle(client.X - host.Left, client.Y - host.Top, client.Width, client.Height), GraphicsUnit.Pixel);
+        }
+        else
+        {
+            using var g = Graphics.FromImage(bitmap);
+            PaintTree(host, g);
+        }
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(png))!);
         bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
         host.Close();
         Say("Wrote " + png);
+    }
+
+    /// <summary>
+    /// Mono's DrawToBitmap paints the control alone and clipped to where it sits in its parent, so under Mono each
+    /// control of the tree is painted in its place the way Mono's own paint message does it.
+    /// </summary>
+    static void PaintTree(Control c, Graphics g)
+    {
+        const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var e = new PaintEventArgs(g, new Rectangle(Point.Empty, c.Size));
+        void Call(string name) => typeof(Control).GetMethod(name, Any, null, [typeof(PaintEventArgs)], null)?.Invoke(c, [e]);
+        Call("OnPaintBackground");
+        Call("OnPaintBackgroundInternal");
+        Call("OnPaintInternal");
+        if (typeof(PaintEventArgs).GetProperty("Handled", Any)?.GetValue(e) is not true) Call("OnPaint");
+        // Mono's BufferedGraphics draws a row only at the top of its buffer: each owner-drawn row is painted at the top
+        // of a graphics moved to where the row is.
+        if (c is ListBox { DrawMode: not DrawMode.Normal } list)
+            for (var i = 0; i < list.Items.Count; i++)
+            {
+                var row = list.GetItemRectangle(i);
+                var state = g.Save();
+                g.TranslateTransform(row.X, row.Y);
+                typeof(ListBox).GetMethod("OnDrawItem", Any)!.Invoke(list, [new DrawItemEventArgs(g, list.Font, new Rectangle(Point.Empty, row.Size), i,
+                    list.GetSelected(i) ? DrawItemState.Selected : DrawItemState.None)]);
+                g.Restore(state);
+            }
+        foreach (var child in c.Controls.Cast<Control>().Where(x => x.Visible).Reverse())
+        {
+            var state = g.Save();
+            g.TranslateTransform(child.Left, child.Top);
+            g.IntersectClip(new Rectangle(Point.Empty, child.Size));
+            PaintTree(child, g);
+            g.Restore(state);
+        }
     }
 
     /// <summary>The Settings dialog, on the tab given, to a PNG file.</summary>
