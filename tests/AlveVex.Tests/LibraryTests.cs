@@ -12,7 +12,7 @@ public class LibraryTests
         var videos = TestData.Folder();
         var recorder = new ForeverRecorder(new AppSettings { VideosDir = videos }, _ => { });
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-        typeof(ForeverRecorder).GetField("_file", Private)!.SetValue(recorder, @"C:\WoW\_forever_\Logs\WoWCombatLog-121326_200000.txt");
+        typeof(ForeverRecorder).GetField("_file", Private)!.SetValue(recorder, Path.Combine(videos, "WoWCombatLog-121326_200000.txt"));
         var first = new DateTime(2026, 12, 13, 20, 0, 5);
         var fight = new FightFinder.Fight { First = first, Last = first.AddSeconds(20), Lines = 5, Zone = "Ashenvale", Entered = first.AddMinutes(-3), YouDied = true };
         fight.Opponents.Add("Rogue-Realm-EU");
