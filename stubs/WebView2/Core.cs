@@ -323,7 +323,7 @@ public sealed class CoreWebView2
 // HTML read plainly: tags stripped (script and style dropped), entities decoded, <a href> kept as links.
 internal static class PageText
 {
-    private static readonly Regex Dropped = new(@"<!--.*?-->|<(script|style|template)\b[^>]*>.*?</\1\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+    private static readonly Regex Dropped = new(@"<!--.*?-->|<!doctype[^>]*>|<(script|style|template)\b[^>]*>.*?</\1\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
     private static readonly Regex Tag = new(@"<(/?)([a-zA-Z][\w-]*)([^>]*)>");
     private static readonly Regex Href = new(@"\bhref\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s>]+))", RegexOptions.IgnoreCase);
     private static readonly HashSet<string> Blocks = new()
