@@ -40,12 +40,22 @@ public sealed class ObsFixture : IDisposable
     }
 
     /// <summary>A running process named Wow from a folder of this name (_retail_ or _forever_), as WowRegistry sees it.</summary>
-    public static Process FakeWow(string folder)
+    public sealed class FakeWow : IDisposable
     {
-        var dir = Path.Combine(TestData.Folder(), "World of Warcraft", folder);
-        Directory.CreateDirectory(dir);
-        File.Copy("/bin/sleep", Path.Combine(dir, "Wow"));
-        return Process.Start(Path.Combine(dir, "Wow"), "600")!;
+        readonly Process _process;
+
+        public FakeWow(string folder)
+        {
+            var dir = Path.Combine(TestData.Folder(), "World of Warcraft", folder);
+            Directory.CreateDirectory(dir);
+            File.Copy("/bin/sleep", Path.Combine(dir, "Wow"));
+            _process = Process.Start(Path.Combine(dir, "Wow"), "300")!;
+        }
+
+        public void Dispose()
+        {
+            try { _process.Kill(); _process.WaitForExit(); } catch (InvalidOperationException) { }
+        }
     }
 
     public void Dispose()
@@ -75,7 +85,7 @@ public class ObsTests(ObsFixture obs)
     {
         TestData.Fresh();
         var (logs, videos, said) = (TestData.Folder(), TestData.Folder(), new List<string>());
-        using var wow = ObsFixture.FakeWow("_retail_");
+        using var wow = new ObsFixture.FakeWow("_retail_");
         var settings = new AppSettings { RecordGames = true, WowLogsDir = logs, VideosDir = videos, ObsGameCapture = false };
         using (var recorder = new Recorder(settings, s => { lock (said) said.Add(s); }))
         {
@@ -105,7 +115,7 @@ public class ObsTests(ObsFixture obs)
     {
         TestData.Fresh();
         var (logs, videos, said) = (TestData.Folder(), TestData.Folder(), new List<string>());
-        var wow = ObsFixture.FakeWow("_retail_");
+        using var wow = new ObsFixture.FakeWow("_retail_");
         var settings = new AppSettings { RecordGames = true, WowLogsDir = logs, VideosDir = videos, ObsGameCapture = false };
         using var recorder = new Recorder(settings, s => { lock (said) said.Add(s); });
         var recording = false;
@@ -115,7 +125,6 @@ public class ObsTests(ObsFixture obs)
         File.WriteAllText(Path.Combine(logs, "WoWCombatLog-121326_200000.txt"), Line(DateTime.Now, "ZONE_CHANGE,1552,\"Ashamane's Fall\",0"));
         await Until(() => recording, 30, () => string.Join(" | ", said));
         await Task.Delay(2000);
-        wow.Kill();
         wow.Dispose();
         await Until(() => said.Any(s => s.StartsWith("Deleted a recording with no game")), 30, () => string.Join(" | ", said));
         Assert.Empty(Directory.GetFiles(videos, "*.mp4"));
@@ -126,7 +135,7 @@ public class ObsTests(ObsFixture obs)
     {
         TestData.Fresh();
         var (logs, videos, said) = (TestData.Folder(), TestData.Folder(), new List<string>());
-        using var wow = ObsFixture.FakeWow("_forever_");
+        using var wow = new ObsFixture.FakeWow("_forever_");
         var log = Path.Combine(logs, "WoWCombatLog-121326_200000.txt");
         File.WriteAllText(log, "");
         var settings = new AppSettings
