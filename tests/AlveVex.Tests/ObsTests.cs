@@ -69,7 +69,7 @@ public sealed class ObsFixture : IDisposable
 public sealed class ObsCollection : ICollectionFixture<ObsFixture>;
 
 [Collection("obs")]
-public class ObsTests(ObsFixture obs)
+public class ObsTests
 {
     static readonly string Stamp = "M/d/yyyy HH:mm:ss.fff";
     static string Line(DateTime t, string text) => t.ToString(Stamp, System.Globalization.CultureInfo.InvariantCulture) + "  " + text + "\n";
