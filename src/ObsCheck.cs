@@ -241,9 +241,9 @@ public static class ObsCheck
         var checked_ = CheckVideo(file.FullName, TimeSpan.FromSeconds(1), WowOpen());
         TryDelete(file.FullName);
         var path = file.FullName;
-        // This strips the 4-character ".mp4" so the recording's side file, which has the same base
-        // name, is removed as well.
-        TryDelete(path[..^4] + ".alvevex.json");
+        // The recording's side file, named after the whole video file (Recorder.SidecarSuffix), is
+        // removed as well.
+        TryDelete(path + Recorder.SidecarSuffix);
         return checked_;
     }
 
