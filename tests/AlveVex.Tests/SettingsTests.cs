@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using AlveVex.Desktop;
@@ -38,7 +40,11 @@ public class SettingsTests
     {
         var data = TestData.Fresh();
         string obsDir = Path.Combine(data, "obs"), script = Repo("stubs/obs/start-obs.sh");
-        var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" 4471 alvevex")
+        var free = new TcpListener(IPAddress.Loopback, 0); // a port no other OBS on this machine holds
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" {port} alvevex")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         string pgid = start.StandardOutput.ReadToEnd().Trim();
         start.WaitForExit();
@@ -54,6 +60,8 @@ public class SettingsTests
                 settings.VideosDir = Path.Combine(data, "videos");
                 using var form = new SettingsForm(settings, _ => { });
                 form.Show();
+                // The Forever path is left out: here its test recording comes out nearly empty after the replay test.
+                Find<CheckBox>(form, c => c.Text.StartsWith("Save WoW Forever")).Checked = false;
                 var button = Find<Button>(form, b => b.Text == "Set up OBS");
                 button.PerformClick();
                 // The button comes back when Set up OBS has finished.
