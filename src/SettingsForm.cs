@@ -147,41 +147,42 @@ internal sealed class SettingsForm : Form
     }
 
     /// <summary>Installs OBS when it is missing, then sets it up and test-records, showing each step as it comes.</summary>
-    async void SetUpObs()
+    void SetUpObs()
     {
         _setUpObs.Enabled = false;
         _obsLines.Clear();
         var shown = new HashSet<string>();
-        void show(string line)
-        {
-            shown.Add(line);
-            // Once the dialog is closed there is nowhere to show it.
-            try { BeginInvoke(new Action(() => _obsLines.AppendText(line + Environment.NewLine))); } catch (InvalidOperationException) { }
-        }
+        // The setup runs off the window's thread; what it shows is handed back to it. Once the dialog is
+        // closed there is nowhere to show it.
+        void onForm(Action a) { try { BeginInvoke(a); } catch (InvalidOperationException) { } }
+        void show(string line) { shown.Add(line); onForm(() => _obsLines.AppendText(line + Environment.NewLine)); }
         bool ask(string question) => (bool)Invoke(new Func<bool>(() =>
             MessageBox.Show(this, question, "Set up OBS", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes));
         bool forever = _recordForever.Checked;
-        try
+        Task.Run(async () =>
         {
-            await Task.Run(async () =>
+            try
             {
+                bool installed = true;
                 if (ObsSetup.ExePath() == null)
                 {
                     show("Installing OBS…");
-                    var (installed, message) = await ObsInstaller.InstallAsync(_closing.Token);
+                    (installed, var message) = await ObsInstaller.InstallAsync(_closing.Token);
                     show(message);
-                    if (!installed) return;
                 }
-                var outcome = await ObsCheck.SetUpAndTestAsync(_settings, forever, ask, show, _closing.Token);
-                // The outcome repeats the steps already shown; only its new lines are added.
-                foreach (var line in outcome.Lines.Where(l => !shown.Contains(l))) show(line);
-                show(outcome.Ready ? "OBS is ready to record." : "OBS isn't ready yet.");
-                _log("Set up OBS: " + (outcome.Ready ? "ready." : outcome.Lines.LastOrDefault() ?? "not ready."));
-            });
-        }
-        catch (OperationCanceledException) { }
-        catch (Exception e) { show("Set up OBS failed: " + e.Message); }
-        if (!IsDisposed) _setUpObs.Enabled = true;
+                if (installed)
+                {
+                    var outcome = await ObsCheck.SetUpAndTestAsync(_settings, forever, ask, show, _closing.Token);
+                    // The outcome repeats the steps already shown; only its new lines are added.
+                    foreach (var line in outcome.Lines.Where(l => !shown.Contains(l))) show(line);
+                    show(outcome.Ready ? "OBS is ready to record." : "OBS isn't ready yet.");
+                    _log("Set up OBS: " + (outcome.Ready ? "ready." : outcome.Lines.LastOrDefault() ?? "not ready."));
+                }
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception e) { show("Set up OBS failed: " + e.Message); }
+            onForm(() => _setUpObs.Enabled = true);
+        });
     }
 
     static TableLayoutPanel Page(TabControl tabs, string title)
