@@ -60,8 +60,6 @@ public class SettingsTests
                 settings.VideosDir = Path.Combine(data, "videos");
                 using var form = new SettingsForm(settings, _ => { });
                 form.Show();
-                // The Forever path is left out: here its test recording comes out nearly empty after the replay test.
-                Find<CheckBox>(form, c => c.Text.StartsWith("Save WoW Forever")).Checked = false;
                 var button = Find<Button>(form, b => b.Text == "Set up OBS");
                 button.PerformClick();
                 // The button comes back when Set up OBS has finished.
