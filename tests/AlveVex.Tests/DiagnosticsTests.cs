@@ -1,0 +1,313 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using AlveVex.Desktop;
+using AlveVex.Site;
+
+namespace AlveVex.Tests;
+
+/// <summary>The command-line switches, run through Program.Main as a user runs them, each on input made for it.</summary>
+public class DiagnosticsTests
+{
+    /// <summary>Program.Main with the arguments given, on an STA thread as the app's own: its exit code and all it printed.</summary>
+    static (int Code, string Out) Run(params string[] args)
+    {
+        var (was, wasError) = (Console.Out, Console.Error);
+        var text = new StringWriter();
+        int code = -1;
+        Exception? failed = null;
+        var thread = new Thread(() =>
+        {
+            try { code = (int)typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [args])!; }
+            catch (Exception e) { failed = e; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        Console.SetOut(text);
+        Console.SetError(text);
+        try { thread.Start(); thread.Join(); }
+        finally { Console.SetOut(was); Console.SetError(wasError); }
+        if (failed is not null) throw failed;
+        return (code, text.ToString());
+    }
+
+    static string L(string time, string body) => $"12/13/2026 {time}-0  {body}\r\n";
+    const string Me = "Player-1-AAA,\"Me-Stormrage-US\",0x511,0x0", Foe = "Player-2-BBB,\"Foe-Area52-US\",0x548,0x0", Two = "Player-2-CCC,\"Two-Area52-US\",0x548,0x0";
+    static string Hit(string time, string from, string to) => L(time, $"SPELL_DAMAGE,{from},{to},188196,\"Bolt\",0x8,x,0,100,100");
+    static string Died(string time, string who) => L(time, $"UNIT_DIED,0000000000000000,nil,0x80000000,0x80000000,{who}");
+
+    static readonly string Arena = L("20:00:01.000", "ZONE_CHANGE,2547,\"Enigma Crucible\",0") + L("20:01:00.000", "ARENA_MATCH_START,2547,33,3v3,1")
+        + L("20:01:00.100", "COMBATANT_INFO,Player-1-AAA,0," + string.Join(",", Enumerable.Repeat("1", 22)) + ",262,0") + Hit("20:01:05.000", Me, Foe)
+        + L("20:03:00.000", "ARENA_MATCH_END,0,180,1500,1510") + L("20:03:30.000", "ZONE_CHANGE,2222,\"Oribos\",0")
+        + L("20:10:30.000", "ARENA_MATCH_START,1505,33,Rated Solo Shuffle,1") + L("20:12:00.000", "ARENA_MATCH_END,0,90,1500,1510")
+        + L("20:12:20.000", "ARENA_MATCH_START,1505,33,Rated Solo Shuffle,1") + L("20:14:00.000", "ARENA_MATCH_END,0,100,1500,1510");
+
+    // Two fights in Ashenvale: one won, then after the quiet gap one lost, which the log ends inside.
+    static readonly string Forever = L("21:00:00.000", "COMBAT_LOG_VERSION,20,ADVANCED_LOG_ENABLED,1") + L("21:00:01.000", "ZONE_CHANGE,1,\"Ashenvale\",0")
+        + Hit("21:02:00.000", Me, Foe) + Hit("21:02:03.000", Foe, Me) + Hit("21:02:06.000", Me, Foe) + Died("21:02:07.000", Foe)
+        + Hit("21:05:00.000", Two, Me) + Hit("21:05:02.000", Two, Me) + Died("21:05:03.000", Me);
+
+    [Fact]
+    public void Log_checks_find_games_fights_and_the_live_state()
+    {
+        TestData.Fresh();
+        var dir = TestData.Folder();
+        string arena = Path.Combine(dir, "arena.txt"), forever = Path.Combine(dir, "forever.txt");
+        File.WriteAllText(arena, Arena);
+        File.WriteAllText(forever, Forever);
+
+        var (code, text) = Run("--check-log", arena);
+        Assert.Equal(0, code);
+        // The first game stops when its stop fell due (8 s after its end), not at the next line; the shuffle's rounds are one game.
+        Assert.Contains("Game 1: 3v3, 1 round(s) at 20:01:00; recorded 2026-12-13 20:00:01 to 2026-12-13 20:03:08 (stopped: the game ended)", text);
+        Assert.Contains("Game 2: Rated Solo Shuffle, 2 round(s) at 20:10:30, 20:12:20;", text);
+        (code, text) = Run("--check-forever", forever);
+        Assert.Contains("21:02:00 to 21:02:07 vs Foe (killed Foe) · 3 line(s) · Ashenvale", text);
+        Assert.Contains("vs Two (you died)", text); // still open when the log ends
+        Assert.Contains("2 fight(s)", text);
+        (code, text) = Run("--check-live", arena);
+        Assert.Contains("\"state\":\"ended\",\"zone\":\"Enigma Crucible\",\"bracket\":\"Solo Shuffle\"", text);
+        Assert.Equal(1, Run("--check-log", Path.Combine(dir, "missing.txt")).Code);
+    }
+
+    static void Clip(string videos, string time, string zone, string opponent, bool won, string log)
+    {
+        var path = Path.Combine(videos, $"Forever 2026-12-13 {time.Replace(':', '-')}.mp4");
+        File.WriteAllBytes(path, new byte[100]);
+        var at = "2026-12-13 " + time + ".000";
+        File.WriteAllText(path + Recorder.SidecarSuffix, "{\"recordingStarted\":\"" + at + "\",\"log\":\"" + log + "\",\"fight\":{\"first\":\"" + at
+            + "\",\"last\":\"" + at + "\",\"zone\":\"" + zone + "\",\"entered\":\"2026-12-13 21:00:01.000\",\"opponents\":[\"" + opponent
+            + "\"],\"killed\":[" + (won ? "\"" + opponent + "\"" : "") + "],\"youDied\":" + (won ? "false" : "true") + "}}");
+    }
+
+    [Fact]
+    public void Forever_files_are_grouped_filed_and_given_their_log()
+    {
+        TestData.Fresh();
+        string videos = TestData.Folder(), logs = TestData.Folder(), archive = Path.Combine(TestData.Folder(), "archive");
+        const string log = "WoWCombatLog-121326_210000.txt";
+        File.WriteAllText(Path.Combine(logs, log), Forever);
+        Clip(videos, "21:02:00", "Ashenvale", "Foe-Area52-US", true, log);
+        Clip(videos, "21:05:00", "Ashenvale", "Two-Area52-US", false, log);
+        Clip(videos, "23:00:00", "Duskwood", "Three-Area52-US", false, log);
+
+        Assert.Contains("3 clip(s) moved", Run("--file-forever", videos).Out);
+        var (code, text) = Run("--fight-groups", videos);
+        Assert.Contains("Forever 2026-12-13 21-02 Ashenvale: 2 fight(s), 1 kill(s), died 1 time(s)", text);
+        Assert.Contains("2 game(s).", text);
+        var page = Path.Combine(videos, "game.html");
+        Assert.Equal(0, Run("--clip-page", videos, "Forever 2026-12-13 21-02 Ashenvale/Forever 2026-12-13 21-05-00.mp4", page).Code);
+        Assert.Contains("2 fights", File.ReadAllText(page));
+        // Duskwood's time is past the log's end, so only Ashenvale gets lines.
+        Assert.Contains("1 game folder(s) given their log lines, 1 log(s) moved", Run("--keep-forever-logs", logs, videos, archive).Out);
+        Assert.True(File.Exists(Path.Combine(videos, "Forever 2026-12-13 21-02 Ashenvale", log)));
+        Assert.True(File.Exists(Path.Combine(archive, log)));
+        Assert.Equal(1, Run("--fight-groups", Path.Combine(videos, "missing")).Code);
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    // The observer's saved data as WoW writes it: a look at an item and two scans of the auction house.
+    const string Observer = """
+
+        AlveVexObserverDB = {
+        	["subjects"] = {
+        		["item:190320"] = {
+        			["kind"] = "item", ["id"] = 190320, ["name"] = "Draconium Ore", ["looks"] = 1, ["secs"] = 4, ["first"] = 1765650000,
+        			["events"] = {
+        				{ ["t"] = 1765650000, ["s"] = 4, ["ctx"] = "Auction House", ["p"] = 15000, ["q"] = 420, }, -- [1]
+        			},
+        		},
+        	},
+        	["prices"] = { [190320] = { { ["t"] = 1765650000, ["min"] = 15000, ["q"] = 420, }, -- [1]
+        	}, },
+        	["prevScan"] = { ["t"] = 1765650000, ["n"] = 3, ["region"] = "US", ["realm"] = "Stormrage", ["faction"] = "Horde", ["prices"] = { [190320] = { 15000, 25, "Draconium Ore", }, }, },
+        	["lastScan"] = { ["t"] = 1765736400, ["n"] = 3, ["region"] = "US", ["realm"] = "Stormrage", ["faction"] = "Horde", ["prices"] = { [190320] = { 14000, 25, "Draconium Ore", }, }, },
+        	["items"] = { ["build"] = "11.2.0.62213", ["done"] = 2, ["got"] = { [19019] = { "Thunderfury", 5, }, }, },
+        }
+        """;
+
+    [Fact]
+    public void Auction_data_is_read_turned_into_what_is_shared_and_shared()
+    {
+        var data = TestData.Fresh();
+        var game = Path.Combine(TestData.Folder(), "_forever_");
+        var saved = Path.Combine(game, "WTF", "Account", "ACC", "SavedVariables", "AlveVexObserver.lua");
+        Directory.CreateDirectory(Path.GetDirectoryName(saved)!);
+        Directory.CreateDirectory(Path.Combine(game, "Interface", "AddOns", "AlveVexObserver"));
+        File.WriteAllText(saved, Observer);
+        using var site = new Server(FreePort(), TestData.Folder(), ["k1"]);
+        File.WriteAllText(Path.Combine(data, "settings.json"), $$"""{"Key":"k1","ServerUrl":"{{site.Url}}","ForeverLogsDir":"{{Path.Combine(game, "Logs").Replace("\\", "\\\\")}}"}""");
+
+        var (code, text) = Run("--check-observer"); // found beside Forever's logs
+        Assert.Equal(0, code);
+        Assert.Contains("item:190320 Draconium Ore: 1 look(s), 4s, first priced at 1g 50s, now 1g 40s (scan)", text);
+        // The newest scan; the realm is the scan's own when not given.
+        Assert.Contains("{\"region\":\"US\",\"realm\":\"Stormrage\",\"faction\":\"Horde\",\"t\":1765736400,\"n\":3,\"items\":[[190320,14000,25]]", Run("--scan-json", saved, "US", "Horde").Out);
+        var gear = Path.Combine(data, "gear.json");
+        Assert.Equal(0, Run("--gear-json", saved, gear).Code);
+        Assert.StartsWith("{\"build\":\"11.2.0.62213\",\"items\":{\"19019\":[\"Thunderfury\",5,null", File.ReadAllText(gear));
+        (code, text) = Run("--share-market", saved, "US", "Stormrage", "Horde");
+        Assert.Contains("Scan of 1 item(s): stored.", text);
+        Assert.Contains("[190320] = {1765736400, 14000, 25", File.ReadAllText(Path.Combine(game, "Interface", "AddOns", "AlveVexObserver", "Market.lua")));
+        Assert.Equal(1, Run("--check-observer", saved + ".missing").Code);
+    }
+
+    [Fact]
+    public void Sync_passes_hand_on_logs_and_notes()
+    {
+        var data = TestData.Fresh();
+        var logs = TestData.Folder();
+        var moved = Path.Combine(TestData.Folder(), "moved");
+        File.WriteAllText(Path.Combine(logs, "WoWCombatLog-121326_200000.txt"), Arena);
+        using var site = new Server(FreePort(), TestData.Folder(), ["k1"]);
+        var settings = Path.Combine(data, "settings.json");
+        File.WriteAllText(settings, $$"""{"ServerUrl":"{{site.Url}}","WowLogsDir":"{{logs.Replace("\\", "\\\\")}}"}""");
+        Assert.Equal(1, Run("--sync-once").Code); // no key: nothing can go
+
+        File.WriteAllText(settings, File.ReadAllText(settings).Replace("{", "{\"Key\":\"k1\","));
+        Assert.Contains("lost to double dps [waiting]", Run("--check-notes", "lost", "to", "double", "dps").Out);
+        var (code, text) = Run("--sync-once");
+        Assert.Equal(0, code);
+        Assert.Contains($"{Arena.Length:N0} of {Arena.Length:N0} bytes on the website", text);
+        Assert.Contains("lost to double dps [taken]", Run("--check-notes").Out);
+        Assert.Equal(0, Run("--local-sync-once", moved).Code);
+        Assert.Equal(Arena, File.ReadAllText(Path.Combine(moved, "WoWCombatLog-121326_200000.txt")));
+    }
+
+    [Fact]
+    public void Install_addon_writes_the_carried_addons_and_keeps_what_is_there()
+    {
+        TestData.Fresh();
+        var wow = TestData.Folder();
+        var addons = Path.Combine(wow, "_forever_", "Interface", "AddOns");
+        Directory.CreateDirectory(Path.Combine(wow, "_forever_"));
+        Assert.Equal(0, Run("--install-addon", "_", wow, "--forever", "--observer").Code);
+        Assert.Contains("local FOREVER = true", File.ReadAllText(Path.Combine(addons, "AlveVex", "AlveVex.lua")));
+        var toc = File.ReadAllText(Path.Combine(addons, "AlveVexObserver", "AlveVexObserver.toc"));
+        Assert.Contains("## SavedVariables: AlveVexObserverDB", toc);
+        Assert.Contains("Market.lua", toc);
+
+        var lua = Path.Combine(addons, "AlveVexObserver", "AlveVexObserver.lua");
+        var market = Path.Combine(addons, "AlveVexObserver", "Market.lua");
+        File.WriteAllText(lua, "changed");
+        File.WriteAllText(market, "AlveVexObserverMarket = {}");
+        Assert.Contains("already", Run("--install-addon", "_", wow, "--forever", "--observer").Out);
+        Assert.Equal("changed", File.ReadAllText(lua));
+        Assert.Equal(0, Run("--install-addon", "_", wow, "--forever", "--observer", "--replace").Code);
+        Assert.Contains("AlveVexObserverDB", File.ReadAllText(lua));
+        Assert.Equal("AlveVexObserverMarket = {}", File.ReadAllText(market)); // the app's prices stay
+        // Retail, given its own folder: arenas only, no observer.
+        var retail = Path.Combine(wow, "_retail_");
+        Directory.CreateDirectory(retail);
+        Assert.Equal(0, Run("--install-addon", "_", retail).Code);
+        Assert.Contains("local FOREVER = false", File.ReadAllText(Path.Combine(retail, "Interface", "AddOns", "AlveVex", "AlveVex.lua")));
+        Assert.False(Directory.Exists(Path.Combine(retail, "Interface", "AddOns", "AlveVexObserver")));
+        Assert.Equal(1, Run("--install-addon", "_", Path.Combine(wow, "missing")).Code);
+    }
+
+    [Fact]
+    public void Media_commands_probe_cut_and_measure_a_clip()
+    {
+        TestData.Fresh();
+        var dir = TestData.Folder();
+        string clip = Path.Combine(dir, "clip.mp4"), cut = Path.Combine(dir, "cut.mp4"), checkedCut = Path.Combine(dir, "checked.mp4");
+        Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440 -t 6 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest \"{clip}\"") { UseShellExecute = false })!.WaitForExit();
+
+        var (code, text) = Run("--probe", clip);
+        Assert.Equal(0, code);
+        Assert.Contains("320x240 at 30 fps, with sound", text);
+        Assert.Contains("expected 3.00s", Run("--cut", clip, cut, "1", "2").Out);
+        Assert.InRange(Mp4.Duration(cut)!.Value.TotalSeconds, 2.9, 3.1);
+        Assert.Equal(0, Run("--clip-test", clip, checkedCut, "2", "1").Code);
+        Assert.Equal(1, Run("--cut", clip, cut, "4", "2").Code); // nothing would be left
+        (code, text) = Run("--loudness", clip);
+        Assert.Equal(0, code);
+        Assert.Contains("loudest -", text);
+        Assert.Equal(1, Run("--probe", Path.Combine(dir, "missing.mp4")).Code);
+    }
+
+    [Fact]
+    public void Pictures_show_the_controls()
+    {
+        var data = TestData.Fresh();
+        var videos = TestData.Folder();
+        Clip(videos, "21:02:00", "Ashenvale", "Foe-Area52-US", true, "x.txt");
+        File.WriteAllText(Path.Combine(data, "settings.json"), $$"""{"VideosDir":"{{videos.Replace("\\", "\\\\")}}"}""");
+        Assert.Equal(0, Run("--check-record-light").Code);
+        using (var light = new Bitmap(Path.Combine(data, "record-light-recording.png")))
+            Assert.Equal(Color.FromArgb(239, 68, 68).ToArgb(), light.GetPixel(21, 18).ToArgb()); // the red dot
+        var library = Path.Combine(data, "library.png");
+        Assert.Contains("1 recording(s)", Run("--library-shot", library).Out);
+        using (var shot = new Bitmap(library))
+            Assert.Equal(Theme.Gold.ToArgb(), shot.GetPixel(1, 29).ToArgb()); // the selected row's gold tab
+        var settings = Path.Combine(data, "settings.png");
+        Assert.Equal(0, Run("--settings-shot", settings, "1").Code);
+        using (var shot = new Bitmap(settings))
+            Assert.True(shot.Width > 300 && shot.Height > 300);
+    }
+
+    [Fact]
+    public void Capture_without_Windows_and_pages_through_the_stand_in()
+    {
+        var data = TestData.Fresh();
+        var (code, text) = Run("--rec-test", Path.Combine(data, "rec.mp4"), "1");
+        Assert.Equal(1, code);
+        Assert.Contains("No WoW window is open", text);
+        Assert.Equal(2, Run("--snap", Path.Combine(data, "snap.png")).Code);
+        var page = Path.Combine(data, "page.html");
+        File.WriteAllText(page, "<html><head></head><body><a href=\"https://alvevex.invalid/x\">x</a></body></html>");
+        Assert.Equal(0, Run("--check-pages", page).Code);
+        Assert.Contains("PageHost: loaded", File.ReadAllText(Path.Combine(data, "check-pages.txt")));
+    }
+
+    [Fact]
+    public void Obs_commands_run_against_the_real_obs()
+    {
+        var data = TestData.Fresh();
+        string obsDir = Path.Combine(data, "obs"), script = Repo("stubs/obs/start-obs.sh"), videos = Path.Combine(data, "videos");
+        var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" 4473 alvevex") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var pgid = start.StandardOutput.ReadToEnd().Trim();
+        start.WaitForExit();
+        Assert.True(start.ExitCode == 0, "OBS didn't start");
+        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(obsDir, "config"));
+        try
+        {
+            File.WriteAllText(Path.Combine(data, "settings.json"), $$"""{"VideosDir":"{{videos.Replace("\\", "\\\\")}}","ForeverBufferSeconds":20}""");
+            var (code, text) = Run("--obs-test");
+            Assert.Equal(0, code);
+            Assert.Contains("Records mp4 into", text);
+            Assert.Equal(0, Run("--obs-scene-test").Code);
+            (code, text) = Run("--check-recorder", "2");
+            Assert.True(code == 0, text);
+            Assert.Contains("Kept ", text);
+            (code, text) = Run("--replay-test", "4");
+            Assert.True(code == 0, text);
+            Assert.Contains("Saved Forever ", text);
+            (code, text) = Run("--replay-stop");
+            Assert.True(code == 0 && text.Contains("replay buffer"), text);
+            Assert.Contains("desktop1:", Run("--obs-audio").Out);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            Process.Start("kill", "-- -" + pgid)!.WaitForExit();
+        }
+    }
+
+    static string Repo(string path)
+    {
+        for (var dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
+            if (File.Exists(Path.Combine(dir, path))) return Path.Combine(dir, path);
+        throw new FileNotFoundException(path);
+    }
+}
