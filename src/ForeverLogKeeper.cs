@@ -23,7 +23,8 @@ internal static class ForeverLogKeeper
         // Trailing separators are trimmed so the parent of MoveTo is found rather than MoveTo
         // itself.
         var p = (s.MoveTo ?? "").TrimEnd('\\', '/');
-        var root = Path.GetDirectoryName(p);
+        // net48 throws on an empty path where .NET 8 answers null.
+        var root = p.Length > 0 ? Path.GetDirectoryName(p) : null;
         // With no parent folder the archive falls back to a AlveVex folder in Documents.
         root = root != null && root.Length > 0
             ? root : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "AlveVex");

@@ -71,6 +71,8 @@ public class WebView2 : Control
     internal void ShowPage(string text, IReadOnlyList<(int Start, int Length, string Uri, bool NewWindow)> links)
     {
         if (InvokeRequired) { BeginInvoke((Action)(() => ShowPage(text, links))); return; }
+        // Mono's LinkLabel fails on losing focus once its links are gone, so the focus moves on first.
+        if (_page.Focused) FindForm()?.SelectNextControl(_page, true, true, true, true);
         _page.Links.Clear();
         _page.Text = text;
         _page.Links.Clear();
