@@ -323,16 +323,16 @@ public sealed class CoreWebView2
 // HTML read plainly: tags stripped (script and style dropped), entities decoded, <a href> kept as links.
 internal static class PageText
 {
-    private static readonly Regex Dropped = new(@"<!--.*?-->|<(script|style|template)\b[^>]*>.*?</\1\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+    private static readonly Regex Dropped = new(@"<!--.*?-->|<[!?][^>]*>|<(script|style|template|title)\b[^>]*>.*?</\1\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
     private static readonly Regex Tag = new(@"<(/?)([a-zA-Z][\w-]*)([^>]*)>");
     private static readonly Regex Href = new(@"\bhref\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s>]+))", RegexOptions.IgnoreCase);
     private static readonly HashSet<string> Blocks = new()
-        { "p", "div", "br", "li", "tr", "h1", "h2", "h3", "h4", "h5", "h6", "ul", "ol", "table", "section", "article", "header", "footer", "nav", "main", "pre", "blockquote", "hr", "form", "dt", "dd", "title", "aside", "figure" };
+        { "p", "div", "br", "li", "tr", "h1", "h2", "h3", "h4", "h5", "h6", "ul", "ol", "table", "section", "article", "header", "footer", "nav", "main", "pre", "blockquote", "hr", "form", "dt", "dd", "aside", "figure" };
 
     public static string Show(View view, string html, string address, int status)
     {
-        html = Dropped.Replace(html, "");
         var title = WebUtility.HtmlDecode(Regex.Match(html, @"<title[^>]*>(.*?)</title", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value).Trim();
+        html = Dropped.Replace(html, "");
         var baseHref = Tag.Matches(html).Cast<Match>().FirstOrDefault(m => m.Groups[2].Value.Equals("base", StringComparison.OrdinalIgnoreCase) && Href.IsMatch(m.Groups[3].Value));
         Uri.TryCreate(address, UriKind.Absolute, out var baseUri);
         if (baseHref is not null && Uri.TryCreate(baseUri, HrefOf(baseHref.Groups[3].Value), out var declared)) baseUri = declared;
