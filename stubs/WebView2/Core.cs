@@ -270,7 +270,7 @@ public sealed class CoreWebView2
         if (_folders.TryGetValue(uri.Host, out var folder))
         {
             var file = Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/')));
-            return file.StartsWith(folder, StringComparison.Ordinal) && File.Exists(file)
+            return file.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(file)
                 ? new Page(200, MimeMapping.GetMimeMapping(file), File.ReadAllBytes(file), null)
                 : new Page(404, "text/plain", [], null);
         }
@@ -334,7 +334,8 @@ internal static class PageText
         var title = WebUtility.HtmlDecode(Regex.Match(html, @"<title[^>]*>(.*?)</title", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value).Trim();
         html = Dropped.Replace(html, "");
         var baseHref = Tag.Matches(html).Cast<Match>().FirstOrDefault(m => m.Groups[2].Value.Equals("base", StringComparison.OrdinalIgnoreCase) && Href.IsMatch(m.Groups[3].Value));
-        Uri.TryCreate(address, UriKind.Absolute, out var baseUri);
+        // NavigateToString's page is about:blank underneath: relative links lead nowhere unless <base> says where.
+        var baseUri = address.StartsWith("data:", StringComparison.Ordinal) || !Uri.TryCreate(address, UriKind.Absolute, out var pageUri) ? null : pageUri;
         if (baseHref is not null && Uri.TryCreate(baseUri, HrefOf(baseHref.Groups[3].Value), out var declared)) baseUri = declared;
 
         var text = new StringBuilder();
@@ -379,7 +380,7 @@ internal static class PageText
         Close();
         if (text.Length == 0 && status >= 400) text.Append(status);
         view.ShowPage(text.ToString(), links);
-        return title.Length > 0 ? title : address;
+        return title.Length > 0 ? title : address.StartsWith("data:", StringComparison.Ordinal) ? "about:blank" : address;
     }
 
     private static string HrefOf(string attributes)
