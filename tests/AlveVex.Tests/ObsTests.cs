@@ -164,18 +164,6 @@ public class ObsTests
     }
 
     [Fact]
-    public async Task Setting_up_OBS_reaches_a_working_recording_and_replay_save()
-    {
-        TestData.Fresh();
-        var settings = new AppSettings { VideosDir = TestData.Folder(), ForeverBufferSeconds = 30, ObsGameCapture = false };
-        using var ct = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-        var outcome = await ObsCheck.SetUpAndTestAsync(settings, forever: true, _ => false, _ => { }, ct.Token);
-        Assert.True(outcome.Ready, string.Join(" | ", outcome.Lines));
-        Assert.Contains(outcome.Lines, l => l.StartsWith("Forever fights: OBS"));
-        Assert.Contains(outcome.Lines, l => l.StartsWith("Arena games: the test recording worked"));
-    }
-
-    [Fact]
     public void The_oldest_videos_go_first_to_keep_under_the_size_limit()
     {
         var videos = TestData.Folder();

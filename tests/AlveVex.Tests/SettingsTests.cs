@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using AlveVex.Desktop;
 
@@ -13,7 +12,7 @@ public class SettingsTests
     public void SaveWritesTheFieldsIntoTheRunningSettingsAndTheFile()
     {
         TestData.Fresh();
-        OnUiThread(() =>
+        TestData.OnUi(() =>
         {
             var settings = AppSettings.Load();
             using var form = new SettingsForm(settings, _ => { });
@@ -54,7 +53,7 @@ public class SettingsTests
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(obsDir, "config"));
         try
         {
-            OnUiThread(() =>
+            TestData.OnUi(() =>
             {
                 var settings = AppSettings.Load();
                 settings.VideosDir = Path.Combine(data, "videos");
@@ -76,17 +75,6 @@ public class SettingsTests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
             Process.Start("kill", "-- -" + pgid)!.WaitForExit();
         }
-    }
-
-    /// <summary>Runs WinForms code on its own STA thread, as the app's window thread is.</summary>
-    static void OnUiThread(Action work)
-    {
-        ExceptionDispatchInfo? failed = null;
-        var thread = new Thread(() => { try { work(); } catch (Exception e) { failed = ExceptionDispatchInfo.Capture(e); } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        failed?.Throw();
     }
 
     static T Find<T>(Control root, Func<T, bool> match) where T : Control =>

@@ -23,13 +23,18 @@ public sealed class WindowTests
 
     static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => Controls(x).Prepend(x));
 
-    static MainForm Open()
+    /// <summary>The window as Program opens it, on the tests' window thread; closed after the work.</summary>
+    static void Open(Action<MainForm> work) => TestData.OnUi(() =>
     {
         var form = new MainForm(minimized: false, firstRun: false);
         form.Show();
-        Pump(() => form.Page is not null);
-        return form;
-    }
+        try
+        {
+            Pump(() => form.Page is not null);
+            work(form);
+        }
+        finally { form.Exit(); }
+    });
 
     [Fact]
     public void Library_lists_a_recorded_game_plays_it_and_deletes_it_with_its_sidecar()
@@ -38,15 +43,12 @@ public sealed class WindowTests
         File.WriteAllBytes(video, new byte[1024]);
         File.WriteAllText(video + Recorder.SidecarSuffix,
             """{"recordingStarted":"2026-01-10 20:15:00.000","recordingStopped":"2026-01-10 20:19:30.000","bracket":"Rated Solo Shuffle","rounds":[],"starred":true}""");
-        var form = Open();
-        try
+        Open(form =>
         {
             var row = Assert.IsType<LibraryRow>(Assert.Single(Controls(form).OfType<LibraryList>().Single().Items.Cast<object>()));
             Assert.Equal(("Rated Solo Shuffle", true, "Arena 1.mp4"), (row.Title, row.Starred, row.File));
 
-            // The link as the page's click hands it to the view. Mono's WinForms context posts to the thread that first
-            // made it, which may be another test's, so the view's own hop to the thread pool is left to the pool.
-            SynchronizationContext.SetSynchronizationContext(null);
+            // The link as the page's click hands it to the view.
             Controls(form).OfType<WebView2>().Single().CoreWebView2!.Navigate("mc-app://video/Arena%201.mp4");
             Pump(() => form.Page!.Contains("https://videos.alvevex.invalid/Arena%201.mp4"));
             Assert.Contains("<video id=\"vid\" src=\"https://videos.alvevex.invalid/Arena%201.mp4\"", form.Page);
@@ -54,8 +56,7 @@ public sealed class WindowTests
             form.Delete(VideoLibrary.Load(_videos).Single());
             Assert.False(File.Exists(video) || File.Exists(video + Recorder.SidecarSuffix));
             Assert.Empty(Controls(form).OfType<LibraryList>().Single().Items);
-        }
-        finally { form.Exit(); }
+        });
     }
 
     [Fact]
@@ -66,8 +67,7 @@ public sealed class WindowTests
         string At(int s) => t.AddSeconds(s).ToString("M/d/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
         File.WriteAllText(Path.Combine(_logs, "WoWCombatLog-010126_200000.txt"),
             $"{At(0)}  ZONE_CHANGE,1552,\"Ashamane's Fall\",0\n{At(20)}  ARENA_MATCH_START,1552,33,Rated Solo Shuffle,1\n");
-        var form = Open();
-        try
+        Open(form =>
         {
             Pump(() => form.Live.State == "live");
             const string page = "https://app.alvevex.invalid/page/1";
@@ -79,7 +79,6 @@ public sealed class WindowTests
             Assert.Equal(new[] { "note", "mark" }, notes.Select(n => n.Kind));
             Assert.All(notes, n => Assert.Equal((NoteBook.Clock(t), NoteBook.Clock(t.AddSeconds(20)), 1), (n.Visit, n.RoundStart, n.Round)));
             Assert.Equal("kick the healer", notes[0].Text);
-        }
-        finally { form.Exit(); }
+        });
     }
 }
