@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Drawing;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using AlveVex.Desktop;
 using AlveVex.Site;
@@ -102,15 +100,6 @@ public class DiagnosticsTests
         Assert.Equal(1, Run("--fight-groups", Path.Combine(videos, "missing")).Code);
     }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     // The observer's saved data as WoW writes it: a look at an item and two scans of the auction house.
     const string Observer = """
 
@@ -140,7 +129,7 @@ public class DiagnosticsTests
         Directory.CreateDirectory(Path.GetDirectoryName(saved)!);
         Directory.CreateDirectory(Path.Combine(game, "Interface", "AddOns", "AlveVexObserver"));
         File.WriteAllText(saved, Observer);
-        using var site = new Server(FreePort(), TestData.Folder(), ["k1"]);
+        using var site = new Server(TestData.FreePort(), TestData.Folder(), ["k1"]);
         File.WriteAllText(Path.Combine(data, "settings.json"), $$"""{"Key":"k1","ServerUrl":"{{site.Url}}","ForeverLogsDir":"{{Path.Combine(game, "Logs").Replace("\\", "\\\\")}}"}""");
 
         var (code, text) = Run("--check-observer"); // found beside Forever's logs
@@ -164,7 +153,7 @@ public class DiagnosticsTests
         var logs = TestData.Folder();
         var moved = Path.Combine(TestData.Folder(), "moved");
         File.WriteAllText(Path.Combine(logs, "WoWCombatLog-121326_200000.txt"), Arena);
-        using var site = new Server(FreePort(), TestData.Folder(), ["k1"]);
+        using var site = new Server(TestData.FreePort(), TestData.Folder(), ["k1"]);
         var settings = Path.Combine(data, "settings.json");
         File.WriteAllText(settings, $$"""{"ServerUrl":"{{site.Url}}","WowLogsDir":"{{logs.Replace("\\", "\\\\")}}"}""");
         Assert.Equal(1, Run("--sync-once").Code); // no key: nothing can go

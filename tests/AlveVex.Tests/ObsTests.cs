@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using AlveVex.Desktop;
 
@@ -15,10 +13,7 @@ public sealed class ObsFixture : IDisposable
 
     public ObsFixture()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = TestData.FreePort();
         var script = Path.GetFullPath(Path.Combine(Repo, "stubs", "obs", "start-obs.sh"));
         using var p = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{Dir}\" {port} obs-test-pw")
             { RedirectStandardOutput = true, UseShellExecute = false })!;

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using AlveVex.Desktop;
 
@@ -39,10 +37,7 @@ public class SettingsTests
     {
         var data = TestData.Fresh();
         string obsDir = Path.Combine(data, "obs"), script = Repo("stubs/obs/start-obs.sh");
-        var free = new TcpListener(IPAddress.Loopback, 0); // a port no other OBS on this machine holds
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = TestData.FreePort(); // a port no other OBS on this machine holds
         var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" {port} alvevex")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         string pgid = start.StandardOutput.ReadToEnd().Trim();

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using AlveVex.Desktop;
@@ -12,17 +11,8 @@ public class SiteTests
 {
     const string Key = "test-key";
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static Server Site(string? data = null, string? app = null, string? version = null) =>
-        new(FreePort(), data ?? TestData.Folder(), [Key], app, version);
+        new(TestData.FreePort(), data ?? TestData.Folder(), [Key], app, version);
 
     // A rated 3v3 in Nagrand Arena, written by Me-Realm (flags 0x511), won by team 0 at 1850.
     const string Arena = """
@@ -83,7 +73,7 @@ public class SiteTests
         Assert.Equal(("the note has no text", false), (blank.Refused, blank.Sent));
 
         var later = book.Add("next", "Open on the healer");
-        using (var api = new ApiClient("http://127.0.0.1:" + FreePort(), Key)) await book.FlushAsync(api, default);
+        using (var api = new ApiClient("http://127.0.0.1:" + TestData.FreePort(), Key)) await book.FlushAsync(api, default);
         Assert.Equal((false, null), (later.Sent, later.Refused));
         Assert.Equal(ApiClient.NoteOutcome.Later, ApiClient.NoteOutcomeOf(HttpStatusCode.ServiceUnavailable));
     }

@@ -37,6 +37,16 @@ static class TestData
         return dir;
     }
 
+    /// <summary>A port on this machine that nothing listens on now.</summary>
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     public static string Folder()
     {
         var dir = Path.Combine(Path.GetTempPath(), "alvevex-test-" + Guid.NewGuid().ToString("N")[..8]);

@@ -69,7 +69,7 @@ public sealed class WindowTests
             $"{At(0)}  ZONE_CHANGE,1552,\"Ashamane's Fall\",0\n{At(20)}  ARENA_MATCH_START,1552,33,Rated Solo Shuffle,1\n");
         Open(form =>
         {
-            Pump(() => form.Live.State == "live");
+            Pump(() => form.Live.State == "live" && form.Live.Round == 1);
             const string page = "https://app.alvevex.invalid/page/1";
             form.Receive("""{"type":"note","text":"kick the healer","target":"live","mark":null}""", page);
             form.Receive("""{"type":"mark"}""", page);
