@@ -128,11 +128,11 @@ public sealed class LiveGame
 			else if (rest.StartsWith("COMBATANT_INFO,", StringComparison.Ordinal))
 			{
 				var f = rest.Split(',');
-				// The spec is field 25, so shorter lines are ignored. A repeat GUID in the same
+				// The spec is field 24, so shorter lines are ignored. A repeat GUID in the same
 				// round is added only once.
-				if (f.Length > 25 && !_players.Any(p => p.Guid == f[1]))
+				if (f.Length > 24 && !_players.Any(p => p.Guid == f[1]))
 				{
-					_players.Add(new() { Guid = f[1], Team = f[2], Spec = f[25] });
+					_players.Add(new() { Guid = f[1], Team = f[2], Spec = f[24] });
 					_unnamed++;
 					Version++;
 				}
