@@ -58,8 +58,17 @@ internal static class Diagnostics
                     + $"; recorded {Clock(started)} to {Clock(at)} (stopped: {reason}).");
             trigger.Reset();
         }
+        void Tick(DateTime at)
+        {
+            var (tick, why) = trigger.OnTick(at, wowRunning: true);
+            if (tick is GameTrigger.Act.Stop or GameTrigger.Act.Discard) Finish(tick, why, at);
+        }
         foreach (var (line, time) in TimedLines(log))
         {
+            // The recorder's timer ticks every second, also while nothing is written: those ticks, and one at
+            // the line's time, run before the line, so a stop that fell due in the quiet is taken then.
+            for (var t = last.AddSeconds(1); trigger.Recording && t < time; t = t.AddSeconds(1)) Tick(t);
+            Tick(time);
             last = time;
             var act = GameTrigger.Act.None;
             switch (GameTrigger.Classify(line))
@@ -74,8 +83,7 @@ internal static class Diagnostics
                 default: trigger.OnActivity(time); break;
             }
             if (act == GameTrigger.Act.Start) started = time;
-            var (tick, why) = trigger.OnTick(time, wowRunning: true);
-            if (tick is GameTrigger.Act.Stop or GameTrigger.Act.Discard) Finish(tick, why, time);
+            Tick(time);
         }
         if (trigger.Recording)
         {

@@ -33,12 +33,12 @@ public class DiagnosticsTests
     static string Died(string time, string who) => L(time, $"UNIT_DIED,0000000000000000,nil,0x80000000,0x80000000,{who}");
 
     static readonly string Arena = L("20:00:01.000", "ZONE_CHANGE,2547,\"Enigma Crucible\",0") + L("20:01:00.000", "ARENA_MATCH_START,2547,33,3v3,1")
-        + Hit("20:01:05.000", Me, Foe)
-        + L("20:03:00.000", "ARENA_MATCH_END,0,180,1500,1510") + L("20:03:30.000", "ZONE_CHANGE,2222,\"Oribos\",0")
+        + Hit("20:01:05.000", Me, Foe) + L("20:03:00.000", "ARENA_MATCH_END,0,180,1500,1510") + L("20:09:00.000", "ZONE_CHANGE,1505,\"Nagrand Arena\",0")
         + L("20:10:30.000", "ARENA_MATCH_START,1505,33,Rated Solo Shuffle,1") + L("20:12:00.000", "ARENA_MATCH_END,0,90,1500,1510")
-        + L("20:12:20.000", "ARENA_MATCH_START,1505,33,Rated Solo Shuffle,1")
-        + L("20:12:20.100", "COMBATANT_INFO,Player-1-AAA,0," + string.Join(",", Enumerable.Range(1, 20)) + ",5000,262,[(62075,80001,1)],(0,0,0,0)")
-        + L("20:14:00.000", "ARENA_MATCH_END,0,100,1500,1510");
+        + L("20:12:05.000", "ARENA_MATCH_START,1505,33,Rated Solo Shuffle,1") + L("20:14:00.000", "ARENA_MATCH_END,0,100,1500,1510")
+        + L("20:14:30.000", "ZONE_CHANGE,2222,\"Oribos\",0") + L("20:20:00.000", "ARENA_MATCH_START,572,33,Rated Solo Shuffle,1")
+        + L("20:20:00.100", "COMBATANT_INFO,Player-1-AAA,0," + string.Join(",", Enumerable.Range(1, 20)) + ",5000,262,[(62075,80001,1)],(0,0,0,0)")
+        + Hit("20:20:05.000", Me, Foe) + L("20:45:00.000", "ARENA_MATCH_END,0,100,1500,1510");
 
     // Two fights in Ashenvale: one won, then after the quiet gap one lost, which the log ends inside.
     static readonly string Forever = L("21:00:00.000", "COMBAT_LOG_VERSION,20,ADVANCED_LOG_ENABLED,1") + L("21:00:01.000", "ZONE_CHANGE,1,\"Ashenvale\",0")
@@ -56,15 +56,17 @@ public class DiagnosticsTests
 
         var (code, text) = Run("--check-log", arena);
         Assert.Equal(0, code);
-        // The first game stops when its stop fell due (8 s after its end), not at the next line; the shuffle's rounds are one game.
+        // The first game stops when its stop fell due (8 s after its end), not at the next line, so entering the next arena
+        // starts the second; the shuffle's rounds are one game; the third stops when the log has been quiet for 20 minutes.
         Assert.Contains("Game 1: 3v3, 1 round(s) at 20:01:00; recorded 2026-12-13 20:00:01 to 2026-12-13 20:03:08 (stopped: the game ended)", text);
-        Assert.Contains("Game 2: Rated Solo Shuffle, 2 round(s) at 20:10:30, 20:12:20;", text);
+        Assert.Contains("Game 2: Rated Solo Shuffle, 2 round(s) at 20:10:30, 20:12:05; recorded 2026-12-13 20:09:00 to 2026-12-13 20:14:08 (stopped: the game ended)", text);
+        Assert.Contains("Game 3: Rated Solo Shuffle, 1 round(s) at 20:20:00; recorded 2026-12-13 20:20:00 to 2026-12-13 20:40:06 (stopped: nothing was written", text);
         (code, text) = Run("--check-forever", forever);
         Assert.Contains("21:02:00 to 21:02:07 vs Foe (killed Foe) · 3 line(s) · Ashenvale", text);
         Assert.Contains("vs Two (you died)", text); // still open when the log ends
         Assert.Contains("2 fight(s)", text);
         (code, text) = Run("--check-live", arena);
-        Assert.Contains("\"state\":\"ended\",\"zone\":\"Enigma Crucible\",\"bracket\":\"Solo Shuffle\"", text);
+        Assert.Contains("\"state\":\"ended\",\"zone\":\"Nagrand Arena\",\"bracket\":\"Solo Shuffle\"", text);
         Assert.Contains("\"spec\":\"Elemental Shaman\"", text); // after 20 stats and the armor
         Assert.Equal(1, Run("--check-log", Path.Combine(dir, "missing.txt")).Code);
     }
