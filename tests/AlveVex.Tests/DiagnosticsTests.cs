@@ -215,7 +215,9 @@ public class DiagnosticsTests
         Assert.InRange(Mp4.Duration(cut)!.Value.TotalSeconds, 2.9, 3.1);
         Assert.Equal(0, Run("--clip-test", clip, checkedCut, "2", "1").Code);
         Assert.Equal(1, Run("--cut", clip, cut, "4", "2").Code); // nothing would be left
-        Assert.Contains("loudest -", Run("--loudness", clip).Out);
+        var mono = Path.Combine(dir, "mono.wav"); // a 0.1 sine: -20 dBFS at its peak, in both channels
+        Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -y -f lavfi -i aevalsrc=0.1*sin(2*PI*1000*t):s=44100:d=2 \"{mono}\"") { UseShellExecute = false })!.WaitForExit();
+        Assert.Contains("x2: loudest -20.0 dBFS", Run("--loudness", mono).Out);
         Assert.Equal(1, Run("--probe", Path.Combine(dir, "missing.mp4")).Code);
     }
 
