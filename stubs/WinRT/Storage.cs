@@ -8,7 +8,7 @@ namespace Windows.Storage
 {
     public enum FileAccessMode { Read = 0, ReadWrite = 1 }
 
-    public enum CreationCollisionOption { GenerateUniqueName = 0, ReplaceExisting = 1, FailIfExists = 2, OpenIfExists = 3 }
+    public enum CreationCollisionOption { ReplaceExisting = 1 }
 
     public interface IStorageFile
     {
@@ -55,18 +55,8 @@ namespace Windows.Storage
 
         public IAsyncOperation<StorageFile> CreateFileAsync(string desiredName, CreationCollisionOption options) => Async.Run(() =>
         {
+            // ReplaceExisting: a file already there is emptied.
             var path = System.IO.Path.Combine(Path, desiredName);
-            if (File.Exists(path))
-            {
-                if (options == CreationCollisionOption.FailIfExists) throw new IOException("Cannot create a file when that file already exists: " + path);
-                if (options == CreationCollisionOption.OpenIfExists) return StorageFile.At(path);
-                if (options == CreationCollisionOption.GenerateUniqueName)
-                {
-                    var stem = System.IO.Path.GetFileNameWithoutExtension(desiredName);
-                    var ext = System.IO.Path.GetExtension(desiredName);
-                    for (var n = 2; File.Exists(path); n++) path = System.IO.Path.Combine(Path, $"{stem} ({n}){ext}");
-                }
-            }
             File.Create(path).Dispose();
             return StorageFile.At(path);
         });
