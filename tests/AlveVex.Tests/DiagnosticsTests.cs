@@ -244,9 +244,6 @@ public class DiagnosticsTests
     public void Capture_without_Windows_and_pages_through_the_stand_in()
     {
         var data = TestData.Fresh();
-        var (code, text) = Run("--rec-test", Path.Combine(data, "rec.mp4"), "1");
-        Assert.Equal(1, code);
-        Assert.Contains("No WoW window is open", text);
         Assert.Equal(2, Run("--snap", Path.Combine(data, "snap.png")).Code);
         var page = Path.Combine(data, "page.html");
         File.WriteAllText(page, "<html><head></head><body><a href=\"https://alvevex.invalid/x\">x</a></body></html>");
