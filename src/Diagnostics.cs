@@ -303,12 +303,12 @@ internal static class Diagnostics
 
     static async Task<int> PassAsync(AppSettings settings, bool localOnly)
     {
+        using var ct = new CancellationTokenSource(TimeSpan.FromMinutes(5));
+        await new Syncer(settings, Say, null, new NoteBook(settings, Say)).PassAsync(ct.Token, localOnly);
         var dir = settings.WowLogsDir;
         if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return Fail("No combat log folder: " + (dir ?? "none found"));
         var logs = new DirectoryInfo(dir).GetFiles("WoWCombatLog*.txt");
         if (logs.Length == 0) return Fail("No combat logs in " + dir);
-        using var ct = new CancellationTokenSource(TimeSpan.FromMinutes(5));
-        await new Syncer(settings, Say, null, new NoteBook(settings, Say)).PassAsync(ct.Token, localOnly);
         var behind = 0;
         foreach (var f in logs)
         {

@@ -91,7 +91,8 @@ public sealed class Syncer : IDisposable
             lock (_s.Gate)
                 if (!_s.FileProgress.TryGetValue(f.Name, out p!)) _s.FileProgress[f.Name] = p = new FileProgress();
             long length = f.Length, ticks = f.LastWriteTimeUtc.Ticks;
-            bool sent = api is null || p.Offset == length, copied = moveTo is null || p.LocalOffset == length;
+            var copy = moveTo is null ? null : new FileInfo(Path.Combine(moveTo, f.Name));
+            bool sent = api is null || p.Offset == length, copied = copy is null || copy.Exists && copy.Length == length;
             if (length == p.SeenLength && ticks == p.SeenWriteTicks && sent && copied) continue;
             // Shorter than last seen: WoW started the log over under the same name.
             if (length < p.SeenLength || length < p.Offset || length < p.LocalOffset) p.Offset = p.LocalOffset = 0;
@@ -99,10 +100,12 @@ public sealed class Syncer : IDisposable
             p.SeenWriteTicks = ticks;
             using (var src = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
-                if (moveTo is not null && p.LocalOffset < length)
+                if (moveTo is not null && !copied)
                 {
                     Directory.CreateDirectory(moveTo);
                     using var dst = new FileStream(Path.Combine(moveTo, f.Name), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+                    // The copy goes on from what the folder's own file holds; a log started over is copied from its start.
+                    p.LocalOffset = p.LocalOffset == 0 || dst.Length > length ? 0 : dst.Length;
                     dst.SetLength(p.LocalOffset);
                     dst.Position = p.LocalOffset;
                     src.Position = p.LocalOffset;

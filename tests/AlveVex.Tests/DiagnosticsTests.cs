@@ -147,25 +147,34 @@ public class DiagnosticsTests
     }
 
     [Fact]
-    public void Sync_passes_hand_on_logs_and_notes()
+    public void Sync_switches_hand_notes_on_without_logs_and_copy_a_grown_log_whole_into_a_new_folder()
     {
         var data = TestData.Fresh();
-        var logs = TestData.Folder();
-        var moved = Path.Combine(TestData.Folder(), "moved");
-        File.WriteAllText(Path.Combine(logs, "WoWCombatLog-121326_200000.txt"), Arena);
+        var logs = Path.Combine(TestData.Folder(), "Logs");
+        var log = Path.Combine(logs, "WoWCombatLog-121326_200000.txt");
+        string old = Path.Combine(TestData.Folder(), "old"), moved = Path.Combine(TestData.Folder(), "moved");
         using var site = new Server(TestData.FreePort(), TestData.Folder(), ["k1"]);
         var settings = Path.Combine(data, "settings.json");
-        File.WriteAllText(settings, $$"""{"ServerUrl":"{{site.Url}}","WowLogsDir":"{{logs.Replace("\\", "\\\\")}}"}""");
+        File.WriteAllText(settings, $$"""{"ServerUrl":"{{site.Url}}","WowLogsDir":"{{logs.Replace("\\", "\\\\")}}","MoveTo":"{{old.Replace("\\", "\\\\")}}"}""");
         Assert.Equal(1, Run("--sync-once").Code); // no key: nothing can go
 
         File.WriteAllText(settings, File.ReadAllText(settings).Replace("{", "{\"Key\":\"k1\","));
         Assert.Contains("lost to double dps [waiting]", Run("--check-notes", "lost", "to", "double", "dps").Out);
+        // No log folder yet: the pass still hands the note on, and tells of the folder after it.
         var (code, text) = Run("--sync-once");
+        Assert.Equal(1, code);
+        Assert.Contains("No combat log folder", text);
+        Assert.Contains("lost to double dps [taken]", Run("--check-notes").Out);
+
+        Directory.CreateDirectory(logs);
+        File.WriteAllText(log, Arena);
+        (code, text) = Run("--sync-once");
         Assert.Equal(0, code);
         Assert.Contains($"{Arena.Length:N0} of {Arena.Length:N0} bytes on the website", text);
-        Assert.Contains("lost to double dps [taken]", Run("--check-notes").Out);
+        // Copied whole into a new folder, not from where the old folder's copy ended.
+        File.AppendAllText(log, Arena);
         Assert.Equal(0, Run("--local-sync-once", moved).Code);
-        Assert.Equal(Arena, File.ReadAllText(Path.Combine(moved, "WoWCombatLog-121326_200000.txt")));
+        Assert.Equal(Arena + Arena, File.ReadAllText(Path.Combine(moved, Path.GetFileName(log))));
     }
 
     [Fact]
