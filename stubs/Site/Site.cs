@@ -3,8 +3,9 @@
 // it stores shared auction house scans and pools their prices per auction house (market, history), stores gear and
 // vendor lists, takes notes (refusing one with no text), stores combat-log bytes at their offsets and finds the arena
 // games in them (games, players' experience), keeps the live snapshot, and publishes the version and SHA-256 of the
-// file it serves at /wow/coach/app. YouTube sign-in is not rebuilt: prepare answers "not-linked" unless --youtube
-// gives a token. Point AppSettings.ServerUrl at http://127.0.0.1:<port>.
+// file it serves at /wow/coach/app. For the first --key's account (a browser view sends no key) it serves the games
+// page /wow/coach and each game's page /wow/coach/lobby/<lobby>, in plain HTML. YouTube sign-in is not rebuilt:
+// prepare answers "not-linked" unless --youtube gives a token. Point AppSettings.ServerUrl at http://127.0.0.1:<port>.
 //
 // mono AlveVex.Site.exe <port> [--data <dir>] [--key <account key>]... [--app <file> <version>] [--youtube <token>]
 
@@ -39,6 +40,7 @@ public sealed class Server : IDisposable
     readonly HttpListener _listener = new();
     readonly string _data;
     readonly HashSet<string> _keys;
+    readonly string? _browser;
     readonly string? _app, _appVersion, _appHash, _youtube;
     readonly object _gate = new();
 
@@ -50,6 +52,8 @@ public sealed class Server : IDisposable
         Url = $"http://127.0.0.1:{port}";
         _data = dataDir;
         _keys = new HashSet<string>(keys);
+        // A browser view sends no key: the pages show the first key's account.
+        _browser = keys.FirstOrDefault();
         (_app, _appVersion, _youtube) = (appFile, appVersion, youtubeToken);
         // The hash is published once, when the version is: the file served later is checked against it.
         if (appFile is not null) { using var f = File.OpenRead(appFile); using var sha = SHA256.Create(); _appHash = Hex(sha.ComputeHash(f)); }
@@ -71,7 +75,7 @@ public sealed class Server : IDisposable
         }
     }
 
-    sealed record Reply(int Status, JsonNode? Json, string? File = null);
+    sealed record Reply(int Status, JsonNode? Json, string? File = null, string? Html = null);
 
     static Reply Fail(int status, string reason) => new(status, new JsonObject { ["reason"] = reason });
     static Reply Rejected(string reason) => new(400, new JsonObject { ["outcome"] = "rejected", ["reason"] = reason });
@@ -93,10 +97,10 @@ public sealed class Server : IDisposable
                 res.ContentLength64 = f.Length;
                 f.CopyTo(res.OutputStream);
             }
-            else if (reply.Json is not null)
+            else if (reply.Json is not null || reply.Html is not null)
             {
-                var bytes = Encoding.UTF8.GetBytes(reply.Json.ToJsonString());
-                res.ContentType = "application/json; charset=utf-8";
+                var bytes = Encoding.UTF8.GetBytes(reply.Html ?? reply.Json!.ToJsonString());
+                res.ContentType = reply.Html is null ? "application/json; charset=utf-8" : "text/html; charset=utf-8";
                 res.ContentLength64 = bytes.Length;
                 res.OutputStream.Write(bytes, 0, bytes.Length);
             }
@@ -111,11 +115,12 @@ public sealed class Server : IDisposable
         if (path == "/api/coach/app-version")
             return _app is null ? Fail(404, "nothing published") : Json(new JsonObject { ["version"] = _appVersion, ["sha256"] = _appHash });
         if (path == "/wow/coach/app") return _app is null ? Fail(404, "nothing published") : new(200, null, _app);
+        if (path == "/wow/coach" || path.StartsWith("/wow/coach/lobby/", StringComparison.Ordinal)) lock (_gate) return Page(path);
         if (!path.StartsWith("/api/coach/", StringComparison.Ordinal)) return Fail(404, "not found");
         var auth = req.Headers["Authorization"];
         var key = auth is not null && auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7).Trim() : null;
         if (key is null || !_keys.Contains(key)) return Fail(401, "unknown account key");
-        var acct = Path.Combine(_data, Hex(Encoding.UTF8.GetBytes(key).Sha256()).Substring(0, 12));
+        var acct = Account(key);
         Directory.CreateDirectory(acct);
         var q = req.QueryString;
         var route = path.Substring("/api/coach/".Length);
@@ -137,6 +142,23 @@ public sealed class Server : IDisposable
                 ("POST", "youtube/uploaded") => Uploaded(acct, Body(req)),
                 _ => Fail(404, "no such endpoint"),
             };
+    }
+
+    string Account(string key) => Path.Combine(_data, Hex(Encoding.UTF8.GetBytes(key).Sha256()).Substring(0, 12));
+
+    /// <summary>The games page (each game's title and start, linking to its lobby page) and one game's lobby page.</summary>
+    Reply Page(string path)
+    {
+        var games = _browser is null ? new List<Game>() : Games(Account(_browser));
+        static string H(string s) => WebUtility.HtmlEncode(s);
+        static string T(DateTime t) => t.ToString("d MMM yyyy, HH:mm:ss", CultureInfo.InvariantCulture);
+        string Html(string title, string body) => $"<!DOCTYPE html><html><head><title>{H(title)}</title></head><body><h1>{H(title)}</h1>{body}</body></html>";
+        if (path == "/wow/coach")
+            return new(200, null, Html: Html("Your games", games.Count == 0 ? "<p>No games in your uploaded logs yet.</p>"
+                : "<ul>" + string.Concat(games.Select(g => $"<li><a href=\"/wow/coach/lobby/{g.Lobby}\">{H(g.Title)}</a> {T(g.Started)}</li>")) + "</ul>"));
+        var game = games.FirstOrDefault(g => g.Lobby == path.Substring("/wow/coach/lobby/".Length));
+        return game is null ? Fail(404, "no such game")
+            : new(200, null, Html: Html(game.Title, $"<p>{T(game.Started)}{(game.Ended is { } e ? " to " + T(e) : "")}</p><p>{H(game.Bracket)}</p>"));
     }
 
     // ---- prices ----

@@ -100,7 +100,10 @@ public class SiteTests
         using var api = new ApiClient(site.Url, Key);
         var g = Assert.Single(await api.GamesAsync(default));
         Assert.Equal(("3v3 in Nagrand Arena, won", "Me-Realm"), (g.Title, g.Character));
+        // The games page the window's view opens (it sends no key), and the game's page behind its link.
         using var http = new HttpClient();
+        Assert.Contains($"<a href=\"/wow/coach/lobby/{g.Lobby}\">3v3 in Nagrand Arena, won</a> 24 Sep 2024, 14:15:00", await http.GetStringAsync(site.Url + "/wow/coach"));
+        Assert.Contains("<p>3v3</p>", await http.GetStringAsync(site.Url + "/wow/coach/lobby/" + g.Lobby));
         http.DefaultRequestHeaders.Add("Authorization", "Bearer " + Key);
         using var snap = JsonDocument.Parse(await http.GetStringAsync(site.Url + "/api/coach/live"));
         var me = snap.RootElement.GetProperty("players")[0];
