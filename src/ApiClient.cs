@@ -86,7 +86,7 @@ public sealed class ApiClient : IDisposable
     }
 
     /// <summary>2xx: taken; 408, 429 and 5xx: later; other answers: refused.</summary>
-    internal static NoteOutcome NoteOutcomeOf(HttpStatusCode status) => (int)status switch
+    static NoteOutcome NoteOutcomeOf(HttpStatusCode status) => (int)status switch
     {
         >= 200 and < 300 => NoteOutcome.Taken,
         408 or 429 or >= 500 => NoteOutcome.Later,

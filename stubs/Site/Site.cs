@@ -136,7 +136,6 @@ public sealed class Server : IDisposable
                 ("GET", "games") => Json(new JsonObject { ["games"] = new JsonArray(Games(acct).Select(g => (JsonNode)g.ToJson()).ToArray()) }),
                 ("POST", "experience") => Experience(acct, Body(req)),
                 ("POST", "live") => Save(Path.Combine(acct, "live.json"), Body(req)),
-                ("GET", "live") => Json(Load(Path.Combine(acct, "live.json")) ?? new JsonObject()),
                 ("GET", "youtube/videos") => Json(new JsonObject { ["videos"] = Load(Path.Combine(acct, "youtube.json")) ?? new JsonArray(), ["manage"] = Url + "/wow/coach#videos" }),
                 ("POST", "youtube/prepare") => Prepare(acct, Body(req)),
                 ("POST", "youtube/uploaded") => Uploaded(acct, Body(req)),

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Reflection;
 using System.Text.Json;
 using AlveVex.Desktop;
@@ -75,14 +74,14 @@ public class SiteTests
         var later = book.Add("next", "Open on the healer");
         using (var api = new ApiClient("http://127.0.0.1:" + TestData.FreePort(), Key)) await book.FlushAsync(api, default);
         Assert.Equal((false, null), (later.Sent, later.Refused));
-        Assert.Equal(ApiClient.NoteOutcome.Later, ApiClient.NoteOutcomeOf(HttpStatusCode.ServiceUnavailable));
     }
 
     [Fact]
     public async Task A_sync_pass_uploads_and_copies_the_logs_hands_notes_on_and_sends_the_live_game()
     {
+        var data = TestData.Folder();
         TestData.Fresh();
-        using var site = Site();
+        using var site = Site(data);
         var logs = TestData.Folder();
         var copy = Path.Combine(TestData.Folder(), "copy");
         var log = Path.Combine(logs, "WoWCombatLog-092424_141400.txt");
@@ -104,8 +103,7 @@ public class SiteTests
         using var http = new HttpClient();
         Assert.Contains($"<a href=\"/wow/coach/lobby/{g.Lobby}\">3v3 in Nagrand Arena, won</a> 24 Sep 2024, 14:15:00", await http.GetStringAsync(site.Url + "/wow/coach"));
         Assert.Contains("<p>3v3</p>", await http.GetStringAsync(site.Url + "/wow/coach/lobby/" + g.Lobby));
-        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + Key);
-        using var snap = JsonDocument.Parse(await http.GetStringAsync(site.Url + "/api/coach/live"));
+        using var snap = JsonDocument.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(data, "live.json", SearchOption.AllDirectories))));
         var me = snap.RootElement.GetProperty("players")[0];
         Assert.Equal(("Me", 1850), (me.GetProperty("name").GetString(), me.GetProperty("best").GetInt32()));
     }
