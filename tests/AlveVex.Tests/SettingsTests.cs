@@ -9,7 +9,7 @@ public class SettingsTests
     [Fact]
     public void SaveWritesTheFieldsIntoTheRunningSettingsAndTheFile()
     {
-        TestData.Fresh();
+        var data = TestData.Fresh();
         TestData.OnUi(() =>
         {
             var settings = AppSettings.Load();
@@ -29,6 +29,9 @@ public class SettingsTests
             Assert.Equal(42, saved.VideoLimitGb);
             Assert.Equal(300, saved.ForeverBufferSeconds);
             Assert.Equal("key-1", saved.Key);
+            // A damaged file is read as no settings.
+            File.WriteAllText(Path.Combine(data, "settings.json"), "{ damaged");
+            Assert.Null(AppSettings.Load().Key);
         });
     }
 
