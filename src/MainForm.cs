@@ -45,10 +45,8 @@ internal sealed class MainForm : Form
     List<VideoEntry> _videos = new();
     PageHost? _host;
     Action? _view;
-    bool _viewReloads, _onThisGame, _filling, _hidden, _exiting, _recording, _webStarted, _asking;
+    bool _viewReloads, _onThisGame, _filling, _hidden, _exiting, _recording, _webStarted;
     int _postedVersion = -1, _ticks;
-    readonly Dictionary<string, JsonElement> _experience = new();
-    readonly HashSet<string> _asked = new();
 
     /// <summary>The last page the window showed, as HTML.</summary>
     internal string? Page { get; private set; }
@@ -119,6 +117,7 @@ internal sealed class MainForm : Form
         _forever.LogsFound += () => Ui(Reload);
         _market = new MarketShare(_settings, Log);
         _sync = new Syncer(_settings, Log, _live, _notes);
+        _sync.ExperienceChanged += () => Ui(PostState);
         _recorder.Start();
         _forever.Start();
         _market.Start();
@@ -228,7 +227,7 @@ internal sealed class MainForm : Form
 
     void Tick()
     {
-        if (_live.Version != _postedVersion) { _postedVersion = _live.Version; PostState(); _ = ExperienceAsync(); }
+        if (_live.Version != _postedVersion) { _postedVersion = _live.Version; PostState(); }
         if (++_ticks % 5 != 1) return;
         Light();
         var active = _live.Active;
@@ -632,7 +631,7 @@ internal sealed class MainForm : Form
     void PostState()
     {
         if (!_onThisGame || _web.CoreWebView2 is not { } web) return;
-        var state = _live.Snapshot(_experience);
+        var state = _live.Snapshot(_sync.Experience);
         state["type"] = "state";
         var notes = new JsonArray();
         foreach (var n in _notes.ForVisit(_live.Visit))
@@ -649,22 +648,5 @@ internal sealed class MainForm : Form
         if (!DateTime.TryParseExact(n.At, f, CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)) return n.At;
         return n.RoundStart is { } rs && DateTime.TryParseExact(rs, f, CultureInfo.InvariantCulture, DateTimeStyles.None, out var start) && at >= start
             ? VideoLibrary.Duration(at - start) : at.ToString("HH:mm", CultureInfo.InvariantCulture);
-    }
-
-    /// <summary>What the website knows of the players in the game, asked once a name.</summary>
-    async Task ExperienceAsync()
-    {
-        if (_asking || string.IsNullOrEmpty(_settings.Key)) return;
-        var names = _live.Names().Where(_asked.Add).ToList();
-        if (names.Count == 0) return;
-        _asking = true;
-        try
-        {
-            using var api = new ApiClient(_settings.ServerUrl, _settings.Key);
-            foreach (var kv in await api.ExperienceAsync(names, _closing.Token)) _experience[kv.Key] = kv.Value;
-            PostState();
-        }
-        catch { _asked.ExceptWith(names); }
-        finally { _asking = false; }
     }
 }

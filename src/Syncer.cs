@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 using Timer = System.Threading.Timer;
 
@@ -17,7 +18,7 @@ public sealed class Syncer : IDisposable
     readonly Action<string> _log;
     readonly LiveGame? _live;
     readonly NoteBook? _notes;
-    readonly Dictionary<string, JsonElement> _experience = new();
+    readonly ConcurrentDictionary<string, JsonElement> _experience = new();
     Timer? _timer;
     int _busy;
     int _sentVersion;
@@ -30,6 +31,12 @@ public sealed class Syncer : IDisposable
         _live = live;
         _notes = notes;
     }
+
+    /// <summary>What the website knows of the live game's players, asked once a name; the window shows it too.</summary>
+    internal IReadOnlyDictionary<string, JsonElement> Experience => _experience;
+
+    /// <summary>Raised when the website told of more players.</summary>
+    internal event Action? ExperienceChanged;
 
     /// <summary>Retail WoW is running.</summary>
     public static bool WowRunning() => WowRegistry.RunningRetail().Any();
@@ -66,7 +73,10 @@ public sealed class Syncer : IDisposable
                 var version = _live.Version;
                 var names = _live.Names().Where(n => !_experience.ContainsKey(n)).ToList();
                 if (names.Count > 0)
+                {
                     foreach (var (name, x) in await api.ExperienceAsync(names, ct)) _experience[name] = x;
+                    ExperienceChanged?.Invoke();
+                }
                 await api.LiveAsync(_live.Snapshot(_experience), ct);
                 _sentVersion = version;
             }
