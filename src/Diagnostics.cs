@@ -292,8 +292,8 @@ internal static class Diagnostics
         return await PassAsync(settings, localOnly: false);
     });
 
-    /// <summary>One Syncer pass that only copies the logs' new bytes into the folder given, which becomes MoveTo
-    /// (the copy's progress is kept against it).</summary>
+    /// <summary>One Syncer pass that only copies the logs into the folder given, which becomes MoveTo (each copy goes
+    /// on from what the folder's own file holds).</summary>
     public static int LocalSyncOnce(string[] args) => Guard(async () =>
     {
         var settings = AppSettings.Load();
