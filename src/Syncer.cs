@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 using Timer = System.Threading.Timer;
 
@@ -17,7 +18,7 @@ public sealed class Syncer : IDisposable
     readonly Action<string> _log;
     readonly LiveGame? _live;
     readonly NoteBook? _notes;
-    readonly Dictionary<string, JsonElement> _experience = new();
+    readonly ConcurrentDictionary<string, JsonElement> _experience = new();
     Timer? _timer;
     int _busy;
     int _sentVersion;
@@ -30,6 +31,12 @@ public sealed class Syncer : IDisposable
         _live = live;
         _notes = notes;
     }
+
+    /// <summary>What the website knows of the live game's players, asked once a name; the window shows it too.</summary>
+    internal IReadOnlyDictionary<string, JsonElement> Experience => _experience;
+
+    /// <summary>Raised when the website told of more players.</summary>
+    internal event Action? ExperienceChanged;
 
     /// <summary>Retail WoW is running.</summary>
     public static bool WowRunning() => WowRegistry.RunningRetail().Any();
@@ -66,7 +73,10 @@ public sealed class Syncer : IDisposable
                 var version = _live.Version;
                 var names = _live.Names().Where(n => !_experience.ContainsKey(n)).ToList();
                 if (names.Count > 0)
+                {
                     foreach (var (name, x) in await api.ExperienceAsync(names, ct)) _experience[name] = x;
+                    ExperienceChanged?.Invoke();
+                }
                 await api.LiveAsync(_live.Snapshot(_experience), ct);
                 _sentVersion = version;
             }
@@ -91,7 +101,8 @@ public sealed class Syncer : IDisposable
             lock (_s.Gate)
                 if (!_s.FileProgress.TryGetValue(f.Name, out p!)) _s.FileProgress[f.Name] = p = new FileProgress();
             long length = f.Length, ticks = f.LastWriteTimeUtc.Ticks;
-            bool sent = api is null || p.Offset == length, copied = moveTo is null || p.LocalOffset == length;
+            var copy = moveTo is null ? null : new FileInfo(Path.Combine(moveTo, f.Name));
+            bool sent = api is null || p.Offset == length, copied = copy is null || copy.Exists && copy.Length == length;
             if (length == p.SeenLength && ticks == p.SeenWriteTicks && sent && copied) continue;
             // Shorter than last seen: WoW started the log over under the same name.
             if (length < p.SeenLength || length < p.Offset || length < p.LocalOffset) p.Offset = p.LocalOffset = 0;
@@ -99,10 +110,12 @@ public sealed class Syncer : IDisposable
             p.SeenWriteTicks = ticks;
             using (var src = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
-                if (moveTo is not null && p.LocalOffset < length)
+                if (moveTo is not null && !copied)
                 {
                     Directory.CreateDirectory(moveTo);
                     using var dst = new FileStream(Path.Combine(moveTo, f.Name), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+                    // The copy goes on from what the folder's own file holds; a log started over is copied from its start.
+                    p.LocalOffset = p.LocalOffset == 0 || dst.Length > length ? 0 : dst.Length;
                     dst.SetLength(p.LocalOffset);
                     dst.Position = p.LocalOffset;
                     src.Position = p.LocalOffset;
