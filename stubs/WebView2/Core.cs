@@ -6,7 +6,6 @@
 // for link clicks; scripts are not run (ExecuteScriptAsync answers "null"), so pages send no web messages.
 using System.Drawing.Imaging;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -19,8 +18,6 @@ public enum CoreWebView2HostResourceAccessKind { Deny = 0, Allow = 1, DenyCors =
 public enum CoreWebView2WebResourceContext { All = 0, Document = 1, Stylesheet = 2, Image = 3, Media = 4, Font = 5, Script = 6, XmlHttpRequest = 7, Fetch = 8, Other = 16 }
 
 public enum CoreWebView2CapturePreviewImageFormat { Png = 0, Jpeg = 1 }
-
-public enum CoreWebView2WebErrorStatus { Unknown = 0, ServerUnreachable = 6, Timeout = 7, ConnectionAborted = 9, CannotConnect = 12, HostNameNotResolved = 13, OperationCanceled = 14, RedirectFailed = 15, UnexpectedError = 16 }
 
 public sealed class CoreWebView2EnvironmentOptions { }
 
@@ -88,48 +85,17 @@ public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
 
 public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
 {
-    internal CoreWebView2NavigationCompletedEventArgs(bool success, CoreWebView2WebErrorStatus status, int httpStatus, ulong id) { IsSuccess = success; WebErrorStatus = status; HttpStatusCode = httpStatus; NavigationId = id; }
+    internal CoreWebView2NavigationCompletedEventArgs(bool success, int httpStatus, ulong id) { IsSuccess = success; HttpStatusCode = httpStatus; NavigationId = id; }
     public bool IsSuccess { get; }
-    public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     public int HttpStatusCode { get; }
     public ulong NavigationId { get; }
 }
 
 public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
-    private readonly string? _text;
-    internal CoreWebView2WebMessageReceivedEventArgs(string source, string json, string? text) { Source = source; WebMessageAsJson = json; _text = text; }
+    internal CoreWebView2WebMessageReceivedEventArgs(string source, string json) { Source = source; WebMessageAsJson = json; }
     public string Source { get; }
     public string WebMessageAsJson { get; }
-    public string TryGetWebMessageAsString() => _text ?? throw new ArgumentException("The message posted is not a string.");
-}
-
-public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
-{
-    internal CoreWebView2NewWindowRequestedEventArgs(string uri, bool user) { Uri = uri; IsUserInitiated = user; }
-    public string Uri { get; }
-    public bool IsUserInitiated { get; }
-    public bool Handled { get; set; }
-}
-
-public sealed class CoreWebView2InitializationCompletedEventArgs : EventArgs
-{
-    internal CoreWebView2InitializationCompletedEventArgs(Exception? failure) => InitializationException = failure;
-    public bool IsSuccess => InitializationException is null;
-    public Exception? InitializationException { get; }
-}
-
-public sealed class CoreWebView2Settings
-{
-    public bool IsScriptEnabled { get; set; } = true;
-    public bool IsWebMessageEnabled { get; set; } = true;
-    public bool AreDefaultScriptDialogsEnabled { get; set; } = true;
-    public bool IsStatusBarEnabled { get; set; } = true;
-    public bool AreDevToolsEnabled { get; set; } = true;
-    public bool AreDefaultContextMenusEnabled { get; set; } = true;
-    public bool IsZoomControlEnabled { get; set; } = true;
-    public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
-    public bool IsBuiltInErrorPageEnabled { get; set; } = true;
 }
 
 public sealed class CoreWebView2
@@ -144,14 +110,11 @@ public sealed class CoreWebView2
     internal CoreWebView2(View view, CoreWebView2Environment environment) { _view = view; Environment = environment; }
 
     public CoreWebView2Environment Environment { get; }
-    public CoreWebView2Settings Settings { get; } = new();
     public string Source { get; private set; } = "about:blank";
-    public string DocumentTitle { get; private set; } = "";
 
     public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
     public event EventHandler<CoreWebView2WebResourceRequestedEventArgs>? WebResourceRequested;
-    public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
 #pragma warning disable CS0067 // raised only by a page's script, which is not run here
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
 #pragma warning restore CS0067
@@ -169,15 +132,11 @@ public sealed class CoreWebView2
         _ = NavigateAsync("data:text/html;charset=utf-8;base64," + Convert.ToBase64String(bytes), htmlContent, false);
     }
 
-    public void Reload() => Navigate(Source);
-
     public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext) =>
         _filters.Add((new Regex("^" + Regex.Escape(uri).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase), ResourceContext));
 
     public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
         _folders[hostName] = Path.GetFullPath(folderPath);
-
-    public void ClearVirtualHostNameToFolderMapping(string hostName) => _folders.Remove(hostName);
 
     public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null");
 
@@ -204,17 +163,7 @@ public sealed class CoreWebView2
     }
 
     // A click on a link in the shown page, as the real control takes it.
-    internal void Click(string uri, bool newWindow)
-    {
-        if (newWindow)
-        {
-            var asked = new CoreWebView2NewWindowRequestedEventArgs(uri, true);
-            NewWindowRequested?.Invoke(this, asked);
-            // No popup windows here: an unhandled request opens in this view.
-            if (asked.Handled) return;
-        }
-        _ = NavigateAsync(uri, null, true);
-    }
+    internal void Click(string uri) => _ = NavigateAsync(uri, null, true);
 
     private async Task NavigateAsync(string uri, string? html, bool user)
     {
@@ -226,11 +175,11 @@ public sealed class CoreWebView2
         {
             var starting = new CoreWebView2NavigationStartingEventArgs(uri, user, redirected, id);
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) { Completed(id, CoreWebView2WebErrorStatus.OperationCanceled, 0); return; }
+            if (starting.Cancel) { Completed(id, 0); return; }
             Page page;
             try { page = html is not null ? new Page(200, "text/html", Encoding.UTF8.GetBytes(html), null) : await LoadAsync(uri); }
             catch (Exception failure) { page = Page.Failed(failure); }
-            if (id != _navigation) { Completed(id, CoreWebView2WebErrorStatus.OperationCanceled, 0); return; }
+            if (id != _navigation) { Completed(id, 0); return; }
             if (page.Location is { } next && Uri.TryCreate(new Uri(uri), next, out var target))
             {
                 uri = target.AbsoluteUri;
@@ -238,17 +187,15 @@ public sealed class CoreWebView2
                 continue;
             }
             Source = uri;
-            DocumentTitle = page.Show(_view, uri);
-            Completed(id, page.Error ?? CoreWebView2WebErrorStatus.Unknown, page.Status);
+            page.Show(_view, uri);
+            Completed(id, page.Status);
             return;
         }
     }
 
-    private void Completed(ulong id, CoreWebView2WebErrorStatus status, int httpStatus)
-    {
-        var success = status == CoreWebView2WebErrorStatus.Unknown && httpStatus is >= 200 and < 400;
-        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(success, status, httpStatus, id));
-    }
+    // A page that was not reached (cancelled, or failed to load) has no HTTP status.
+    private void Completed(ulong id, int httpStatus) =>
+        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(httpStatus is >= 200 and < 400, httpStatus, id));
 
     private async Task<Page> LoadAsync(string address)
     {
@@ -287,35 +234,26 @@ public sealed class CoreWebView2
     {
         public readonly int Status = status;
         public readonly Uri? Location = location;
-        public CoreWebView2WebErrorStatus? Error;
 
-        public static Page Failed(Exception failure)
-        {
-            var socket = failure.InnerException?.InnerException as SocketException ?? failure.InnerException as SocketException;
-            var error = failure switch
-            {
-                TaskCanceledException => CoreWebView2WebErrorStatus.Timeout,
-                HttpRequestException when socket?.SocketErrorCode == SocketError.HostNotFound || failure.InnerException is WebException { Status: WebExceptionStatus.NameResolutionFailure } => CoreWebView2WebErrorStatus.HostNameNotResolved,
-                HttpRequestException => CoreWebView2WebErrorStatus.CannotConnect,
-                _ => CoreWebView2WebErrorStatus.UnexpectedError,
-            };
-            return new Page(0, "text/plain", Encoding.UTF8.GetBytes($"Can't reach this page ({error}): {failure.Message}"), null) { Error = error };
-        }
+        public static Page Failed(Exception failure) =>
+            new(0, "text/plain", Encoding.UTF8.GetBytes("Can't reach this page: " + failure.Message), null);
 
-        // Shows the page in the view and gives its title.
-        public string Show(View view, string address)
+        // Shows the page in the view.
+        public void Show(View view, string address)
         {
             var charset = Regex.Match(type, @"charset=""?([\w-]+)", RegexOptions.IgnoreCase).Groups[1].Value;
             Encoding encoding;
             try { encoding = charset.Length > 0 ? Encoding.GetEncoding(charset) : Encoding.UTF8; } catch (ArgumentException) { encoding = Encoding.UTF8; }
             var text = encoding.GetString(body);
             if (type.StartsWith("text/html", StringComparison.OrdinalIgnoreCase) || (type.Length == 0 && text.TrimStart().StartsWith("<")))
-                return PageText.Show(view, text, address, Status);
+            {
+                PageText.Show(view, text, address, Status);
+                return;
+            }
             if (!type.StartsWith("text/", StringComparison.OrdinalIgnoreCase) && !type.Contains("json") && body.Length > 0)
                 text = $"({type}, {body.Length} bytes)";
-            if (Status >= 400 && Error is null) text = $"{Status} {text}";
+            if (Status >= 400) text = $"{Status} {text}";
             view.ShowPage(text, []);
-            return address;
         }
     }
 }
@@ -329,9 +267,8 @@ internal static class PageText
     private static readonly HashSet<string> Blocks = new()
         { "p", "div", "br", "li", "tr", "h1", "h2", "h3", "h4", "h5", "h6", "ul", "ol", "table", "section", "article", "header", "footer", "nav", "main", "pre", "blockquote", "hr", "form", "dt", "dd", "aside", "figure" };
 
-    public static string Show(View view, string html, string address, int status)
+    public static void Show(View view, string html, string address, int status)
     {
-        var title = WebUtility.HtmlDecode(Regex.Match(html, @"<title[^>]*>(.*?)</title", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value).Trim();
         html = Dropped.Replace(html, "");
         var baseHref = Tag.Matches(html).Cast<Match>().FirstOrDefault(m => m.Groups[2].Value.Equals("base", StringComparison.OrdinalIgnoreCase) && Href.IsMatch(m.Groups[3].Value));
         // NavigateToString's page is about:blank underneath: relative links lead nowhere unless <base> says where.
@@ -339,9 +276,9 @@ internal static class PageText
         if (baseHref is not null && Uri.TryCreate(baseUri, HrefOf(baseHref.Groups[3].Value), out var declared)) baseUri = declared;
 
         var text = new StringBuilder();
-        var links = new List<(int Start, int Length, string Uri, bool NewWindow)>();
-        // The link being read: its address, whether it opens a new window, and where its text starts (-1: no text yet).
-        (string Uri, bool NewWindow)? open = null;
+        var links = new List<(int Start, int Length, string Uri)>();
+        // The link being read: its address, and where its text starts (-1: no text yet).
+        string? open = null;
         var openStart = -1;
         var lineBreaks = 0;
         void Add(string piece)
@@ -356,7 +293,7 @@ internal static class PageText
         }
         void Close()
         {
-            if (open is { } link && openStart >= 0) links.Add((openStart, text.Length - openStart, link.Uri, link.NewWindow));
+            if (open is { } link && openStart >= 0) links.Add((openStart, text.Length - openStart, link));
             open = null;
             openStart = -1;
         }
@@ -374,13 +311,12 @@ internal static class PageText
             var attributes = tag.Groups[3].Value;
             if (!closing && Href.IsMatch(attributes) && HrefOf(attributes) is var href && !href.StartsWith("#")
                 && Uri.TryCreate(baseUri, href, out var target) && target.Scheme != "javascript")
-                open = (target.AbsoluteUri, Regex.IsMatch(attributes, @"\btarget\s*=\s*[""']?_blank", RegexOptions.IgnoreCase));
+                open = target.AbsoluteUri;
         }
         Add(html.Substring(at));
         Close();
         if (text.Length == 0 && status >= 400) text.Append(status);
         view.ShowPage(text.ToString(), links);
-        return title.Length > 0 ? title : address.StartsWith("data:", StringComparison.Ordinal) ? "about:blank" : address;
     }
 
     private static string HrefOf(string attributes)

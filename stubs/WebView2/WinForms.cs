@@ -11,7 +11,7 @@ public class WebView2 : ScrollableControl
 {
     private const int Inset = 8;
     private string _text = "";
-    private IReadOnlyList<(int Start, int Length, string Uri, bool NewWindow)> _links = [];
+    private IReadOnlyList<(int Start, int Length, string Uri)> _links = [];
     // The laid-out words: where each is drawn, which part of the text it is, and its link (-1: none).
     private readonly List<(RectangleF Box, int Start, int Length, int Link)> _words = new();
     private readonly Dictionary<string, float> _widths = new();
@@ -32,44 +32,16 @@ public class WebView2 : ScrollableControl
         set => BackColor = value;
     }
 
-    // The page's address; setting it starts the control if needed and navigates there.
-    public Uri? Source
-    {
-        get => CoreWebView2 is { } web && Uri.TryCreate(web.Source, UriKind.Absolute, out var uri) ? uri : null;
-        set
-        {
-            if (value is null) throw new ArgumentNullException(nameof(value));
-            if (CoreWebView2 is { } web) web.Navigate(value.AbsoluteUri);
-            else _ = EnsureCoreWebView2Async().ContinueWith(_ => CoreWebView2?.Navigate(value.AbsoluteUri), TaskScheduler.FromCurrentSynchronizationContext());
-        }
-    }
-
-    public event EventHandler<CoreWebView2InitializationCompletedEventArgs>? CoreWebView2InitializationCompleted;
-    public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
-    public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
-    public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
-
     public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null) => _initializing ??= InitializeAsync(environment);
 
     private async Task InitializeAsync(CoreWebView2Environment? environment)
     {
         environment ??= await CoreWebView2Environment.CreateAsync();
-        var web = new CoreWebView2(this, environment);
-        web.NavigationStarting += (_, e) => NavigationStarting?.Invoke(this, e);
-        web.NavigationCompleted += (_, e) => NavigationCompleted?.Invoke(this, e);
-        web.WebMessageReceived += (_, e) => WebMessageReceived?.Invoke(this, e);
-        CoreWebView2 = web;
-        CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(null));
+        CoreWebView2 = new CoreWebView2(this, environment);
     }
 
-    public Task<string> ExecuteScriptAsync(string script) =>
-        (CoreWebView2 ?? throw new InvalidOperationException("The instance of CoreWebView2 is uninitialized.")).ExecuteScriptAsync(script);
-
-    public void NavigateToString(string htmlContent) =>
-        (CoreWebView2 ?? throw new InvalidOperationException("The instance of CoreWebView2 is uninitialized.")).NavigateToString(htmlContent);
-
     // Puts a page's text and links on screen.
-    internal void ShowPage(string text, IReadOnlyList<(int Start, int Length, string Uri, bool NewWindow)> links)
+    internal void ShowPage(string text, IReadOnlyList<(int Start, int Length, string Uri)> links)
     {
         if (InvokeRequired) { BeginInvoke((Action)(() => ShowPage(text, links))); return; }
         _text = text;
@@ -147,6 +119,6 @@ public class WebView2 : ScrollableControl
     {
         base.OnMouseClick(e);
         if (e.Button == MouseButtons.Left && LinkAt(e.Location) is >= 0 and var link)
-            CoreWebView2?.Click(_links[link].Uri, _links[link].NewWindow);
+            CoreWebView2?.Click(_links[link].Uri);
     }
 }
