@@ -212,17 +212,6 @@ internal static class Diagnostics
         return null;
     }
 
-    /// <summary>The newest scan the file holds, of those MarketShare sends.</summary>
-    static Dictionary<object, object>? NewestScan(Dictionary<object, object> db)
-    {
-        var scans = new[] { "prevScan", "lastScan" }.Select(k => db.GetValueOrDefault(k)).OfType<Dictionary<object, object>>().ToList();
-        if (db.GetValueOrDefault("otherScans") is Dictionary<object, object> others)
-            scans.AddRange(others.Values.OfType<Dictionary<object, object>>());
-        return scans.OrderByDescending(ScanTime).FirstOrDefault();
-    }
-
-    static long ScanTime(Dictionary<object, object> scan) => scan.GetValueOrDefault("t") switch { long l => l, double d => (long)d, _ => 0 };
-
     /// <summary>MarketShare.ItemsJson over the file's item sweep: the bodies sent to the site, one a line.</summary>
     public static int GearJson(string[] args)
     {
@@ -240,15 +229,16 @@ internal static class Diagnostics
     public static int ScanJsonOffline(string[] args)
     {
         if (ObserverDb(args[1], out var why) is not { } db) return Fail(why!);
-        if (NewestScan(db) is not { } scan) return Fail("No auction house scan in " + args[1]);
+        if (MarketShare.Scans(db).LastOrDefault() is not { } scan) return Fail("No auction house scan in " + args[1]);
         var realm = args.Length > 4 ? args[4] : scan.GetValueOrDefault("realm") as string ?? "";
-        var (json, count) = MarketShare.ScanJson(scan, args[2], realm, args[3], ScanTime(scan));
+        var (json, count) = MarketShare.ScanJson(scan, args[2], realm, args[3], MarketShare.AsLong(scan.GetValueOrDefault("t")) ?? 0);
         Say(json);
         Console.Error.WriteLine($"{count} item(s).");
         return 0;
     }
 
-    /// <summary>Shares the file's newest scan with the site, fetches the auction house's shared prices and writes Market.lua.</summary>
+    /// <summary>Shares the file's newest scan with the site, then MarketShare fetches the auction house's shared prices into
+    /// the addon's Market.lua (without the addon, into a passing folder, and prints them).</summary>
     public static int ShareMarket(string[] args) => Guard(async () =>
     {
         var (file, region, realm, faction) = (args[1], args[2], args[3], args[4]);
@@ -256,30 +246,33 @@ internal static class Diagnostics
         var settings = AppSettings.Load();
         if (string.IsNullOrEmpty(settings.Key)) return Fail("No account key in the settings: nothing can be shared.");
         using var ct = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-        using var api = new ApiClient(settings.ServerUrl, settings.Key);
-        if (NewestScan(db) is { } scan)
+        if (MarketShare.Scans(db).LastOrDefault() is { } scan)
         {
-            var (json, count) = MarketShare.ScanJson(scan, region, realm, faction, ScanTime(scan));
+            using var api = new ApiClient(settings.ServerUrl, settings.Key);
+            var (json, count) = MarketShare.ScanJson(scan, region, realm, faction, MarketShare.AsLong(scan.GetValueOrDefault("t")) ?? 0);
             var (outcome, reason) = await api.ShareScanAsync(json, ct.Token);
             Say($"Scan of {count} item(s): {outcome}{(reason is null ? "" : " (" + reason + ")")}.");
             if (outcome is not ("stored" or "duplicate")) return 1;
         }
         else Say("No scan in the file to share.");
-        using var market = await api.MarketAsync(region, realm, faction, ct.Token);
-        if (market is null) return Fail("The site has no prices for that auction house.");
-        var ids = MarketShare.HistoryIds(db);
-        using var history = ids.Count > 0 ? await api.HistoryAsync(region, faction, ids, ct.Token) : null;
-        var lua = MarketShare.MarketLua(market.RootElement, history?.RootElement);
-        // Into the addon beside the saved data (<game>/WTF/Account/<name>/SavedVariables), as the app does.
-        var game = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(file))))));
-        var addon = game is null ? null : Path.Combine(game, "Interface", "AddOns", "AlveVexObserver");
-        if (addon is not null && Directory.Exists(addon))
+        // The addon is found from the game's Logs folder, beside the saved data (<game>/WTF/Account/<name>/SavedVariables), as the app finds it.
+        var logs = Path.Combine(Path.GetFullPath(Path.Combine(file, "..", "..", "..", "..", "..")), "Logs");
+        var passing = MarketShare.AddonFolder(logs) is null ? Path.Combine(Path.GetTempPath(), "alvevex-market-" + Guid.NewGuid().ToString("N")) : null;
+        if (passing is not null)
         {
-            File.WriteAllText(Path.Combine(addon, "Market.lua"), lua, new UTF8Encoding(false));
-            Say("Wrote " + Path.Combine(addon, "Market.lua"));
+            Directory.CreateDirectory(Path.Combine(passing, "Interface", "AddOns", "AlveVexObserver"));
+            logs = Path.Combine(passing, "Logs");
         }
-        else Say(lua);
-        return 0;
+        try
+        {
+            var state = new MarketShare.State { Region = region, Realm = realm, Faction = faction };
+            await new MarketShare(settings, Say) { _historyIds = MarketShare.HistoryIds(db) }.FetchAsync(logs, state, ct.Token);
+            if (state.Fetched == default) return Fail("The site has no prices for that auction house.");
+            var lua = Path.Combine(MarketShare.AddonFolder(logs)!, "Market.lua");
+            Say(passing is null ? "Wrote " + lua : File.ReadAllText(lua));
+            return 0;
+        }
+        finally { if (passing is not null) Directory.Delete(passing, true); }
     });
 
     // ---------- sync and notes ----------

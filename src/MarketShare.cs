@@ -18,7 +18,7 @@ public sealed class MarketShare : IDisposable
     private System.Threading.Timer? _timer;
     private int _busy;
     private DateTime _seenFile;                              // when the saved data was last read
-    private List<long> _historyIds = [];                     // items to ask the site's price history for
+    internal List<long> _historyIds = [];                    // items to ask the site's price history for
     /// <summary>Create the shared-prices sender.</summary>
     /// <param name="settings">The app's settings.</param>
     /// <param name="log">Called with a short message for the log.</param>
@@ -87,15 +87,7 @@ public sealed class MarketShare : IDisposable
     {
         var sent = false;
         using var api = new ApiClient(_settings.ServerUrl, _settings.Key);
-        var fresh = new List<Dictionary<object, object>>();
-        foreach (var key in new[] { "prevScan", "lastScan" })
-            if (db.GetValueOrDefault(key) is Dictionary<object, object> s) fresh.Add(s);
-        if (db.GetValueOrDefault("otherScans") is Dictionary<object, object> others)
-            fresh.AddRange(others.Values.OfType<Dictionary<object, object>>());
-        // Scans are sent oldest first because LastSent is a high-water mark: a newer scan accepted
-        // first would make every older one look already sent. A scan without "t" sorts as 0 and is
-        // then always skipped.
-        fresh = fresh.OrderBy(s => AsLong(s.GetValueOrDefault("t")) ?? 0).ToList();
+        var fresh = Scans(db);
         foreach (var scan in fresh)
         {
             long t = AsLong(scan.GetValueOrDefault("t")) ?? 0;
@@ -117,6 +109,21 @@ public sealed class MarketShare : IDisposable
             else { _log("Couldn't share your auction house scan yet (" + (reason ?? outcome) + "); trying again later."); break; }
         }
         return sent;
+    }
+
+    /// <summary>The scans the saved data holds, oldest first.</summary>
+    internal static List<Dictionary<object, object>> Scans(Dictionary<object, object> db)
+    {
+        var fresh = new List<Dictionary<object, object>>();
+        foreach (var key in new[] { "prevScan", "lastScan" })
+            if (db.GetValueOrDefault(key) is Dictionary<object, object> s) fresh.Add(s);
+        if (db.GetValueOrDefault("otherScans") is Dictionary<object, object> others)
+            fresh.AddRange(others.Values.OfType<Dictionary<object, object>>());
+        // Scans are sent oldest first because LastSent is a high-water mark: a newer scan accepted
+        // first would make every older one look already sent. A scan without "t" sorts as 0 and is
+        // then always skipped.
+        fresh = fresh.OrderBy(s => AsLong(s.GetValueOrDefault("t")) ?? 0).ToList();
+        return fresh;
     }
 
     /// <summary>Build the JSON for a scan.</summary>
@@ -311,7 +318,7 @@ public sealed class MarketShare : IDisposable
     }
 
     /// <summary>Fetch the shared prices (and price history) and write the addon's Market.lua.</summary>
-    private async Task FetchAsync(string logs, State state, CancellationToken ct)
+    internal async Task FetchAsync(string logs, State state, CancellationToken ct)
     {
         var addon = AddonFolder(logs); if (addon is null) return;
         // Tried is set before the request, so a failing fetch still waits the full half hour
@@ -399,7 +406,7 @@ public sealed class MarketShare : IDisposable
     }
 
     /// <summary>Addon folder.</summary>
-    private static string? AddonFolder(string? logs)
+    internal static string? AddonFolder(string? logs)
     {
         // The addon folder is found from the logs folder's parent, the game folder.
         var wow = logs is null ? null : Directory.GetParent(logs.TrimEnd('\\', '/'))?.FullName;
@@ -427,11 +434,11 @@ public sealed class MarketShare : IDisposable
     }
     /// <summary>Long value.</summary>
 
-    private static long? AsLong(object? v) => v switch { long l => l, double d => (long)d, string s when long.TryParse(s, out var n) => n, _ => null };
+    internal static long? AsLong(object? v) => v switch { long l => l, double d => (long)d, string s when long.TryParse(s, out var n) => n, _ => null };
     /// <summary>Double value.</summary>
     private static double? AsDouble(object? v) => v switch { long l => l, double d => d, _ => null };
 
-    private sealed class State
+    internal sealed class State
     {
         public long LastSent { get; set; }
         public string? Region { get; set; }
