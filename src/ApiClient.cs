@@ -104,7 +104,7 @@ public sealed class ApiClient : IDisposable
             Ensure(status, body);
             var root = body!.RootElement;
             var videos = root.TryGetProperty("videos", out var v) ? v.Deserialize<List<YouTubeVideoInfo>>(Web) ?? new() : new();
-            return (videos, Str(root, "manage"));
+            return (videos, VideoLibrary.Text(root, "manage"));
         }
     }
 
@@ -118,8 +118,8 @@ public sealed class ApiClient : IDisposable
             var r = body.RootElement;
             var tags = r.TryGetProperty("tags", out var t) && t.ValueKind == JsonValueKind.Array
                 ? t.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : new List<string>();
-            return new(Str(r, "status") ?? (Ok(status) ? "ok" : $"HTTP {(int)status}"), Str(r, "connect"), Str(r, "token"),
-                Str(r, "title"), Str(r, "description"), tags, Str(r, "reason"));
+            return new(VideoLibrary.Text(r, "status") ?? (Ok(status) ? "ok" : $"HTTP {(int)status}"), VideoLibrary.Text(r, "connect"), VideoLibrary.Text(r, "token"),
+                VideoLibrary.Text(r, "title"), VideoLibrary.Text(r, "description"), tags, VideoLibrary.Text(r, "reason"));
         }
     }
 
@@ -184,7 +184,7 @@ public sealed class ApiClient : IDisposable
     {
         var (status, body) = await SendAsync(HttpMethod.Post, path, Json(json), ct);
         using (body)
-            return (body is null ? null : Str(body.RootElement, "outcome")) is { } outcome
+            return (body is null ? null : VideoLibrary.Text(body.RootElement, "outcome")) is { } outcome
                 ? (outcome, Reason(body))
                 : (Ok(status) ? "stored" : $"HTTP {(int)status}", Reason(body));
     }
@@ -214,9 +214,7 @@ public sealed class ApiClient : IDisposable
     static StringContent Json(object o) => Json(o is JsonNode n ? n.ToJsonString() : JsonSerializer.Serialize(o, Web));
     static bool Ok(HttpStatusCode s) => (int)s is >= 200 and < 300;
     static JsonDocument? Drop(JsonDocument? d) { d?.Dispose(); return null; }
-    static string? Str(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-    static string? Reason(JsonDocument? d) => d is null ? null : Str(d.RootElement, "reason") ?? Str(d.RootElement, "error");
+    static string? Reason(JsonDocument? d) => d is null ? null : VideoLibrary.Text(d.RootElement, "reason") ?? VideoLibrary.Text(d.RootElement, "error");
 
     static void Ensure(HttpStatusCode status, JsonDocument? body)
     {

@@ -37,7 +37,7 @@ public sealed class ForeverFight
     {
         First = VideoLibrary.Time(fight, "first") ?? default,
         Last = VideoLibrary.Time(fight, "last") ?? default,
-        Zone = fight.TryGetProperty("zone", out var z) && z.ValueKind == JsonValueKind.String ? z.GetString() : null,
+        Zone = VideoLibrary.Text(fight, "zone"),
         Entered = VideoLibrary.Time(fight, "entered"),
         Opponents = Names(fight, "opponents"),
         Killed = Names(fight, "killed"),

@@ -603,7 +603,7 @@ internal sealed class MainForm : Form
         if (!Uri.TryCreate(source, UriKind.Absolute, out var from) || !(PageHost.Owns(from) || OnSite(from))) return;
         using var doc = JsonDocument.Parse(json);
         var m = doc.RootElement;
-        string? S(string k) => m.ValueKind == JsonValueKind.Object && m.TryGetProperty(k, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
+        string? S(string k) => VideoLibrary.Text(m, k);
         switch (S("type"))
         {
             case "note":

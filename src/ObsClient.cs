@@ -149,7 +149,7 @@ public sealed class ObsClient : IAsyncDisposable
 
     void OnEvent(string? type, JsonElement data)
     {
-        string? Text(string name) => data.ValueKind == JsonValueKind.Object && data.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        string? Text(string name) => VideoLibrary.Text(data, name);
         switch (type)
         {
             case "ReplayBufferSaved":

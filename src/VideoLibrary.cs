@@ -41,8 +41,9 @@ public static class VideoLibrary
             j.TryGetProperty("starred", out var s) && s.ValueKind == JsonValueKind.True);
     }
 
-    static string? Text(JsonElement j, string key) =>
-        j.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    /// <summary>A string field of a JSON object, or null.</summary>
+    internal static string? Text(JsonElement j, string key) =>
+        j.ValueKind == JsonValueKind.Object && j.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     internal static DateTime? Time(JsonElement j, string key) => j.TryGetProperty(key, out var v) ? Parse(v) : null;
 
