@@ -52,7 +52,6 @@ internal sealed class MainForm : Form
 
     /// <summary>The last page the window showed, as HTML.</summary>
     internal string? Page { get; private set; }
-    internal LiveGame Live => _live;
 
     public MainForm(bool minimized, bool firstRun)
     {

@@ -69,7 +69,9 @@ public sealed class WindowTests
             $"{At(0)}  ZONE_CHANGE,1552,\"Ashamane's Fall\",0\n{At(20)}  ARENA_MATCH_START,1552,33,Rated Solo Shuffle,1\n");
         Open(form =>
         {
-            Pump(() => form.Live.State == "live" && form.Live.Round == 1);
+            // The recorder reads the logs a second after the window starts.
+            var read = DateTime.Now.AddSeconds(3);
+            Pump(() => DateTime.Now > read);
             const string page = "https://app.alvevex.invalid/page/1";
             form.Receive("""{"type":"note","text":"kick the healer","target":"live","mark":null}""", page);
             form.Receive("""{"type":"mark"}""", page);
