@@ -66,7 +66,7 @@ public class DiagnosticsTests
         Assert.Equal(1, Run("--check-log", Path.Combine(dir, "missing.txt")).Code);
     }
 
-    static void Clip(string videos, string time, string zone, string opponent, bool won, string log)
+    internal static void Clip(string videos, string time, string zone, string opponent, bool won, string log)
     {
         var path = Path.Combine(videos, $"Forever 2026-12-13 {time.Replace(':', '-')}.mp4");
         File.WriteAllBytes(path, new byte[100]);
@@ -101,7 +101,7 @@ public class DiagnosticsTests
     }
 
     // The observer's saved data as WoW writes it: a look at an item and two scans of the auction house.
-    const string Observer = """
+    internal const string Observer = """
 
         AlveVexObserverDB = {
         	["subjects"] = {
