@@ -681,18 +681,6 @@ internal static class Diagnostics
         Call("OnPaintBackgroundInternal");
         Call("OnPaintInternal");
         if (typeof(PaintEventArgs).GetProperty("Handled", Any)?.GetValue(e) is not true) Call("OnPaint");
-        // Mono's BufferedGraphics draws a row only at the top of its buffer: each owner-drawn row is painted at the top
-        // of a graphics moved to where the row is.
-        if (c is ListBox { DrawMode: not DrawMode.Normal } list)
-            for (var i = 0; i < list.Items.Count; i++)
-            {
-                var row = list.GetItemRectangle(i);
-                var state = g.Save();
-                g.TranslateTransform(row.X, row.Y);
-                typeof(ListBox).GetMethod("OnDrawItem", Any)!.Invoke(list, [new DrawItemEventArgs(g, list.Font, new Rectangle(Point.Empty, row.Size), i,
-                    list.GetSelected(i) ? DrawItemState.Selected : DrawItemState.None)]);
-                g.Restore(state);
-            }
         foreach (var child in c.Controls.Cast<Control>().Where(x => x.Visible).Reverse())
         {
             var state = g.Save();

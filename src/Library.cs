@@ -81,6 +81,8 @@ sealed class LibraryList : ListBox
         // Allocating a buffer for an empty rectangle would throw, so collapsed rows are skipped.
         if (e.Bounds.Width <= 0 || e.Bounds.Height <= 0) return;
         using var ctx = BufferedGraphicsManager.Current.Allocate(e.Graphics, e.Bounds);
+        // Mono's buffer starts at the row's corner, not at the list's.
+        if (Type.GetType("Mono.Runtime") != null) ctx.Graphics.TranslateTransform(-e.Bounds.X, -e.Bounds.Y);
         DrawRow(ctx.Graphics, e.Bounds, e.Index, e.State);
         ctx.Render(e.Graphics);
     }
