@@ -1,8 +1,8 @@
 #!/bin/bash
 # Starts the real OBS Studio (Debian's obs-studio 29, obs-websocket 5.1) under Xvfb for runs and tests
 # on Linux: a scratch config folder (XDG_CONFIG_HOME=<dir>/config, nothing real touched), the websocket
-# on 127.0.0.1:<port> with a password, the replay buffer on in its profile, and a colour source in the
-# scene (OBS 29 silently asks before starting the replay buffer when the scene has no source).
+# on <port> with a password, the replay buffer on in its profile, a colour source in the scene (OBS 29
+# silently asks before starting the replay buffer when the scene has no source) and Desktop Audio.
 # Usage: start-obs.sh <dir> [port] [password]   Prints the process group to end: kill -- -<pgid>
 # Point the app at the same OBS with XDG_CONFIG_HOME=<dir>/config (Mono's ApplicationData).
 set -e
@@ -62,15 +62,15 @@ cat > "$obs/basic/scenes/AlveVex.json" <<'JSON'
 {"name": "AlveVex", "current_scene": "Scene", "current_program_scene": "Scene",
  "scene_order": [{"name": "Scene"}], "groups": [], "transitions": [], "current_transition": "Fade",
  "transition_duration": 300,
+ "DesktopAudioDevice1": {"id": "pulse_output_capture", "versioned_id": "pulse_output_capture", "name": "Desktop Audio",
+   "settings": {"device_id": "default"}},
  "sources": [
   {"id": "scene", "versioned_id": "scene", "name": "Scene",
    "settings": {"id_counter": 1, "items": [{"name": "Colour", "id": 1, "visible": true}]}},
   {"id": "color_source", "versioned_id": "color_source_v3", "name": "Colour",
    "settings": {"color": 4281632856, "width": 640, "height": 360}}]}
 JSON
-# obs-websocket has no bind address: loopback.c keeps it on 127.0.0.1 (IPv4 only).
-gcc -shared -fPIC -O2 -o "$dir/loopback.so" "$(dirname "$0")/loopback.c" -ldl
-export XDG_CONFIG_HOME=$dir/config LD_PRELOAD=$dir/loopback.so
+export XDG_CONFIG_HOME=$dir/config
 setsid xvfb-run -a -s "-screen 0 1280x720x24" obs --multi --minimize-to-tray --disable-shutdown-check --websocket_ipv4_only \
     >"$dir/obs.out" 2>&1 < /dev/null &
 pgid=$!
