@@ -26,7 +26,8 @@ public static class ObsSetup
     // ---------- the process ----------
 
     public static bool Running()
-        => Process.GetProcessesByName("obs64").Length > 0 || Process.GetProcessesByName("obs32").Length > 0;
+        => Process.GetProcessesByName("obs64").Length > 0 || Process.GetProcessesByName("obs32").Length > 0
+            || Process.GetProcessesByName("obs").Length > 0; // on Linux
 
     /// <summary>Where OBS is installed: the folder its installer writes to the registry, the usual folder, or the PATH.</summary>
     public static string? ExePath()

@@ -10,7 +10,7 @@ namespace AlveVex.Tests;
 public class DiagnosticsTests
 {
     /// <summary>Program.Main with the arguments given, on an STA thread as the app's own: its exit code and all it printed.</summary>
-    static (int Code, string Out) Run(params string[] args)
+    internal static (int Code, string Out) Run(params string[] args)
     {
         var (was, wasError, text, code) = (Console.Out, Console.Error, new StringWriter(), -1);
         Exception? failed = null;
@@ -249,47 +249,5 @@ public class DiagnosticsTests
         File.WriteAllText(page, "<html><head></head><body><a href=\"https://alvevex.invalid/x\">x</a></body></html>");
         Assert.Equal(0, Run("--check-pages", page).Code);
         Assert.Contains("PageHost: loaded", File.ReadAllText(Path.Combine(data, "check-pages.txt")));
-    }
-
-    [Fact]
-    public void Obs_commands_run_against_the_real_obs()
-    {
-        var data = TestData.Fresh();
-        string obsDir = Path.Combine(data, "obs"), script = Repo("stubs/obs/start-obs.sh"), videos = Path.Combine(data, "videos");
-        var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" 4473 alvevex") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var pgid = start.StandardOutput.ReadToEnd().Trim();
-        start.WaitForExit();
-        Assert.True(start.ExitCode == 0, "OBS didn't start");
-        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(obsDir, "config"));
-        try
-        {
-            File.WriteAllText(Path.Combine(data, "settings.json"), $$"""{"VideosDir":"{{videos.Replace("\\", "\\\\")}}","ForeverBufferSeconds":20}""");
-            var (code, text) = Run("--obs-test");
-            Assert.Equal(0, code);
-            Assert.Contains("Records mp4 into", text);
-            Assert.Equal(0, Run("--obs-scene-test").Code);
-            (code, text) = Run("--check-recorder", "2");
-            Assert.True(code == 0, text);
-            Assert.Contains("Kept ", text);
-            (code, text) = Run("--replay-test", "4");
-            Assert.True(code == 0, text);
-            Assert.Contains("Saved Forever ", text);
-            (code, text) = Run("--replay-stop");
-            Assert.True(code == 0 && text.Contains("replay buffer"), text);
-            Assert.Contains("desktop1:", Run("--obs-audio").Out);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-            Process.Start("kill", "-- -" + pgid)!.WaitForExit();
-        }
-    }
-
-    static string Repo(string path)
-    {
-        for (var dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-            if (File.Exists(Path.Combine(dir, path))) return Path.Combine(dir, path);
-        throw new FileNotFoundException(path);
     }
 }

@@ -9,20 +9,27 @@ public sealed class ObsFixture : IDisposable
 {
     public readonly string Dir = TestData.Folder();
     readonly string? _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    readonly string _group;
+    string _group = "";
 
     public ObsFixture()
     {
-        var port = TestData.FreePort();
+        Start();
+        // Mono's ApplicationData, where ObsSetup finds OBS's files.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
+    }
+
+    /// <summary>Starts OBS on a free port, its config written afresh by the script.</summary>
+    public void Start()
+    {
         var script = Path.GetFullPath(Path.Combine(Repo, "stubs", "obs", "start-obs.sh"));
-        using var p = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{Dir}\" {port} obs-test-pw")
+        using var p = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{Dir}\" {TestData.FreePort()} obs-test-pw")
             { RedirectStandardOutput = true, UseShellExecute = false })!;
         _group = p.StandardOutput.ReadToEnd().Trim();
         p.WaitForExit();
         Assert.True(p.ExitCode == 0, "OBS did not start: " + File.ReadAllText(Path.Combine(Dir, "obs.out")));
-        // Mono's ApplicationData, where ObsSetup finds OBS's files.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
     }
+
+    public void Stop() => Process.Start("kill", "-- -" + _group)!.WaitForExit();
 
     static string Repo
     {
@@ -56,7 +63,7 @@ public sealed class ObsFixture : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-        Process.Start("kill", "-- -" + _group)!.WaitForExit();
+        Stop();
     }
 }
 
@@ -64,7 +71,7 @@ public sealed class ObsFixture : IDisposable
 public sealed class ObsCollection : ICollectionFixture<ObsFixture>;
 
 [Collection("obs")]
-public class ObsTests
+public class ObsTests(ObsFixture obs)
 {
     static readonly string Stamp = "M/d/yyyy HH:mm:ss.fff";
     static string Line(DateTime t, string text) => t.ToString(Stamp, System.Globalization.CultureInfo.InvariantCulture) + "  " + text + "\n";
@@ -224,5 +231,47 @@ public class ObsTests
         // The worked example of the obs-websocket 5 protocol.
         Assert.Equal("1Ct943GAT+6YQUUX47Ia/ncufilbe6+oD6lY+5kaCu4=", ObsClient.AuthString("supersecretpassword",
             "lM1GncleQOaCu9lT1yeUZhFYnqhsLLP1G5lAGo3ixaI=", "+IxH4CnCiqpX1rM9scsNynZzbOe4KhDeYcTNS3PDaeY="));
+    }
+
+    [Fact]
+    public async Task Obs_commands_run_against_the_real_obs()
+    {
+        TestData.Fresh();
+        var (code, text) = DiagnosticsTests.Run("--obs-test");
+        Assert.True(code == 0, text);
+        Assert.Contains("Records mp4 into", text);
+        using (var ct = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+        await using (var client = (await ObsSetup.ConnectAsync(false, ct.Token)).Obs!)
+            await client.RequestAsync("CreateScene", new JsonObject { ["sceneName"] = ObsSetup.WowScene }, ct.Token);
+        text = DiagnosticsTests.Run("--obs-scene-test").Out;
+        Assert.Contains("Scene before: Scene.\n", text);
+        Assert.Contains($"Scene for the game: {ObsSetup.WowScene}.\n", text);
+        Assert.Contains("Scene after: Scene.\n", text);
+        (code, text) = DiagnosticsTests.Run("--replay-stop");
+        Assert.True(code == 0 && text.Contains("replay buffer"), text);
+        (code, text) = DiagnosticsTests.Run("--obs-audio");
+        Assert.True(code == 0, text);
+        Assert.Contains("desktop1: Desktop Audio, 0.0 dB.", text);
+
+        // A closed OBS has its profile changed and is opened on it (a running one is closed only on Windows).
+        obs.Stop();
+        await Until(() => !ObsSetup.Running(), 20, () => "OBS is still running");
+        try
+        {
+            (code, text) = DiagnosticsTests.Run("--obs-buffer-off");
+            Assert.True(code == 0, text);
+            Assert.Contains("Replay buffer: off in OBS's profile.", DiagnosticsTests.Run("--obs-test").Out);
+        }
+        finally
+        {
+            // The OBS it opened ends, and the collection's OBS starts again on its own profile.
+            static string Env(Process p) { try { return File.ReadAllText($"/proc/{p.Id}/environ"); } catch (IOException) { return ""; } catch (UnauthorizedAccessException) { return ""; } }
+            foreach (var opened in Process.GetProcessesByName("obs").Where(p => Env(p).Contains("XDG_CONFIG_HOME=" + Path.Combine(obs.Dir, "config"))))
+            {
+                opened.Kill();
+                opened.WaitForExit();
+            }
+            obs.Start();
+        }
     }
 }

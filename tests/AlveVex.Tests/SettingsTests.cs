@@ -1,9 +1,9 @@
-using System.Diagnostics;
 using System.Windows.Forms;
 using AlveVex.Desktop;
 
 namespace AlveVex.Tests;
 
+[Collection("obs")]
 public class SettingsTests
 {
     [Fact]
@@ -36,40 +36,22 @@ public class SettingsTests
     public void SetUpObsReachesItsOutcomeWithTheRealObs()
     {
         var data = TestData.Fresh();
-        string obsDir = Path.Combine(data, "obs"), script = Repo("stubs/obs/start-obs.sh");
-        var port = TestData.FreePort(); // a port no other OBS on this machine holds
-        var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" {port} alvevex")
-            { UseShellExecute = false, RedirectStandardOutput = true })!;
-        string pgid = start.StandardOutput.ReadToEnd().Trim();
-        start.WaitForExit();
-        Assert.True(start.ExitCode == 0, "OBS didn't start: " + File.ReadAllText(Path.Combine(obsDir, "obs.out")));
-        // The app finds OBS's files under ApplicationData, which Mono takes from XDG_CONFIG_HOME.
-        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(obsDir, "config"));
-        try
+        TestData.OnUi(() =>
         {
-            TestData.OnUi(() =>
-            {
-                var settings = AppSettings.Load();
-                settings.VideosDir = Path.Combine(data, "videos");
-                using var form = new SettingsForm(settings, _ => { });
-                form.Show();
-                var button = Find<Button>(form, b => b.Text == "Set up OBS");
-                button.PerformClick();
-                // The button comes back when Set up OBS has finished.
-                for (var until = DateTime.Now.AddMinutes(3); DateTime.Now < until && !button.Enabled; Thread.Sleep(50))
-                    Application.DoEvents();
+            var settings = AppSettings.Load();
+            settings.VideosDir = Path.Combine(data, "videos");
+            using var form = new SettingsForm(settings, _ => { });
+            form.Show();
+            var button = Find<Button>(form, b => b.Text == "Set up OBS");
+            button.PerformClick();
+            // The button comes back when Set up OBS has finished.
+            for (var until = DateTime.Now.AddMinutes(3); DateTime.Now < until && !button.Enabled; Thread.Sleep(50))
                 Application.DoEvents();
-                var lines = Find<TextBox>(form, t => t.Multiline);
-                Assert.Contains("OBS is ready to record.", lines.Text);
-                Assert.Contains("the test recording worked", lines.Text);
-            });
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-            Process.Start("kill", "-- -" + pgid)!.WaitForExit();
-        }
+            Application.DoEvents();
+            var lines = Find<TextBox>(form, t => t.Multiline);
+            Assert.Contains("OBS is ready to record.", lines.Text);
+            Assert.Contains("the test recording worked", lines.Text);
+        });
     }
 
     static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
@@ -84,12 +66,5 @@ public class SettingsTests
         var l = Find<Label>(root, c => c.Text == label);
         var table = (TableLayoutPanel)l.Parent!;
         return table.GetControlFromPosition(1, table.GetRow(l))!;
-    }
-
-    static string Repo(string path)
-    {
-        for (var dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-            if (File.Exists(Path.Combine(dir, path))) return Path.Combine(dir, path);
-        throw new FileNotFoundException(path);
     }
 }
