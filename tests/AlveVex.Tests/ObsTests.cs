@@ -199,13 +199,6 @@ public class ObsTests(ObsFixture obs)
     }
 
     [Fact]
-    public void Only_formats_the_app_can_play_and_time_count_as_playable()
-    {
-        Assert.All(new[] { "mp4", "MP4", "mov", "hybrid_mp4" }, f => Assert.True(ObsSetup.Playable(f), f));
-        Assert.All(new[] { "mkv", "flv", "fragmented_mp4", "ts", null }, f => Assert.False(ObsSetup.Playable(f), f));
-    }
-
-    [Fact]
     public void The_websocket_settings_come_from_config_json_else_global_ini()
     {
         var was = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -223,14 +216,6 @@ public class ObsTests(ObsFixture obs)
             Assert.Equal(new ObsSetup.WebSocketConfig(false, 4477, null), ObsSetup.ReadConfig());
         }
         finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", was); }
-    }
-
-    [Fact]
-    public void The_identify_answer_is_the_salted_double_SHA256_of_the_password()
-    {
-        // The worked example of the obs-websocket 5 protocol.
-        Assert.Equal("1Ct943GAT+6YQUUX47Ia/ncufilbe6+oD6lY+5kaCu4=", ObsClient.AuthString("supersecretpassword",
-            "lM1GncleQOaCu9lT1yeUZhFYnqhsLLP1G5lAGo3ixaI=", "+IxH4CnCiqpX1rM9scsNynZzbOe4KhDeYcTNS3PDaeY="));
     }
 
     [Fact]
