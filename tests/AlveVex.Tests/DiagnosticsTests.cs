@@ -222,18 +222,21 @@ public class DiagnosticsTests
         Clip(videos, "21:02:00", "Ashenvale", "Foe-Area52-US", true, "x.txt");
         Clip(videos, "21:05:00", "Ashenvale", "Two-Area52-US", false, "x.txt");
         File.WriteAllText(Path.Combine(data, "settings.json"), $$"""{"VideosDir":"{{videos.Replace("\\", "\\\\")}}"}""");
-        Assert.Equal(0, Run("--check-record-light").Code);
+        // The tests' window thread waits while a picture is drawn: with both threads reading X events, a text box
+        // scrolling on the drawing thread can wait for good for its expose event (Mono's XplatUIX11.ScrollWindow).
+        (int Code, string Out) Shot(params string[] args) { var r = (0, ""); TestData.OnUi(() => r = Run(args)); return r; }
+        Assert.Equal(0, Shot("--check-record-light").Code);
         using (var light = new Bitmap(Path.Combine(data, "record-light-recording.png")))
             Assert.Equal(Color.FromArgb(239, 68, 68).ToArgb(), light.GetPixel(21, 18).ToArgb()); // the red dot
         var library = Path.Combine(data, "library.png");
-        Assert.Contains("2 recording(s)", Run("--library-shot", library).Out);
+        Assert.Contains("2 recording(s)", Shot("--library-shot", library).Out);
         using (var shot = new Bitmap(library))
         {
             Assert.Equal(Theme.Gold.ToArgb(), shot.GetPixel(1, 29).ToArgb()); // the selected row's gold tab
             Assert.Equal(Theme.WonBg.ToArgb(), shot.GetPixel(400, 86).ToArgb()); // the second row's Won badge, in its place
         }
         var settings = Path.Combine(data, "settings.png");
-        Assert.Equal(0, Run("--settings-shot", settings, "1").Code);
+        Assert.Equal(0, Shot("--settings-shot", settings, "1").Code);
         using (var shot = new Bitmap(settings)) Assert.Equal(Theme.Panel.ToArgb(), shot.GetPixel(130, 36).ToArgb()); // the second tab is the one shown
     }
 
