@@ -10,7 +10,7 @@ namespace AlveVex.Tests;
 public class DiagnosticsTests
 {
     /// <summary>Program.Main with the arguments given, on an STA thread as the app's own: its exit code and all it printed.</summary>
-    static (int Code, string Out) Run(params string[] args)
+    internal static (int Code, string Out) Run(params string[] args)
     {
         var (was, wasError, text, code) = (Console.Out, Console.Error, new StringWriter(), -1);
         Exception? failed = null;
@@ -236,17 +236,24 @@ public class DiagnosticsTests
         var data = TestData.Fresh();
         var videos = TestData.Folder();
         Clip(videos, "21:02:00", "Ashenvale", "Foe-Area52-US", true, "x.txt");
+        Clip(videos, "21:05:00", "Ashenvale", "Two-Area52-US", false, "x.txt");
         File.WriteAllText(Path.Combine(data, "settings.json"), $$"""{"VideosDir":"{{videos.Replace("\\", "\\\\")}}"}""");
-        Assert.Equal(0, Run("--check-record-light").Code);
+        // The tests' window thread waits while a picture is drawn: with both threads reading X events, a text box
+        // scrolling on the drawing thread can wait for good for its expose event (Mono's XplatUIX11.ScrollWindow).
+        (int Code, string Out) Shot(params string[] args) { var r = (0, ""); TestData.OnUi(() => r = Run(args)); return r; }
+        Assert.Equal(0, Shot("--check-record-light").Code);
         using (var light = new Bitmap(Path.Combine(data, "record-light-recording.png")))
             Assert.Equal(Color.FromArgb(239, 68, 68).ToArgb(), light.GetPixel(21, 18).ToArgb()); // the red dot
         var library = Path.Combine(data, "library.png");
-        Assert.Contains("1 recording(s)", Run("--library-shot", library).Out);
+        Assert.Contains("2 recording(s)", Shot("--library-shot", library).Out);
         using (var shot = new Bitmap(library))
+        {
             Assert.Equal(Theme.Gold.ToArgb(), shot.GetPixel(1, 29).ToArgb()); // the selected row's gold tab
+            Assert.Equal(Theme.WonBg.ToArgb(), shot.GetPixel(400, 86).ToArgb()); // the second row's Won badge, in its place
+        }
         var settings = Path.Combine(data, "settings.png");
-        Assert.Equal(0, Run("--settings-shot", settings, "1").Code);
-        using (var shot = new Bitmap(settings)) Assert.True(shot.Width > 300);
+        Assert.Equal(0, Shot("--settings-shot", settings, "1").Code);
+        using (var shot = new Bitmap(settings)) Assert.Equal(Theme.Panel.ToArgb(), shot.GetPixel(130, 36).ToArgb()); // the second tab is the one shown
     }
 
     [Fact]
@@ -258,47 +265,5 @@ public class DiagnosticsTests
         File.WriteAllText(page, "<html><head></head><body><a href=\"https://alvevex.invalid/x\">x</a></body></html>");
         Assert.Equal(0, Run("--check-pages", page).Code);
         Assert.Contains("PageHost: loaded", File.ReadAllText(Path.Combine(data, "check-pages.txt")));
-    }
-
-    [Fact]
-    public void Obs_commands_run_against_the_real_obs()
-    {
-        var data = TestData.Fresh();
-        string obsDir = Path.Combine(data, "obs"), script = Repo("stubs/obs/start-obs.sh"), videos = Path.Combine(data, "videos");
-        var start = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{obsDir}\" 4473 alvevex") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var pgid = start.StandardOutput.ReadToEnd().Trim();
-        start.WaitForExit();
-        Assert.True(start.ExitCode == 0, "OBS didn't start");
-        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(obsDir, "config"));
-        try
-        {
-            File.WriteAllText(Path.Combine(data, "settings.json"), $$"""{"VideosDir":"{{videos.Replace("\\", "\\\\")}}","ForeverBufferSeconds":20}""");
-            var (code, text) = Run("--obs-test");
-            Assert.Equal(0, code);
-            Assert.Contains("Records mp4 into", text);
-            Assert.Equal(0, Run("--obs-scene-test").Code);
-            (code, text) = Run("--check-recorder", "2");
-            Assert.True(code == 0, text);
-            Assert.Contains("Kept ", text);
-            (code, text) = Run("--replay-test", "4");
-            Assert.True(code == 0, text);
-            Assert.Contains("Saved Forever ", text);
-            (code, text) = Run("--replay-stop");
-            Assert.True(code == 0 && text.Contains("replay buffer"), text);
-            Assert.Contains("desktop1:", Run("--obs-audio").Out);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-            Process.Start("kill", "-- -" + pgid)!.WaitForExit();
-        }
-    }
-
-    static string Repo(string path)
-    {
-        for (var dir = AppContext.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir))
-            if (File.Exists(Path.Combine(dir, path))) return Path.Combine(dir, path);
-        throw new FileNotFoundException(path);
     }
 }
