@@ -97,7 +97,14 @@ internal static class ForeverLogKeeper
             }
             catch (Exception e)
             {
-                try { if (File.Exists(partial)) File.Delete(partial); } catch { }
+                // Once the log itself is deleted the copy is all there is of it, so it goes back in
+                // the log's place rather than being deleted.
+                try
+                {
+                    if (!File.Exists(logFile.FullName) && File.Exists(partial)) File.Move(partial, logFile.FullName);
+                    else if (File.Exists(partial)) File.Delete(partial);
+                }
+                catch { }
                 log("Could not move the Forever log " + logFile.Name + ": " + e.Message + ". Will try again when Forever next closes.");
                 break;
             }
@@ -127,6 +134,7 @@ internal static class ForeverLogKeeper
 
         string? header = null;      // copied into each piece ahead of its first line
         string? zone = null;
+        int complete = 0;
         try
         {
             using var reader = new StreamReader(new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read),
@@ -169,8 +177,18 @@ internal static class ForeverLogKeeper
                 // lines.
                 if (pieces.All(p => p.Done)) break;
             }
+
+            foreach (var p in pieces)
+            {
+                // A game whose span holds no line of the log gets no file, so its folder is tried
+                // again on a later pass.
+                if (p.Writer == null) continue;   // no line of the log fell in this game's span
+                p.Writer.Dispose();
+                File.Move(p.Path + ".partial", p.Path, overwrite: true);
+                complete++;
+            }
         }
-        catch   // leave no half-written pieces behind
+        catch   // leave no half-written pieces behind, nor one that could not be moved into place
         {
             foreach (var p in pieces.Where(p => p.Writer != null))
             {
@@ -178,17 +196,6 @@ internal static class ForeverLogKeeper
                 try { File.Delete(p.Path + ".partial"); } catch { }
             }
             throw;
-        }
-
-        int complete = 0;
-        foreach (var p in pieces)
-        {
-            // A game whose span holds no line of the log gets no file, so its folder is tried
-            // again on a later pass.
-            if (p.Writer == null) continue;   // no line of the log fell in this game's span
-            p.Writer.Dispose();
-            File.Move(p.Path + ".partial", p.Path, overwrite: true);
-            complete++;
         }
         return complete;
     }

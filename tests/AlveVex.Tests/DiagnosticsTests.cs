@@ -102,6 +102,11 @@ public class DiagnosticsTests
         Assert.Contains("1 game folder(s) given their log lines, 1 log(s) moved", Run("--keep-forever-logs", logs, videos, archive).Out);
         Assert.True(File.Exists(Path.Combine(videos, "Forever 2026-12-13 21-02 Ashenvale", log)));
         Assert.True(File.Exists(Path.Combine(archive, log)));
+        // A log that can't be put under its name in the archive stays where it was.
+        File.WriteAllText(Path.Combine(logs, log), Forever);
+        Directory.CreateDirectory(Path.Combine(archive, Path.GetFileNameWithoutExtension(log) + "-2.txt"));
+        Assert.Contains("Could not move the Forever log", Run("--keep-forever-logs", logs, videos, archive).Out);
+        Assert.Equal(Forever, File.ReadAllText(Path.Combine(logs, log)));
         Assert.Equal(1, Run("--fight-groups", Path.Combine(videos, "missing")).Code);
     }
 
