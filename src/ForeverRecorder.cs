@@ -727,25 +727,32 @@ public sealed class ForeverRecorder : IDisposable
     /// </summary>
     public async Task TestAsync(TimeSpan wait)
     {
-        await StartBufferAsync();
-        // The test stops when the buffer did not start, since there is nothing to save.
-        if (!_bufferOn) return;
-
-        await Task.Delay(wait);
-
-        var now = DateTime.Now;
-        var fight = new FightFinder.Fight
+        // The test holds the ticks' gate for its whole run, so a tick never stops the buffer or
+        // shares the OBS connection while it records.
+        while (Interlocked.Exchange(ref _busy, 1) == 1) await Task.Delay(50);
+        try
         {
-            First = now - TimeSpan.FromSeconds(Math.Min(10, wait.TotalSeconds / 2)),
-            Last = now,
-            Lines = 1,
-            Zone = "Test"
-        };
-        fight.Opponents.Add("Test-Clip-Test-US");
-        await SaveAsync(fight);
-        await StopBufferAsync("the test ended");
-        // The test returns only when the background cut is done, so its result can be checked.
-        await _lastCut;
+            await StartBufferAsync();
+            // The test stops when the buffer did not start, since there is nothing to save.
+            if (!_bufferOn) return;
+
+            await Task.Delay(wait);
+
+            var now = DateTime.Now;
+            var fight = new FightFinder.Fight
+            {
+                First = now - TimeSpan.FromSeconds(Math.Min(10, wait.TotalSeconds / 2)),
+                Last = now,
+                Lines = 1,
+                Zone = "Test"
+            };
+            fight.Opponents.Add("Test-Clip-Test-US");
+            await SaveAsync(fight);
+            await StopBufferAsync("the test ended");
+            // The test returns only when the background cut is done, so its result can be checked.
+            await _lastCut;
+        }
+        finally { Interlocked.Exchange(ref _busy, 0); }
     }
 
     public void Dispose()

@@ -299,18 +299,30 @@ public sealed class Recorder : IDisposable
 
         // OBS only records its current scene, so for the moment the recording is asked to run on the one the game is captured on.
         string? restoreScene = null;
-        if (_settings.ObsGameCapture)
+        DateTime asked;
+        try
         {
-            var (was, warn) = await ObsSetup.UseWowSceneAsync(_obs, _settings, ct.Token);
-            restoreScene = was;
-            if (warn != null) _log(warn);
-        }
+            if (_settings.ObsGameCapture)
+            {
+                var (was, warn) = await ObsSetup.UseWowSceneAsync(_obs, _settings, ct.Token);
+                restoreScene = was;
+                if (warn != null) _log(warn);
+            }
 
-        // The completion source has to exist before StartRecord is sent, because OBS may report
-        // the started event before the request returns.
-        _started = new TaskCompletionSource<DateTime>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var asked = DateTime.Now;
-        await _obs.RequestAsync("StartRecord", null, ct.Token);
+            // The completion source has to exist before StartRecord is sent, because OBS may report
+            // the started event before the request returns.
+            _started = new TaskCompletionSource<DateTime>(TaskCreationOptions.RunContinuationsAsynchronously);
+            asked = DateTime.Now;
+            await _obs.RequestAsync("StartRecord", null, ct.Token);
+        }
+        catch
+        {
+            // Nothing records this game, so OBS gets its own folder and scene back before the
+            // failure is reported.
+            if (folderSet) await _obs.TryRequestAsync("SetRecordDirectory", new JsonObject { ["recordDirectory"] = previous }, ct.Token);
+            await ObsSetup.RestoreSceneAsync(_obs, restoreScene, _settings, ct.Token);
+            throw;
+        }
         DateTime startedAt;
         // If no started event arrives within 10 seconds, the time of the request stands in as the
         // start, so round times may be slightly early.
@@ -484,19 +496,26 @@ public sealed class Recorder : IDisposable
     /// <summary>For the Settings button: records for a while with no game behind it and keeps it, to prove it works.</summary>
     public async Task RecordForAsync(TimeSpan length)
     {
-        // Into the same decision the trigger would have taken, with no match behind it.
-        var now = DateTime.Now;
-        // Starting the trigger as a match would leaves it in the recording state, so BeginAsync
-        // and FinishAsync behave exactly as they do for a real game.
-        _trigger.OnMatchStart(now, now, "Test");
-        await BeginAsync();
-        // BeginAsync sets no session when it could not connect or was in its back-off window, so
-        // there is nothing to stop.
-        if (_session == null) return;
-        await Task.Delay(length);
-        await FinishAsync("the test ended", discard: false);
-        if (_obs != null) await _obs.DisposeAsync();
-        _obs = null;
+        // The test holds the ticks' gate for its whole run, so a tick never finishes or resets the
+        // test game while it records.
+        while (Interlocked.Exchange(ref _busy, 1) == 1) await Task.Delay(50);
+        try
+        {
+            // Into the same decision the trigger would have taken, with no match behind it.
+            var now = DateTime.Now;
+            // Starting the trigger as a match would leaves it in the recording state, so BeginAsync
+            // and FinishAsync behave exactly as they do for a real game.
+            _trigger.OnMatchStart(now, now, "Test");
+            await BeginAsync();
+            // BeginAsync sets no session when it could not connect or was in its back-off window, so
+            // there is nothing to stop.
+            if (_session == null) return;
+            await Task.Delay(length);
+            await FinishAsync("the test ended", discard: false);
+            if (_obs != null) await _obs.DisposeAsync();
+            _obs = null;
+        }
+        finally { Interlocked.Exchange(ref _busy, 0); }
     }
 
     public void Dispose()

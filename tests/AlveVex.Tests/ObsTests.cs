@@ -166,6 +166,36 @@ public class ObsTests(ObsFixture obs)
     }
 
     [Fact]
+    public async Task The_recorders_own_tests_keep_what_they_record_while_their_timers_tick()
+    {
+        TestData.Fresh();
+        var (logs, videos, said) = (TestData.Folder(), TestData.Folder(), new List<string>());
+        var settings = new AppSettings
+        {
+            RecordGames = true, RecordForever = true, WowLogsDir = logs, ForeverLogsDir = logs, VideosDir = videos, MoveForeverLogs = false,
+            ObsGameCapture = false, ForeverBufferSeconds = 30, ForeverLeadSeconds = 1, ForeverTailSeconds = 1,
+        };
+        // With WoW closed a tick would stop the test game as over.
+        using (var recorder = new Recorder(settings, s => { lock (said) said.Add(s); }))
+        {
+            recorder.Start();
+            await recorder.RecordForAsync(TimeSpan.FromSeconds(5));
+        }
+        var video = Assert.Single(Directory.GetFiles(videos, "*.mp4"));
+        var sidecar = JsonNode.Parse(File.ReadAllText(video + Recorder.SidecarSuffix))!;
+        Assert.Equal(("Test", "the test ended"), ((string?)sidecar["bracket"], (string?)sidecar["stoppedBecause"]));
+
+        // With Forever closed a tick would stop the replay buffer the test saves from.
+        using (var forever = new ForeverRecorder(settings, s => { lock (said) said.Add(s); }))
+        {
+            forever.Start();
+            await forever.TestAsync(TimeSpan.FromSeconds(5));
+        }
+        Assert.True(said.Any(s => s.StartsWith("Saved the PvP fight")), string.Join(" | ", said));
+        Assert.Single(Directory.GetFiles(videos, "Forever *.mp4", SearchOption.AllDirectories));
+    }
+
+    [Fact]
     public void The_oldest_videos_go_first_to_keep_under_the_size_limit()
     {
         var videos = TestData.Folder();
