@@ -51,7 +51,7 @@ public sealed class NoteBook
         return note;
     }
 
-    /// <summary>Rewrite a note. It is marked as not taken, so it is sent again.</summary>
+    /// <summary>Rewrite a note. It is marked as not taken, and no longer refused, so it is sent again.</summary>
     public void Write(string id, string text)
     {
         lock (_s.Gate)
@@ -60,6 +60,7 @@ public sealed class NoteBook
             if (note is null) return;
             note.Text = text.Trim();
             note.Sent = false;
+            note.Refused = null;
         }
         _s.Save();
         Changed?.Invoke();
@@ -77,6 +78,7 @@ public sealed class NoteBook
                 n.RoundStart = Clock(start);
                 // Send it again, now filed to its round.
                 n.Sent = false;
+                n.Refused = null;
                 changed = true;
             }
         if (!changed) return;

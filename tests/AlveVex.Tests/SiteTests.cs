@@ -70,6 +70,10 @@ public class SiteTests
         using (var api = new ApiClient(site.Url, Key)) await book.FlushAsync(api, default);
         Assert.True(good.Sent);
         Assert.Equal(("the note has no text", false), (blank.Refused, blank.Sent));
+        // A refused note that is written again is sent again.
+        book.Write(blank.Id, "Kick the heal");
+        using (var api = new ApiClient(site.Url, Key)) await book.FlushAsync(api, default);
+        Assert.True(blank.Sent);
 
         var later = book.Add("next", "Open on the healer");
         using (var api = new ApiClient("http://127.0.0.1:" + TestData.FreePort(), Key)) await book.FlushAsync(api, default);
