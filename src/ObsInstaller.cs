@@ -48,17 +48,20 @@ public static class ObsInstaller
         {
             using Process? p = Process.Start(psi);
             if (p == null) return OpenDownloadPage("the installer didn't start");
-            // Stdout is redirected, so it must be drained while winget runs, or a full pipe could
-            // stall the process before it exits.
+            // Stdout and stderr are redirected, so both must be drained while winget runs, or a
+            // full pipe could stall the process before it exits.
             var output = p.StandardOutput.ReadToEndAsync(ct);
+            _ = p.StandardError.ReadToEndAsync(ct);
             using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(Limit);
             try { await p.WaitForExitAsync(timeout.Token); }
             catch (OperationCanceledException)
             {
                 // WaitForExitAsync only stops waiting on cancel; the winget tree is killed here so
-                // the install doesn't keep running behind the fallback.
+                // the install doesn't keep running behind the fallback. A cancel of the caller's
+                // own goes back to the caller.
                 try { p.Kill(entireProcessTree: true); } catch { }
+                ct.ThrowIfCancellationRequested();
                 return OpenDownloadPage("the install took more than 10 minutes");
             }
             // Success is judged by OBS being found on disk, not by winget's exit code.
