@@ -421,12 +421,10 @@ internal sealed class YouTubeQueueForm : Form
                     // the try.
                     return;
                 }
+                // Stopping here as a failure keeps the count of games done in the status and reloads
+                // the channel when some were uploaded.
                 if (prep.Status != "ok" || prep.Token is null || prep.Title is null)
-                {
-                    _status.ForeColor = Theme.Lost;
-                    _status.Text = prep.Reason ?? "The website could not prepare this upload (" + prep.Status + ").";
-                    return;
-                }
+                    throw new InvalidOperationException(prep.Reason ?? "The website could not prepare this upload (" + prep.Status + ").");
 
                 // The first token is the one prepared above; later requests ask the website for a new one.
                 bool first = true;
@@ -455,8 +453,8 @@ internal sealed class YouTubeQueueForm : Form
 
                 // The website is told about the video before it is marked in the local library. If
                 // that call throws, the game is not marked and the loop stops, although the video
-                // is already on YouTube.
-                await api.UploadedYouTubeAsync(it.Lobby, id, privacy, it.Video, ct);
+                // is already on YouTube. Closing the window no longer stops it: the video is up.
+                await api.UploadedYouTubeAsync(it.Lobby, id, privacy, it.Video, CancellationToken.None);
                 VideoLibrary.MarkUploaded(Recorder.VideosDir(_settings), it.Video.Name, id, privacy);
                 _log($"Uploaded to YouTube ({privacy}): {prep.Title} https://youtu.be/{id}");
                 done++;
