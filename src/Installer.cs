@@ -40,7 +40,7 @@ static class Installer
             // If the user had it set to start with Windows, rewrite the Run value at the new path — otherwise
             // it dangles at the old one and Windows relaunches a file that isn't there.
             if (fresh) StartWithWindows(true);                                              // first install: default on
-            else if (Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue(RunName) is not null) StartWithWindows(true);
+            else if (StartsWithWindows()) StartWithWindows(true);
 
             // A fresh install gets --first-run, an update relaunch gets --minimized, and any other
             // reinstall gets no arguments.

@@ -439,43 +439,50 @@ public sealed class NativeRecorder
         profile.Video.PixelAspectRatio.Denominator = 1;
         profile.Video.ProfileId = H264ProfileIds.High;
 
-        var folder = await StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        var file = await folder.CreateFileAsync(Path.GetFileName(path), CreationCollisionOption.ReplaceExisting);
         string? error = null;
-        using (var stream = await file.OpenAsync(FileAccessMode.ReadWrite))
+        try
         {
-            var transcoder = new MediaTranscoder { HardwareAccelerationEnabled = true };
-            if (options.FineColour) transcoder.VideoProcessingAlgorithm = MediaVideoProcessingAlgorithm.MrfCrf444;
-            var prepared = await transcoder.PrepareMediaStreamSourceTranscodeAsync(source, stream, profile);
-            if (!prepared.CanTranscode)
+            var folder = await StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(Path.GetFullPath(path))!);
+            var file = await folder.CreateFileAsync(Path.GetFileName(path), CreationCollisionOption.ReplaceExisting);
+            using (var stream = await file.OpenAsync(FileAccessMode.ReadWrite))
             {
-                error = $"cannot encode: {prepared.FailureReason}";
-            }
-            else
-            {
-                // The clock origin is the moment sound capture started, so audio chunk positions
-                // and video stamps share the same zero; without sound it is simply now.
-                if (audio is not null) { audio.Start(); origin = audio.Started; }
-                else origin = AudioLoopback.QpcNow();
-                // Capture and the clock start only after the transcode is prepared, so no frames
-                // are stamped before the encoder can take them.
-                session.StartCapture();
-                clock.Start();
-                var transcode = prepared.TranscodeAsync().AsTask();
-                await Task.Delay(length);
-                // Setting stopping ends the clock loop and the sample loops; releasing both gates
-                // wakes any request waiting for data so it can return a null sample, which ends
-                // that stream.
-                stopping = true;
-                gate.Release();
-                chunkGate.Release();
-                // Finishing the file can hang, so the wait is capped at 20 seconds and a failure
-                // or timeout becomes the result's error.
-                try { await transcode.WaitAsync(TimeSpan.FromSeconds(20)); }
-                catch (Exception failure) { error = failure.Message; }
-                clock.Join(1000);
+                var transcoder = new MediaTranscoder { HardwareAccelerationEnabled = true };
+                if (options.FineColour) transcoder.VideoProcessingAlgorithm = MediaVideoProcessingAlgorithm.MrfCrf444;
+                var prepared = await transcoder.PrepareMediaStreamSourceTranscodeAsync(source, stream, profile);
+                if (!prepared.CanTranscode)
+                {
+                    error = $"cannot encode: {prepared.FailureReason}";
+                }
+                else
+                {
+                    // The clock origin is the moment sound capture started, so audio chunk positions
+                    // and video stamps share the same zero; without sound it is simply now.
+                    if (audio is not null) { audio.Start(); origin = audio.Started; }
+                    else origin = AudioLoopback.QpcNow();
+                    // Capture and the clock start only after the transcode is prepared, so no frames
+                    // are stamped before the encoder can take them.
+                    session.StartCapture();
+                    clock.Start();
+                    using var cancel = new CancellationTokenSource();
+                    var transcode = prepared.TranscodeAsync().AsTask(cancel.Token);
+                    await Task.Delay(length);
+                    // Setting stopping ends the clock loop and the sample loops; releasing both gates
+                    // wakes any request waiting for data so it can return a null sample, which ends
+                    // that stream.
+                    stopping = true;
+                    gate.Release();
+                    chunkGate.Release();
+                    // Finishing the file can hang, so the wait is capped at 20 seconds and a failure
+                    // or timeout becomes the result's error; a transcode still running then is
+                    // cancelled before its stream is closed and its textures let go.
+                    try { await transcode.WaitAsync(TimeSpan.FromSeconds(20)); }
+                    catch (Exception failure) { error = failure.Message; cancel.Cancel(); }
+                    clock.Join(1000);
+                }
             }
         }
+        // Sound capture set up above is let go when the file could not be made or prepared.
+        catch { audio?.Dispose(); throw; }
 
         // Frames never handed to the encoder go back to the pool before it is disposed.
         lock (queue)
@@ -504,7 +511,12 @@ public sealed class NativeRecorder
             // Only the first frame is kept; frames that arrive while its copy is still in progress
             // are ignored after the result is set.
             if (frame is null || got.Task.IsCompleted) return;
-            try { got.TrySetResult(await SoftwareBitmap.CreateCopyFromSurfaceAsync(frame.Surface, BitmapAlphaMode.Ignore)); }
+            try
+            {
+                // A copy that lost the race to a frame before it is not kept, so it is let go here.
+                var copy = await SoftwareBitmap.CreateCopyFromSurfaceAsync(frame.Surface, BitmapAlphaMode.Ignore);
+                if (!got.TrySetResult(copy)) copy.Dispose();
+            }
             catch (Exception error) { got.TrySetException(error); }
         };
         session.StartCapture();

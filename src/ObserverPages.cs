@@ -204,6 +204,8 @@ internal static class ObserverPages
     // nearest price, when, and how many were listed.
     private static string PriceChart(List<ObserverData.PricePoint> prices, List<ObserverData.Look> looks)
     {
+        // With no price at all the line above already says so, and there is no chart to start.
+        if (prices.Count == 0) return "";
         if (prices.Count < 2)
             return "<p class=\"muted\">One price so far. The chart starts once the addon has seen it on two days.</p>";
 
