@@ -1,21 +1,12 @@
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Runtime.Versioning;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 #pragma warning disable CA1416
 
 namespace AlveVex.Desktop;
@@ -117,7 +108,7 @@ static class Updater
         var head = new byte[2];
         // A file under 2 bytes leaves head as zeros, which also fails the MZ check.
         using (var s = File.OpenRead(target)) await s.ReadAsync(head, ct);
-        if (new FileInfo(target).Length < 1_000_000 || head[0] != (byte)'M' || head[1] != (byte)'Z')
+        if (new FileInfo(target).Length < 1_000_000 || head[0] != 'M' || head[1] != 'Z')
         {
             log($"The update to {version} did not download properly; will try again later.");
             // Deleted so that the reuse check cannot pick up a bad file on the next attempt.
