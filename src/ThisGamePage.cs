@@ -1,8 +1,5 @@
 using System;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text.Json;
-using Microsoft.Web.WebView2.Core;
 
 namespace AlveVex.Desktop;
 

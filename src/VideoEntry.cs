@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 namespace AlveVex.Desktop;
 
 /// <summary>One finished recording: its name, when it started and stopped, its bracket and
