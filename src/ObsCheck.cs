@@ -60,7 +60,7 @@ public static class ObsCheck
             var wowCapture = await ObsSetup.EnsureWowCaptureAsync(obs, ct);
             if (wowCapture != null) done(wowCapture);
 
-            var mp4 = await ObsCheck.EnsureMp4Async(obs, ct);
+            var mp4 = await EnsureMp4Async(obs, ct);
             if (mp4 != null) done(mp4);
 
             // Things that need OBS to restart. They are collected first and fixed, if the
@@ -90,7 +90,7 @@ public static class ObsCheck
             }
             // The video encoder: the hardware one the app picked if there is one, otherwise the
             // stream's encoder, at a fixed quality.
-            var encoder = await ObsCheck.EncoderFixAsync(obs, ct);
+            var encoder = await EncoderFixAsync(obs, ct);
             // The title and the edit are added together, so fixes and edits stay the same length
             // and in the same order.
             if (encoder != null) { fixes.Add(encoder.Value.Title); edits.Add(encoder.Value.Edit); }
@@ -99,7 +99,7 @@ public static class ObsCheck
                 // Without the replay buffer Forever fights can't be saved, so that change can't
                 // be skipped the way the encoder change can.
                 var needsRestart = forever && fixes[0].Contains("replay buffer");
-                if (await ObsCheck.BusyAsync(obs, ct))
+                if (await BusyAsync(obs, ct))
                 {
                     if (needsRestart)
                         return new Outcome(false, lines.Concat([
@@ -162,19 +162,19 @@ public static class ObsCheck
                     // this test is stopped again unless WoW Forever is open.
                     progress("Testing a Forever fight save (5 seconds)…");
                     await Task.Delay(TimeSpan.FromSeconds(5), ct);
-                    var saved = await ObsCheck.SaveReplayAsync(obs, ct);
+                    var saved = await SaveReplayAsync(obs, ct);
                     // The buffer is stopped only if this call turned it on and Forever isn't
                     // running. A buffer that was already on, or is needed by an open Forever, is
                     // left running.
-                    if (turned && !ObsCheck.ForeverOpen())
+                    if (turned && !ForeverOpen())
                         await obs.TryRequestAsync("StopReplayBuffer", ct: ct);
                     if (saved == null)
                         return new Outcome(false, lines.Concat([
                             "OBS didn't save a clip from its replay buffer. Check OBS's Settings > Output > Recording path exists."]).ToList());
                     // A 2-second minimum for a 5-second buffer wait leaves room for the buffer to
                     // hold less than was asked.
-                    var replayFile = ObsCheck.CheckVideo(saved, TimeSpan.FromSeconds(2), ObsCheck.WowOpen());
-                    ObsCheck.TryDelete(saved);
+                    var replayFile = CheckVideo(saved, TimeSpan.FromSeconds(2), WowOpen());
+                    TryDelete(saved);
                     if (replayFile.Problem != null)
                         return new Outcome(false, lines.Concat([$"Forever test: {replayFile.Problem}"]).ToList());
                     done($"Forever fights: OBS saved a test clip ({replayFile.Summary}).");
@@ -238,13 +238,12 @@ public static class ObsCheck
         if (file == null)
             return new VideoCheck("it didn't save a video. " + log.LastOrDefault(), "");
 
-        var checked_ = CheckVideo(file.FullName, TimeSpan.FromSeconds(1), WowOpen());
+        var check = CheckVideo(file.FullName, TimeSpan.FromSeconds(1), WowOpen());
         TryDelete(file.FullName);
-        var path = file.FullName;
         // The recording's side file, named after the whole video file (Recorder.SidecarSuffix), is
         // removed as well.
-        TryDelete(path + Recorder.SidecarSuffix);
-        return checked_;
+        TryDelete(file.FullName + Recorder.SidecarSuffix);
+        return check;
     }
 
     /// <summary>
