@@ -160,9 +160,9 @@ public sealed class MarketShare : IDisposable
                 // and tl {a:2, c:5} give [...,2,0,5,0].
                 if (rank.Count == 4 && v is Dictionary<object, object> full && full.GetValueOrDefault("tl") is Dictionary<object, object> tls)
                 {
-                    var flats = new long[4];
-                    foreach (var (choice, level) in tls) if (rank.TryGetValue(choice, out var rankAt) && AsLong(level) is { } l2) flats[rankAt] += l2;
-                    item.AddRange(flats);
+                    var sums = new long[4];
+                    foreach (var (choice, level) in tls) if (rank.TryGetValue(choice, out var rankAt) && AsLong(level) is { } l2) sums[rankAt] += l2;
+                    item.AddRange(sums);
                 }
                 items.Add(item.ToArray());
             }
@@ -274,21 +274,21 @@ public sealed class MarketShare : IDisposable
                        .ToList();
         var gone = ((sweep.GetValueOrDefault("gone") as Dictionary<object, object>) ?? new Dictionary<object, object>())
                    .Select(g => AsLong(g.Key)).Where(g => g is not null).ToList();
-        var out_ = new List<string>();
+        var bodies = new List<string>();
         // The loop always yields at least one body, so an empty catalogue still sends its "gone"
         // list. With 9,000 items this gives chunks of 4000, 4000 and 1000.
-        for (int off = 0; off < items.Count || out_.Count == 0; off += 4000)
+        for (int off = 0; off < items.Count || bodies.Count == 0; off += 4000)
         {
             var chunk = items.Skip(off).Take(4000).ToDictionary(i => i.Id, i => (object)i.Row);
             var last = off + 4000 >= items.Count;
-            out_.Add(JsonSerializer.Serialize(new Dictionary<string, object?>
+            bodies.Add(JsonSerializer.Serialize(new Dictionary<string, object?>
             {
                 ["build"] = build,
                 ["items"] = chunk,
                 ["gone"] = last ? gone : new List<long?>(), // the complete delisted set rides with the final chunk
             }));
         }
-        return out_;
+        return bodies;
     }
 
     // The positional rows are stored as maps keyed 1..n; undo that for the JSON (missing fields become null).
@@ -300,7 +300,7 @@ public sealed class MarketShare : IDisposable
         var a = new object?[n];
         // Lua rows are keyed from 1 while the array is 0-based, so field k comes from key k+1;
         // keys past n are dropped.
-        for (int k = 0; k < n; k++) a[k] = d is not null && d.TryGetValue(k + 1L, out var x) ? Plain(x) : (object?)null;
+        for (int k = 0; k < n; k++) a[k] = d is not null && d.TryGetValue(k + 1L, out var x) ? Plain(x) : null;
         return a;
     }
     // Back to the JSON side of the round trip (null = sparse hole; a map with all positional keys = an array).
@@ -312,7 +312,7 @@ public sealed class MarketShare : IDisposable
         // Only a map with every key a number becomes a list; its length is the key count, so {1:a,
         // 3:b} becomes [a, null], losing b.
         if (d.Count > 0 && d.Keys.All(k => k is long))
-            return Enumerable.Range(1, d.Count).Select(i => d.TryGetValue((long)i, out var e) ? Plain(e) : (object?)null).ToList();
+            return Enumerable.Range(1, d.Count).Select(i => d.TryGetValue((long)i, out var e) ? Plain(e) : null).ToList();
         // Mixed or string keys become a JSON object with invariant-culture key text.
         return d.ToDictionary(e => Convert.ToString(e.Key, System.Globalization.CultureInfo.InvariantCulture)!, e => Plain(e.Value));
     }
@@ -379,12 +379,12 @@ public sealed class MarketShare : IDisposable
         if (history is { } hist && hist.TryGetProperty("items", out var hi) && hi.ValueKind == JsonValueKind.Object)
         {
             o.Append("  history = {\n");
-            foreach (var day in hi.EnumerateObject())
+            foreach (var item in hi.EnumerateObject())
             {
-                if (!long.TryParse(day.Name, out var id)) continue;
+                if (!long.TryParse(item.Name, out var id)) continue;
                 // Entries of exactly five numbers are joined with ':'; anything else is dropped.
-                var parts = day.Value.ValueKind == JsonValueKind.Array
-                    ? day.Value.EnumerateArray()
+                var parts = item.Value.ValueKind == JsonValueKind.Array
+                    ? item.Value.EnumerateArray()
                           .Where(d => d.ValueKind == JsonValueKind.Array && d.GetArrayLength() == 5 && d.EnumerateArray().All(x => x.ValueKind == JsonValueKind.Number))
                           .Select(d => string.Join(":", d.EnumerateArray().Select(x => x.GetRawText())))
                           .ToList()
