@@ -97,8 +97,8 @@ public static class SavedVariables
 	}
 
 	/// <summary>
-	/// A recipe scan's prices, from whichever encoding the scanning account's
-	/// companion wrote - <c>"prices"</c> as nested Lua tables, or
+	/// An auction scan's prices, from whichever encoding the scanning account's
+	/// addon wrote - <c>"prices"</c> as nested Lua tables, or
 	/// <c>"packed"</c> as a single <c>";"</c>/<c>":"</c>/<c>","</c> string -
 	/// normalised to one shape either way, so the read over both encodings
 	/// lives in one place instead of being re-derived at each caller.
@@ -114,29 +114,29 @@ public static class SavedVariables
 			return null;
 		}
 		var rows = new Dictionary<object, object>();
-		foreach (var recipe in packed.Split(';', StringSplitOptions.RemoveEmptyEntries))
+		foreach (var entry in packed.Split(';', StringSplitOptions.RemoveEmptyEntries))
 		{
 			// The limit of 6 keeps any ':' in the last field (the "v" text) intact. Fewer than six
-			// fields skips the recipe.
-			var fields = recipe.Split(':', 6);
-			if (fields.Length < 6 || !long.TryParse(fields[0], out var spell) || !long.TryParse(fields[1], out var product) || !long.TryParse(fields[2], out var yield))
+			// fields skips the entry.
+			var fields = entry.Split(':', 6);
+			if (fields.Length < 6 || !long.TryParse(fields[0], out var id) || !long.TryParse(fields[1], out var min) || !long.TryParse(fields[2], out var listed))
 			{
 				continue;
 			}
-			// Product and yield take positions 1 and 2, the same shape a nested "prices" table
-			// gives, so callers can read either encoding alike.
-			var row = new Dictionary<object, object?> { [1L] = product, [2L] = yield };
+			// The minimum price and the count listed take positions 1 and 2, the same shape a nested
+			// "prices" table gives, so callers can read either encoding alike.
+			var row = new Dictionary<object, object?> { [1L] = min, [2L] = listed };
 			if (fields[3] != "")
 			{
-				var reagents = new Dictionary<object, object?>();
+				var timeLeft = new Dictionary<object, object?>();
 				foreach (var item in fields[3].Split(',', StringSplitOptions.None))
 				{
-					if (item.Split('=', StringSplitOptions.None) is [var slot, var qty] && long.TryParse(slot, out var s) && long.TryParse(qty, out var q))
+					if (item.Split('=', StringSplitOptions.None) is [var band, var count] && long.TryParse(band, out var b) && long.TryParse(count, out var c))
 					{
-						reagents[s] = q;
+						timeLeft[b] = c;
 					}
 				}
-				row["tl"] = reagents;
+				row["tl"] = timeLeft;
 			}
 			if (fields[4] != "")
 			{
@@ -157,7 +157,7 @@ public static class SavedVariables
 			{
 				row["v"] = fields[5];
 			}
-			rows[spell] = row;
+			rows[id] = row;
 		}
 		return rows;
 	}
