@@ -122,10 +122,10 @@ public sealed class NativeRecorder
 
         public Slot Fresh(IDirect3DSurface like)
         {
-            var firstTexture = TextureOf(like);
+            var texture = TextureOf(like);
             // Fresh always makes a new texture and never takes from the free stack; it is listed
             // in _all so Dispose releases it.
-            try { lock (_free) { var slot = Make(firstTexture); _all.Add(slot); return slot; } } finally { Marshal.Release(firstTexture); }
+            try { lock (_free) { var slot = Make(texture); _all.Add(slot); return slot; } } finally { Marshal.Release(texture); }
         }
 
         /// <summary>
@@ -133,9 +133,9 @@ public sealed class NativeRecorder
         /// </summary>
         public void CopyInto(Slot slot, IDirect3DSurface captured)
         {
-            var firstTexture = TextureOf(captured);
-            try { lock (gpu.Lock) { Vtbl.Call<CopyResource>(gpu.Context, 47)(gpu.Context, slot.Texture, firstTexture); } }
-            finally { Marshal.Release(firstTexture); }
+            var texture = TextureOf(captured);
+            try { lock (gpu.Lock) { Vtbl.Call<CopyResource>(gpu.Context, 47)(gpu.Context, slot.Texture, texture); } }
+            finally { Marshal.Release(texture); }
         }
 
         public Slot? CopyOf(Slot from)
@@ -157,17 +157,17 @@ public sealed class NativeRecorder
 
         public Slot? CopyOf(IDirect3DSurface captured)
         {
-            var firstTexture = TextureOf(captured);
+            var texture = TextureOf(captured);
             try
             {
                 Slot? slot;
                 // Same rule as the slot overload: reuse a free slot, otherwise make one only while
                 // under the cap.
-                lock (_free) { if (!_free.TryPop(out slot)) { if (_all.Count >= max) return null; slot = Make(firstTexture); _all.Add(slot); } }
-                lock (gpu.Lock) Vtbl.Call<CopyResource>(gpu.Context, 47)(gpu.Context, slot.Texture, firstTexture);
+                lock (_free) { if (!_free.TryPop(out slot)) { if (_all.Count >= max) return null; slot = Make(texture); _all.Add(slot); } }
+                lock (gpu.Lock) Vtbl.Call<CopyResource>(gpu.Context, 47)(gpu.Context, slot.Texture, texture);
                 return slot;
             }
-            finally { Marshal.Release(firstTexture); }
+            finally { Marshal.Release(texture); }
         }
 
         public void Return(Slot slot) { lock (_free) _free.Push(slot); }
