@@ -142,17 +142,17 @@ internal static class ForeverLogKeeper
             string? line;
             while ((line = reader.ReadLine()) != null)
             {
-                int board = line.IndexOf("  ", StringComparison.Ordinal);
-                if (board < 0) continue;
+                int mark = line.IndexOf("  ", StringComparison.Ordinal);
+                if (mark < 0) continue;
                 // Lines without the double-space separator or a readable time are skipped and
                 // count toward no piece.
                 if (GameTrigger.LineTime(line) is not DateTime time) continue;
-                var evt = line.AsSpan(board + 2);
+                var evt = line.AsSpan(mark + 2);
                 if (header == null && evt.StartsWith("COMBAT_LOG_VERSION,"))
                     header = line;
                 if (evt.StartsWith("ZONE_CHANGE,"))
                 {
-                    var f = line.Substring(board + 2).Split(',');
+                    var f = line.Substring(mark + 2).Split(',');
                     zone = f.Length > 2 ? f[2].Trim('"') : null;
                 }
                 foreach (var p in pieces)
