@@ -87,9 +87,9 @@ public sealed class LiveGame
 			{
 				var at = GameTrigger.LineTime(line);
 				var zone = GameTrigger.ZoneOf(line);
-				int q0 = rest.IndexOf('"'), q9 = rest.LastIndexOf('"');
+				int firstQuote = rest.IndexOf('"'), lastQuote = rest.LastIndexOf('"');
 				// Without a quoted pair, the zone name is empty rather than failing.
-				var name = q9 > q0 ? rest[(q0 + 1)..q9] : "";
+				var name = lastQuote > firstQuote ? rest[(firstQuote + 1)..lastQuote] : "";
 				if (zone is { } z && GameTrigger.IsArena(z) && at is { } t)
 				{
 					// stepping back into the same arena within seconds keeps the current visit
@@ -152,16 +152,16 @@ public sealed class LiveGame
 			{
 				// The limit of 9 leaves the tail of the line unsplit. The source fields 1..3 and
 				// dest fields 5..7 are all that is read, so index 7 needs at least 8 parts.
-				var f2 = rest.Split(',', 9);
-				if (f2.Length < 8) return;
+				var fields = rest.Split(',', 9);
+				if (fields.Length < 8) return;
 				foreach (int i in new[] { 1, 5 })
 				{
-					var guid = f2[i];
+					var guid = fields[i];
 					if (!guid.StartsWith("Player-", StringComparison.Ordinal)) continue;
 					var p = _players.FirstOrDefault(x => x.Guid == guid);
 					if (p is not null && p.Name is null)
 					{
-						var raw = f2[i + 1].Trim('"');
+						var raw = fields[i + 1].Trim('"');
 						if (raw.Contains('-'))
 						{
 							p.Name = raw;
@@ -180,8 +180,8 @@ public sealed class LiveGame
 					// The first unit on this line whose flags have low four bits equal to 0x1
 					// becomes the logger. That unit's team later decides which side is "us". After
 					// it is set, no other unit can replace it until a new LiveGame.
-					if (Logger is null && f2[i + 2].StartsWith("0x", StringComparison.Ordinal)
-						&& int.TryParse(f2[i + 2].AsSpan(2), System.Globalization.NumberStyles.HexNumber,
+					if (Logger is null && fields[i + 2].StartsWith("0x", StringComparison.Ordinal)
+						&& int.TryParse(fields[i + 2].AsSpan(2), System.Globalization.NumberStyles.HexNumber,
 							System.Globalization.CultureInfo.InvariantCulture, out var flags)
 						&& (flags & 0xF) == 0x1)
 					{

@@ -40,7 +40,7 @@ public sealed class Server : IDisposable
     readonly HttpListener _listener = new();
     readonly string _data;
     readonly HashSet<string> _keys;
-    readonly string? _browser;
+    readonly string? _browserKey;
     readonly string? _app, _appVersion, _appHash, _youtube;
     readonly object _gate = new();
 
@@ -53,7 +53,7 @@ public sealed class Server : IDisposable
         _data = dataDir;
         _keys = new HashSet<string>(keys);
         // A browser view sends no key: the pages show the first key's account.
-        _browser = keys.FirstOrDefault();
+        _browserKey = keys.FirstOrDefault();
         (_app, _appVersion, _youtube) = (appFile, appVersion, youtubeToken);
         // The hash is published once, when the version is: the file served later is checked against it.
         if (appFile is not null) { using var f = File.OpenRead(appFile); using var sha = SHA256.Create(); _appHash = Hex(sha.ComputeHash(f)); }
@@ -148,7 +148,7 @@ public sealed class Server : IDisposable
     /// <summary>The games page (each game's title and start, linking to its lobby page) and one game's lobby page.</summary>
     Reply Page(string path)
     {
-        var games = _browser is null ? new List<Game>() : Games(Account(_browser));
+        var games = _browserKey is null ? new List<Game>() : Games(Account(_browserKey));
         static string H(string s) => WebUtility.HtmlEncode(s);
         static string T(DateTime t) => t.ToString("d MMM yyyy, HH:mm:ss", CultureInfo.InvariantCulture);
         string Html(string title, string body) => $"<!DOCTYPE html><html><head><title>{H(title)}</title></head><body><h1>{H(title)}</h1>{body}</body></html>";
@@ -319,8 +319,8 @@ public sealed class Server : IDisposable
                 switch (f[0])
                 {
                     case "ZONE_CHANGE":
-                        int q0 = line.IndexOf('"'), q9 = line.LastIndexOf('"');
-                        zone = q9 > q0 ? line.Substring(q0 + 1, q9 - q0 - 1) : "";
+                        int firstQuote = line.IndexOf('"'), lastQuote = line.LastIndexOf('"');
+                        zone = lastQuote > firstQuote ? line.Substring(firstQuote + 1, lastQuote - firstQuote - 1) : "";
                         break;
                     case "ARENA_MATCH_START":
                         // Further starts before the end are the rounds of one game (Solo Shuffle).
