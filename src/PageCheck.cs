@@ -101,7 +101,7 @@ internal static class PageCheck
 
                 async Task Try(string label, string query)
                 {
-                    var html = $"<!DOCTYPE html><html><body><video id=\"v\" preload=\"metadata\" src=\"https://{"videos.alvevex.invalid"}/swap.mp4{query}\"></video>\n" +
+                    var html = $"<!DOCTYPE html><html><body><video id=\"v\" preload=\"metadata\" src=\"https://videos.alvevex.invalid/swap.mp4{query}\"></video>\n" +
                                "<script>window.__r=null;var v=document.getElementById('v');v.addEventListener('loadedmetadata',function(){__r='ok '+v.duration.toFixed(2)+'s';v.currentTime=v.duration-2;});v.addEventListener('error',function(){__r='error '+v.error.code+' '+v.error.message;});</script></body></html>";
                     await Loaded(page, () => host.Show(html));
                     // Six seconds for metadata to load and the seek to the last two seconds to
