@@ -13,14 +13,14 @@ public sealed class NoteBook
 {
     private const int Keep = 300;
 
-    private readonly AppSettings _s;
+    private readonly AppSettings _settings;
     private readonly Action<string> _log;
     private bool _toldLater;
 
     /// <summary>A note was added, changed, or sent: the window is told so it is there when opened.</summary>
     public event Action? Changed;
 
-    public NoteBook(AppSettings settings, Action<string> log) { _s = settings; _log = log; }
+    public NoteBook(AppSettings settings, Action<string> log) { _settings = settings; _log = log; }
 
     /// <summary>The local time in the same shape the developer app and the service use, so the dates compare properly.</summary>
     public static string Clock(DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
@@ -37,16 +37,16 @@ public sealed class NoteBook
             note.RoundStart = live.RoundStart is { } start ? Clock(start) : null;
             note.Round = live.Round;
         }
-        lock (_s.Gate)
+        lock (_settings.Gate)
         {
-            _s.Notes.Add(note);
+            _settings.Notes.Add(note);
             // Keep the book from growing with no end: drop taken notes, oldest first.
-            int drop = _s.Notes.Count - Keep;
+            int drop = _settings.Notes.Count - Keep;
             // The countdown lets RemoveAll drop only the first few taken notes in list order.
             // Untaken notes are never dropped, so the book can stay above Keep.
-            if (drop > 0) _s.Notes.RemoveAll(n => n.Sent && drop-- > 0);
+            if (drop > 0) _settings.Notes.RemoveAll(n => n.Sent && drop-- > 0);
         }
-        _s.Save();
+        _settings.Save();
         Changed?.Invoke();
         return note;
     }
@@ -54,15 +54,15 @@ public sealed class NoteBook
     /// <summary>Rewrite a note. It is marked as not taken, and no longer refused, so it is sent again.</summary>
     public void Write(string id, string text)
     {
-        lock (_s.Gate)
+        lock (_settings.Gate)
         {
-            var note = _s.Notes.FirstOrDefault(n => n.Id == id);
+            var note = _settings.Notes.FirstOrDefault(n => n.Id == id);
             if (note is null) return;
             note.Text = text.Trim();
             note.Sent = false;
             note.Refused = null;
         }
-        _s.Save();
+        _settings.Save();
         Changed?.Invoke();
     }
 
@@ -72,8 +72,8 @@ public sealed class NoteBook
         if (visit is null) return;
         var key = Clock(visit.Value);
         var changed = false;
-        lock (_s.Gate)
-            foreach (var n in _s.Notes.Where(n => n.Visit == key && n.RoundStart is null && n.Kind != "next"))
+        lock (_settings.Gate)
+            foreach (var n in _settings.Notes.Where(n => n.Visit == key && n.RoundStart is null && n.Kind != "next"))
             {
                 n.RoundStart = Clock(start);
                 // Send it again, now filed to its round.
@@ -82,7 +82,7 @@ public sealed class NoteBook
                 changed = true;
             }
         if (!changed) return;
-        _s.Save();
+        _settings.Save();
         Changed?.Invoke();
     }
 
@@ -92,7 +92,7 @@ public sealed class NoteBook
         // Without a visit no note can match, so the list is empty.
         if (visit is null) return new();
         var key = Clock(visit.Value);
-        lock (_s.Gate) return _s.Notes.Where(n => n.Visit == key).ToList();
+        lock (_settings.Gate) return _settings.Notes.Where(n => n.Visit == key).ToList();
     }
 
     /// <summary>Notes for the next game written since the last game ended.</summary>
@@ -101,7 +101,7 @@ public sealed class NoteBook
         var since = lastGame is { } g ? Clock(g) : "";
         // Dates compare as text because Clock writes fixed-width fields, largest first. With no
         // last game the bound is empty, so every "next" note waits.
-        lock (_s.Gate) return _s.Notes.Where(n => n.Kind == "next" && string.CompareOrdinal(n.At, since) > 0).ToList();
+        lock (_settings.Gate) return _settings.Notes.Where(n => n.Kind == "next" && string.CompareOrdinal(n.At, since) > 0).ToList();
     }
 
     /// <summary>Hand every note that has not been taken or refused to the service.</summary>
@@ -109,7 +109,7 @@ public sealed class NoteBook
     {
         List<AppNote> pending;
         // Work on a copy so the lock is not held across the awaits below.
-        lock (_s.Gate) pending = _s.Notes.Where(n => !n.Sent && n.Refused is null).ToList();
+        lock (_settings.Gate) pending = _settings.Notes.Where(n => !n.Sent && n.Refused is null).ToList();
         if (pending.Count == 0) return;
         foreach (var note in pending)
         {
@@ -123,12 +123,12 @@ public sealed class NoteBook
                 _toldLater = true;
                 break;
             }
-            lock (_s.Gate)
+            lock (_settings.Gate)
                 if (outcome == ApiClient.NoteOutcome.Taken) note.Sent = true; else note.Refused = detail;
             if (outcome == ApiClient.NoteOutcome.Refused) _log($"A note was not taken: {detail}. It stays on this PC.");
             _toldLater = false;
         }
-        _s.Save();
+        _settings.Save();
         Changed?.Invoke();
     }
 
@@ -136,7 +136,7 @@ public sealed class NoteBook
     /// not brought twice.</summary>
     public void ImportDevNotes()
     {
-        if (_s.DevNotesImported) return;
+        if (_settings.DevNotesImported) return;
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AlveVex", "notes.json");
         var brought = 0;
         try
@@ -149,7 +149,7 @@ public sealed class NoteBook
                     ? doc.RootElement
                     : doc.RootElement.TryGetProperty("notes", out var env) ? env : default;
                 if (list.ValueKind == JsonValueKind.Array)
-                    lock (_s.Gate)
+                    lock (_settings.Gate)
                     foreach (var n in list.EnumerateArray())
                     {
                         // Reads a property only when it holds a JSON string; a missing key or any
@@ -160,8 +160,8 @@ public sealed class NoteBook
                         var at = S("at");
                         // A note without a time is skipped, and an id already in the book is
                         // skipped, so running the import twice brings nothing new.
-                        if (at is null || _s.Notes.Any(x => x.Id == id)) continue;
-                        _s.Notes.Add(new AppNote
+                        if (at is null || _settings.Notes.Any(x => x.Id == id)) continue;
+                        _settings.Notes.Add(new AppNote
                         {
                             Id = id,
                             Kind = S("kind") ?? "note",
@@ -178,8 +178,8 @@ public sealed class NoteBook
         catch (Exception e) { _log($"Could not read the developer app's notes: {e.Message}"); return; }
         // Set only after the read succeeds or the file is missing; a read or parse error returns
         // early, so the import is tried again next time.
-        _s.DevNotesImported = true;
-        _s.Save();
+        _settings.DevNotesImported = true;
+        _settings.Save();
         if (brought > 0) _log($"Brought over {brought} note(s) from the developer app; they go to the website with the next sync.");
     }
 }

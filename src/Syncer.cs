@@ -14,7 +14,7 @@ public sealed class Syncer : IDisposable
 {
     const int Chunk = 4 << 20;
 
-    readonly AppSettings _s;
+    readonly AppSettings _settings;
     readonly Action<string> _log;
     readonly LiveGame? _live;
     readonly NoteBook? _notes;
@@ -26,7 +26,7 @@ public sealed class Syncer : IDisposable
 
     public Syncer(AppSettings settings, Action<string> log, LiveGame? live = null, NoteBook? notes = null)
     {
-        _s = settings;
+        _settings = settings;
         _log = log;
         _live = live;
         _notes = notes;
@@ -62,7 +62,7 @@ public sealed class Syncer : IDisposable
     /// <summary>One pass. localOnly: only the copy to MoveTo, nothing goes to the website.</summary>
     public async Task PassAsync(CancellationToken ct, bool localOnly = false)
     {
-        using var api = localOnly || string.IsNullOrEmpty(_s.Key) ? null : new ApiClient(_s.ServerUrl, _s.Key);
+        using var api = localOnly || string.IsNullOrEmpty(_settings.Key) ? null : new ApiClient(_settings.ServerUrl, _settings.Key);
         try
         {
             await LogsAsync(api, ct);
@@ -84,22 +84,22 @@ public sealed class Syncer : IDisposable
         catch (ApiClient.KeyRejectedException e)
         {
             // Told once per key; the local copy goes on without it.
-            if (_toldRejected != _s.Key) _log("The website did not take the account key: " + e.Message);
-            _toldRejected = _s.Key;
-            if (!string.IsNullOrEmpty(_s.MoveTo)) await LogsAsync(null, ct);
+            if (_toldRejected != _settings.Key) _log("The website did not take the account key: " + e.Message);
+            _toldRejected = _settings.Key;
+            if (!string.IsNullOrEmpty(_settings.MoveTo)) await LogsAsync(null, ct);
         }
     }
 
     async Task LogsAsync(ApiClient? api, CancellationToken ct)
     {
-        var dir = _s.WowLogsDir;
-        var moveTo = string.IsNullOrEmpty(_s.MoveTo) ? null : _s.MoveTo;
+        var dir = _settings.WowLogsDir;
+        var moveTo = string.IsNullOrEmpty(_settings.MoveTo) ? null : _settings.MoveTo;
         if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir) || (api is null && moveTo is null)) return;
         foreach (var f in new DirectoryInfo(dir).GetFiles("WoWCombatLog*.txt").OrderBy(f => f.LastWriteTimeUtc))
         {
             FileProgress p;
-            lock (_s.Gate)
-                if (!_s.FileProgress.TryGetValue(f.Name, out p!)) _s.FileProgress[f.Name] = p = new FileProgress();
+            lock (_settings.Gate)
+                if (!_settings.FileProgress.TryGetValue(f.Name, out p!)) _settings.FileProgress[f.Name] = p = new FileProgress();
             long length = f.Length, ticks = f.LastWriteTimeUtc.Ticks;
             var copy = moveTo is null ? null : new FileInfo(Path.Combine(moveTo, f.Name));
             bool sent = api is null || p.Offset == length, copied = copy is null || copy.Exists && copy.Length == length;
@@ -132,10 +132,10 @@ public sealed class Syncer : IDisposable
                     // The website holds less than was sent from: go on from what it holds. No progress: try next pass.
                     if (held == p.Offset) break;
                     p.Offset = held;
-                    _s.Save();
+                    _settings.Save();
                 }
             }
-            _s.Save();
+            _settings.Save();
         }
     }
 
