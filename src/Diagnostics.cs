@@ -517,8 +517,7 @@ internal static class Diagnostics
             foreach (var p in special.EnumerateObject())
             {
                 if (p.Value.GetString() is not { Length: > 0 } input) { Say($"{p.Name}: none."); continue; }
-                var args = new JsonObject { ["inputName"] = input };
-                var muted = Text(await obs.TryRequestAsync("GetInputMute", args, ct), "inputMuted") == "true";
+                var muted = Text(await obs.TryRequestAsync("GetInputMute", new JsonObject { ["inputName"] = input }, ct), "inputMuted") == "true";
                 var db = Text(await obs.TryRequestAsync("GetInputVolume", new JsonObject { ["inputName"] = input }, ct), "inputVolumeDb");
                 Say($"{p.Name}: {input}, {db ?? "?"} dB{(muted ? ", muted" : "")}.");
                 if (!muted && p.Name.StartsWith("desktop", StringComparison.Ordinal)) heard++;
@@ -565,8 +564,7 @@ internal static class Diagnostics
         var check = ObsCheck.CheckVideo(args[2], expected - TimeSpan.FromSeconds(1), wantPicture: false);
         Say($"Cut clip: {check.Summary}; expected {expected.TotalSeconds.ToString("F1", Inv)}s.");
         if (check.Problem is { } problem) return Fail(problem);
-        var length = Mp4.Duration(args[2]);
-        if (length is not { } l || Math.Abs((l - expected).TotalSeconds) > 1) return Fail("The cut is not the length asked for.");
+        if (Mp4.Duration(args[2]) is not { } l || Math.Abs((l - expected).TotalSeconds) > 1) return Fail("The cut is not the length asked for.");
         return 0;
     });
 
@@ -675,13 +673,13 @@ internal static class Diagnostics
     /// </summary>
     static void PaintTree(Control c, Graphics g)
     {
-        const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        const System.Reflection.BindingFlags NonPublicInstance = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
         var e = new PaintEventArgs(g, new Rectangle(Point.Empty, c.Size));
-        void Call(string name) => typeof(Control).GetMethod(name, Any, null, [typeof(PaintEventArgs)], null)?.Invoke(c, [e]);
+        void Call(string name) => typeof(Control).GetMethod(name, NonPublicInstance, null, [typeof(PaintEventArgs)], null)?.Invoke(c, [e]);
         Call("OnPaintBackground");
         Call("OnPaintBackgroundInternal");
         Call("OnPaintInternal");
-        if (typeof(PaintEventArgs).GetProperty("Handled", Any)?.GetValue(e) is not true) Call("OnPaint");
+        if (typeof(PaintEventArgs).GetProperty("Handled", NonPublicInstance)?.GetValue(e) is not true) Call("OnPaint");
         foreach (var child in c.Controls.Cast<Control>().Where(x => x.Visible).Reverse())
         {
             var state = g.Save();
