@@ -130,7 +130,7 @@ public static class ObsSetup
         {
             if (!openIfClosed) return (null, "OBS isn't open.");
             if (!config.Enabled && EnableServer(out _)) config = ReadConfig();
-            if (!Launch(out var launched)) return (null, launched);
+            if (!Launch(out var message)) return (null, message);
         }
         // OBS takes a while to start its server: up to 30 seconds.
         for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until;)
