@@ -101,9 +101,9 @@ public sealed class Recorder : IDisposable
                 if (act == GameTrigger.Act.Start) await BeginAsync();
             }
 
-            var (act2, reason) = _trigger.OnTick(now, Syncer.WowRunning());
-            if (act2 is GameTrigger.Act.Stop or GameTrigger.Act.Discard)
-                await FinishAsync(reason!, discard: act2 == GameTrigger.Act.Discard);
+            var (tickAct, reason) = _trigger.OnTick(now, Syncer.WowRunning());
+            if (tickAct is GameTrigger.Act.Stop or GameTrigger.Act.Discard)
+                await FinishAsync(reason!, discard: tickAct == GameTrigger.Act.Discard);
         }
         catch (Exception e)
         {
