@@ -57,7 +57,7 @@ public static class SavedVariables
 	}
 
 	/// <summary>
-	/// A checksums table's entries, whichever encoding the file's own Lua
+	/// A variants table's entries, whichever encoding the file's own Lua
 	/// used: a <c>{name = {price, seen}}</c> table as nested Lua tables, or
 	/// one <c>"Name=price/seen|Name=price/seen|..."</c> string split on
 	/// <c>|</c>, <c>=</c> and <c>/</c>.
