@@ -453,7 +453,7 @@ internal sealed class YouTubeQueueForm : Form
 
                 // The website is told about the video before it is marked in the local library. If
                 // that call throws, the game is not marked and the loop stops, although the video
-                // is already on YouTube. Closing the window no longer stops it: the video is up.
+                // is already on YouTube. Closing the window does not stop it: the video is up.
                 await api.UploadedYouTubeAsync(it.Lobby, id, privacy, it.Video, CancellationToken.None);
                 VideoLibrary.MarkUploaded(Recorder.VideosDir(_settings), it.Video.Name, id, privacy);
                 _log($"Uploaded to YouTube ({privacy}): {prep.Title} https://youtu.be/{id}");
